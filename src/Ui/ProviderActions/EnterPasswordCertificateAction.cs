@@ -1,0 +1,22 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+using System;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class EnterPasswordCertificateAction : UserAction
+    {
+        /// <summary>
+        /// Properties concerning the remedy.
+        /// </summary>
+        public RemedyProperties RemedyProperties { get; }
+
+        /// <summary>
+        /// Produces the signed data without input, unlike the PIN variant, whose function takes a
+        /// string.
+        /// </summary>
+        public Func<SignedData> CreateSignedDataFunction { get; }
+
+        public override string Type => "enterPasswordCertificate";
+    }
+}

@@ -1,0 +1,25 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class EnterPasswordCredentialsAction : UserAction
+    {
+        /// <summary>
+        /// Properties concerning the remedy.
+        /// </summary>
+        public RemedyProperties RemedyProperties { get; }
+        
+        public string Password { get; set; }
+
+        /// <summary>
+        /// A non-empty password always prints as six asterisks and an empty one as nothing, so the
+        /// text never holds it.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {(string.IsNullOrEmpty(Password) ? "" : "******")}";
+        }
+
+        public override string Type => "enterPasswordCredentials";
+    }
+}
