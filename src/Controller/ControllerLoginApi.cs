@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DnsClient;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Auth;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Interfaces;

@@ -23,7 +23,6 @@ using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
-using Shared.Cryptography.Certificates;
 using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.Components.Ui

@@ -16,7 +16,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Exceptions;
 using Shared.Debug;
-using Resources = Shared.Client.Resources.DisplayMessages;
+using Shared.Client.Resources;
 using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -141,18 +141,18 @@ public class MfaRenewalHandler : OtpRemedyHandler
         catch (HttpException)
         {
             _triggerCollectiveFailover();
-            throw new ErrorMessageException(Resources.InternalError);
+            throw new ErrorMessageException(DisplayMessages.InternalError);
         }
         catch (ArgumentException ex)
         {
             _triggerCollectiveFailover();
-            throw new ErrorMessageException($"{Resources.PleaseContactYourAdministrator} ({ex.Message})");
+            throw new ErrorMessageException($"{DisplayMessages.PleaseContactYourAdministrator} ({ex.Message})");
         }
         catch (FormatException ex)
         {
             Log.Error($"JSON parsing error. {ex}");
             _triggerCollectiveFailover();
-            throw new ErrorMessageException(Resources.PleaseContactYourAdministrator);
+            throw new ErrorMessageException(DisplayMessages.PleaseContactYourAdministrator);
         }
 
         CleanUp();

@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Logic.Components.ClientApps.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;

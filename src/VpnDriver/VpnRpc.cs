@@ -12,7 +12,6 @@ using Shared.Base.Stream.Interfaces;
 using Shared.Communication;
 using Shared.Communication.Rpc.Factory;
 using Shared.Debug;
-using Shared.Service.Interfaces;
 using StreamJsonRpc;
 
 namespace Shared.Client.Logic.Components.VpnDriver;

@@ -297,7 +297,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     action.ErrorMessage = ex.ErrorMessage;
                     action.AutoLoginOngoing = true;
-                    RequestNewInput(action, invalidate: true);
+                    RequestNewInput(action, authenticating: true);
                     throw;
                 }
 

@@ -134,7 +134,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     action.ErrorMessage = ex.ErrorMessage;
                     action.AutoLoginOngoing = true;
-                    RequestNewInput(action, invalidate: true);
+                    RequestNewInput(action, authenticating: true);
                     throw;
                 }
                 action.ErrorMessage = ex.ErrorMessage;

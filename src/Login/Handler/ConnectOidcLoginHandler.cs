@@ -1,12 +1,13 @@
 using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.ConnectAppLogic.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -23,12 +24,14 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// OnBoardingOtp.
 /// </summary>
 public class ConnectOidcLoginHandler(
-    IConnectAppLogic connectAppController,
     ISecureStorage secureStorage,
     IActionCenter actionCenter,
+    AppSettings appSettings,
+    IControllerLoginApi loginApi,
+    LoginData loginData,
     ProviderHandlerFactory providerHandlerFactory,
     OidcProvider oidcProvider
-) : ConnectLoginHandler<ExternalLoginAction>(connectAppController, actionCenter)
+) : ConnectLoginHandler<ExternalLoginAction>(actionCenter, appSettings, loginApi, loginData)
 {
     private ProviderHandler? _providerHandler;
     /// <summary>

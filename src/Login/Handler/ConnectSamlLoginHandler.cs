@@ -1,11 +1,12 @@
 using System;
 using System.Threading.Tasks;
+using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.ConnectAppLogic.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -19,11 +20,13 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// Drives the SAML login. It keeps no stored token, switch-user state or retry block.
 /// </summary>
 public class ConnectSamlLoginHandler(
-    IConnectAppLogic connectAppController,
     IActionCenter actionCenter,
+    AppSettings appSettings,
+    IControllerLoginApi loginApi,
+    LoginData loginData,
     ProviderHandlerFactory providerHandlerFactory,
     SamlProvider samlProvider
-) : ConnectLoginHandler<ExternalLoginAction>(connectAppController, actionCenter)
+) : ConnectLoginHandler<ExternalLoginAction>(actionCenter, appSettings, loginApi, loginData)
 {
     private ProviderHandler? _providerHandler;
     private bool _tryProviderLogin;

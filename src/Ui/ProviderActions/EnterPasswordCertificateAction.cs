@@ -17,6 +17,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         /// </summary>
         public Func<SignedData> CreateSignedDataFunction { get; }
 
+        public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, string groupId, Func<SignedData> createSignedDataFunction)
+            : base(id, message, null, groupId, false) => (RemedyProperties, CreateSignedDataFunction) = (remedyProperties, createSignedDataFunction);
+
         public override string Type => "enterPasswordCertificate";
     }
 }

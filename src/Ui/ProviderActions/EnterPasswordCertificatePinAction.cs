@@ -16,6 +16,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         /// </summary>
         public Func<string, SignedData> CreateSignedDataFunction { get; }
         
+        public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, string groupId, Func<string, SignedData> createSignedDataFunction)
+            : base(id, message, null, groupId, false) => (RemedyProperties, CreateSignedDataFunction) = (remedyProperties, createSignedDataFunction);
+
         public string Pin { get; set; }
 
         public override string Type => "enterPasswordCertificatePin";

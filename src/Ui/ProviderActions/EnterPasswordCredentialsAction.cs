@@ -9,6 +9,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         /// </summary>
         public RemedyProperties RemedyProperties { get; }
         
+        public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+            : base(id, message, null, groupId, false) => RemedyProperties = remedyProperties;
+
         public string Password { get; set; }
 
         /// <summary>

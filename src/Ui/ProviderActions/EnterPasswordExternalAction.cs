@@ -14,6 +14,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public string Name { get; }
 
+        public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId, string name)
+            : base(id, message, null, groupId, false) => (RemedyProperties, Name) = (remedyProperties, name);
+
         public override string Type => "enterPasswordExternal";
     }
 }

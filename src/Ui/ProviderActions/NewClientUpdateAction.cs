@@ -1,4 +1,3 @@
-using Shared.Client.App.Connection.Types;
 using System;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions

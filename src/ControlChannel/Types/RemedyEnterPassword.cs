@@ -1,0 +1,18 @@
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types;
+
+/// <summary>
+/// A gateway asks the user to enter the password of an identity provider again.
+/// </summary>
+public class RemedyEnterPassword : IConsumable
+{
+    public string ActionIdentifier { get; init; }
+
+    public string Message { get; init; }
+
+    public RemedyProperties RemedyProperties { get; init; }
+
+    public string GroupId { get; init; }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Profiles;
+
+public enum ProfileSwitching
+{
+    Switching,
+    Done,
+}

@@ -1,0 +1,11 @@
+namespace Shared.Client.Logic.Components.Session;
+
+/// <summary>
+/// Keeps a session's details for the web UI and tells it when they change.
+/// </summary>
+public class SessionDetailsHandler
+{
+    public event Action OnWebStatusUpdated;
+
+    public SessionDetails SessionDetails { get; } = new();
+}

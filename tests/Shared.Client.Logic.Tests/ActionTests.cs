@@ -1,0 +1,112 @@
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Xunit;
+
+namespace Shared.Client.Logic.Tests;
+
+public class ActionTests
+{
+    [Fact]
+    public void UserActionSubmitAndCancelRaiseTheirEvents()
+    {
+        var action = new ReasonAction("r1", "suffix", "Why?", "Portal", "g1");
+        var seen = new List<string>();
+        action.OnStateUpdated += () => seen.Add($"state:{action.State}");
+        action.OnUserInput += () => seen.Add("input");
+        action.OnCancel += () => seen.Add("cancel");
+
+        Assert.Equal(ActionState.Pending, action.State);
+        action.Submit();
+        action.Submit();
+        action.Cancel();
+
+        // The state is set before the input event, and every answer is reported.
+        Assert.Equal(new[] { "state:UserInputReceived", "input", "state:UserInputReceived", "input", "cancel" }, seen);
+        Assert.Equal(ActionState.UserInputReceived, action.State);
+        Assert.Equal(new List<string> { "g1" }, action.GroupIds);
+    }
+
+    [Fact]
+    public void ErrorMessagesAreRemovedUnlessTheOtpIsNotSupported()
+    {
+        var otp = new OtpAction("o1", "Code", new RemedyProperties())
+        {
+            ErrorMessage = new ErrorMessage("wrong"), ExtraErrorMessage = new ErrorMessage("extra")
+        };
+        otp.RemoveErrorMessage();
+        Assert.Null(otp.ErrorMessage);
+        Assert.Null(otp.ExtraErrorMessage);
+
+        otp.ErrorMessage = new ErrorMessage("no FIDO2");
+        otp.NotSupported = true;
+        otp.RemoveErrorMessage();
+        Assert.Equal("no FIDO2", otp.ErrorMessage.Message);
+
+        var login = new CredentialsLoginAction { ErrorMessage = new ErrorMessage("bad password") };
+        ((IAction)login).RemoveErrorMessage();
+        Assert.Null(login.ErrorMessage);
+    }
+
+    [Fact]
+    public void LoginActionSubmitWithLinksMarksProcessingAndRaisesInput()
+    {
+        var login = new CredentialsLoginAction();
+        var inputs = 0;
+        var cancels = 0;
+        ((ILoginAction)login).OnUserInput += () => inputs++;
+        ((ILoginAction)login).OnCancel += () => cancels++;
+
+        login.SubmitWithLinks(goToLogin: true);
+        login.Cancel();
+
+        Assert.Equal((1, 1), (inputs, cancels));
+        Assert.True(login.GoToLogin);
+        Assert.True(login.Authenticating);
+
+        ((ILoginAction)login).SetAutoLoginOngoingIfApplicable(true);
+        Assert.True(login.AutoLoginOngoing);
+    }
+
+    [Fact]
+    public void ActionCenterKeepsPendingActionsAndFinishesRemovedOnes()
+    {
+        var center = new ActionCenter();
+        var updates = 0;
+        center.OnPendingConsumerActionsUpdated += () => updates++;
+        var message = new DisplayMessageAction("m1", "Hello", null);
+        var login = new CredentialsLoginAction();
+
+        center.RequestNewInput(message);
+        center.RequestNewInput(login);
+        center.RequestNewInput(message);
+
+        Assert.Equal(3, updates);
+        Assert.Equal(new IAction[] { message, login }, center.GetPendingConsumerActions());
+        Assert.Same(message, center.GetUserActionFromId("m1"));
+        Assert.Null(center.GetUserActionFromId("other"));
+
+        var states = new List<ActionState>();
+        message.OnStateUpdated += () => states.Add(message.State);
+        center.RemoveRequest(message);
+        center.RemoveRequest(message);
+
+        Assert.Equal(4, updates);
+        Assert.Equal(new[] { ActionState.Done }, states);
+        Assert.Equal(new IAction[] { login }, center.GetPendingConsumerActions());
+        Assert.Null(center.GetUserActionFromId("m1"));
+    }
+
+    [Fact]
+    public void RadiusPlaceholderTakesTheChallengeMessageOrIsDropped()
+    {
+        var text = $"Server says: {RadiusChallenge.MessagePlaceholder}";
+        Assert.Equal("Server says: Enter SMS code",
+            RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new RadiusChallenge("Enter SMS code", "s", 30, "numeric")));
+        Assert.Equal("Server says: ", RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new NoSeed("numeric")));
+        Assert.Null(RadiusChallenge.ReplaceRadiusMessagePlaceholder(null, null));
+    }
+}
