@@ -8,4 +8,17 @@ public class SessionDetailsHandler
     public event Action OnWebStatusUpdated;
 
     public SessionDetails SessionDetails { get; } = new();
+
+    /// <summary>
+    /// Applies the change to the details and tells the web UI.
+    /// </summary>
+    public void Update(Action<SessionDetails> change)
+    {
+        lock (SessionDetails)
+        {
+            change(SessionDetails);
+        }
+
+        OnWebStatusUpdated?.Invoke();
+    }
 }

@@ -14,6 +14,12 @@ public interface IControllerApi
 {
     bool IsInitialized { get; }
 
+    /// <summary>
+    /// The controller's CA certificate (PEM), fetched before the controller is trusted; the caller
+    /// checks its fingerprint before trusting it.
+    /// </summary>
+    string FetchCaCertificate(ControllerUrl controllerUrl);
+
     /// <summary>Connects to the controller trusting the given PEM CA certificate.</summary>
     void Initialize(ControllerUrl controllerUrl, string caCertificate);
 

@@ -5,8 +5,6 @@ namespace Shared.Client.Logic.Components.Controller.Response;
 /// </summary>
 public class VpnCertificateResponse
 {
-    /// <summary>PKCS#12, base64.</summary>
+    /// <summary>PKCS#12, base64, protected with the password of the request.</summary>
     public string Certificate { get; set; }
-    /// <summary>Password of the PKCS#12.</summary>
-    public string Password { get; set; }
 }

@@ -1,4 +1,8 @@
+using System.Net;
 using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -8,6 +12,7 @@ using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Tokens;
+using Stubs.Devices;
 
 namespace Shared.Client.Logic.IdentityProviders;
 
@@ -18,9 +23,6 @@ public class CertificateProvider(string name, List<CertificatePrioritiesContract
     : IdentityProvider(name, TypeName)
 {
     public const string TypeName = "certificate";
-
-    private const string CertificateIssue =
-        "Login: credentials, certificate and on-boarding OTP handlers, with secure storage, settings and device stand-ins";
 
     public SecureCertificate SecureCertificate { get; set; }
 
@@ -33,7 +35,8 @@ public class CertificateProvider(string name, List<CertificatePrioritiesContract
     /// <summary>A PIN given for a token renewal.</summary>
     public SecureString RenewalPin { get; set; }
 
-    /// <summary>A certificate outside a smart card needs no PIN; a smart card is asked.</summary>
+    /// <summary>A certificate outside a smart card needs no PIN; a smart card's reader is asked.</summary>
+    /// <exception cref="CryptographicException">no reader, or the card is not in it</exception>
     public SmartCardProperties GetSmartCardProperties()
     {
         if (SecureCertificate?.Purpose != SecureCertificatePurpose.SmartCardReader)
@@ -41,14 +44,48 @@ public class CertificateProvider(string name, List<CertificatePrioritiesContract
             return new SmartCardProperties(false, false);
         }
 
-        throw new NotImplementedException(CertificateIssue);
+        var reader = Reader;
+        return new SmartCardProperties(reader.HardwarePin, reader.PinRequired(SecureCertificate.Id));
     }
 
-    /// <summary>Signs data with the selected certificate's key into SignedData.</summary>
+    /// <summary>
+    /// Signs "&lt;certificate id&gt;:&lt;UTC time, ISO 8601&gt;" with the selected certificate's key into
+    /// SignedData (smart card: ECDSA SHA-256; own key: RSA PKCS#1 SHA-256 or ECDSA SHA-256). Without
+    /// <paramref name="pin"/> the renewal PIN, then the cached PIN is used.
+    /// </summary>
+    /// <exception cref="CryptographicException">no certificate or key, or a wrong PIN</exception>
     public void CreateSignedData(SecureString pin)
     {
-        throw new NotImplementedException(CertificateIssue);
+        var certificate = SecureCertificate ?? throw new CryptographicException("No certificate is selected.");
+        var data = $"{certificate.Id}:{DateTime.UtcNow:O}";
+        var bytes = Encoding.UTF8.GetBytes(data);
+        byte[] signature;
+        if (certificate.Purpose == SecureCertificatePurpose.SmartCardReader)
+        {
+            pin ??= RenewalPin ?? certificate.FetchCertificatePin();
+            signature = Reader.Sign(certificate.Id, pin == null ? null : new NetworkCredential("", pin).Password, bytes);
+        }
+        else if (certificate.Certificate.GetRSAPrivateKey() is { } rsa)
+        {
+            signature = rsa.SignData(bytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        }
+        else
+        {
+            signature = (certificate.Certificate.GetECDsaPrivateKey()
+                         ?? throw new CryptographicException("The certificate has no private key."))
+                .SignData(bytes, HashAlgorithmName.SHA256);
+        }
+
+        SignedData = new SignedData
+        {
+            Certificate = Convert.ToBase64String(certificate.Certificate.RawData),
+            Data = data,
+            Signature = Convert.ToBase64String(signature),
+        };
     }
+
+    private static SmartCardReader Reader =>
+        SmartCardReader.Current ?? throw new CryptographicException("No smart card reader was found.");
 
     public override Task<ProviderDataContract> GetLatestProviderDataContractAsync()
     {

@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.Profiles;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -9,6 +11,11 @@ public interface ISettingsManager
     /// The id of the selected profile; stored credentials are kept per profile id.
     /// </summary>
     string Profile { get; set; }
+
+    /// <summary>
+    /// The stored profiles, in order; never null. Each is kept as JSON (its IdentityProvider is not stored).
+    /// </summary>
+    IReadOnlyList<Profile> Profiles { get; set; }
 
     bool IsService { get; }
 

@@ -1,0 +1,104 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Shared.Base.Stream;
+using Shared.Base.Types;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Tokens;
+using Stubs.VpnDriver;
+using Xunit;
+
+namespace Shared.Client.Logic.Tests;
+
+/// <summary>
+/// The driver stand-in on 127.0.0.1 (free port) with a linked VpnDriverCommunication, and what a
+/// session joins to a gateway: tokens, device claims, a remedy consumer and a test clock.
+/// </summary>
+internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
+{
+    public static readonly byte[] Key = "controller-key-for-tests"u8.ToArray();
+    private DateTime _now = DateTime.UtcNow;
+
+    public DriverStandIn(int apiVersion = 1)
+    {
+        StandIn = new VpnDriverStandIn(new VpnDriverStandInSettings { TokenKey = Key, ApiVersion = apiVersion });
+        StandIn.Start();
+        Driver = new VpnDriverCommunication(new TcpTextCommunicationFactory("127.0.0.1", StandIn.Port));
+        Driver.Connect();
+    }
+
+    public VpnDriverStandIn StandIn { get; }
+    public VpnDriverCommunication Driver { get; }
+    public TokenProvider Tokens { get; } = new();
+    public DeviceClaimsHandler DeviceClaims { get; } = new();
+    public List<IConsumable> Remedies { get; } = [];
+
+    public GatewaySession Session(string siteId = "s1") => StandIn.Gateway(siteId).Session;
+    public IReadOnlyList<string> Messages(string siteId = "s1") => StandIn.Gateway(siteId).Messages;
+
+    /// <summary>Sends the site configuration and waits until the driver confirms it.</summary>
+    public void Configure(params string[] siteIds)
+    {
+        Driver.SynchronizeSiteConfig(new SiteConfig { Sites = siteIds.Select(id => new Site { Id = id, Name = id, Gateways = [new Gateway($"gw-{id}", $"{id}.gateway.test", "udp", 1)] }).ToList() });
+        Until(() => !Driver.OutOfSync);
+    }
+
+    public void LogIn(string claimsId, params string[] siteIds)
+    {
+        Tokens.ClaimsToken = new ClaimsToken(Token(claimsId, 1));
+        Tokens.AuthorizationData = new AuthorizationData { Tokens = siteIds.Select(site => new EntitlementToken(Token($"e-{site}", 1, site))).ToList() };
+    }
+
+    public GatewayLogic Gateway(string siteId = "s1") => new(siteId, $"gw-{siteId}", $"test {siteId}", new ControlChannelFactory(Driver, siteId, this),
+        Tokens, DeviceClaims, new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive), new RetryTimer(0, RetryTimer.Behavior.Normal));
+
+    /// <summary>One pass, after moving the test clock on by the seconds given.</summary>
+    public void Pass(GatewayLogic gateway, double seconds = 0)
+    {
+        _now = _now.AddSeconds(seconds);
+        gateway.Process(new Time(_now));
+    }
+
+    public void Connect(GatewayLogic gateway) => Until(() =>
+    {
+        Pass(gateway, 1);
+        return gateway.IsConnected;
+    });
+
+    /// <summary>A token as the controller issues it: HMAC-SHA256 over header.payload (another key makes it invalid).</summary>
+    public static string Token(string id, double hours, string site = null, byte[] key = null)
+    {
+        static string Part(string json) => GatewayStandIn.Base64Url(Encoding.UTF8.GetBytes(json));
+        var body = $"{Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")}.{Part(JsonSerializer.Serialize(new { jti = id, exp = DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds(), sub = "user", site }))}";
+        return $"{body}.{GatewayStandIn.Base64Url(HMACSHA256.HashData(key ?? Key, Encoding.ASCII.GetBytes(body)))}";
+    }
+
+    public static void Until(Func<bool> condition)
+    {
+        var end = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "Timed out waiting.");
+            Thread.Sleep(20);
+        }
+    }
+
+    public Task ConsumeAsync(IConsumable action)
+    {
+        lock (Remedies) Remedies.Add(action);
+        return Task.CompletedTask;
+    }
+
+    public void Dispose()
+    {
+        Driver.Dispose();
+        StandIn.Dispose();
+    }
+}
