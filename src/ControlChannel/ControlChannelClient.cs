@@ -27,7 +27,7 @@ public class ControlChannelClient : IControlChannelClient, IControlChannelReques
     public const int ApiVersion = 1;
 
     /// <summary>How long a Begin call waits for a prompt answer, so it is collected in the same pass.</summary>
-    private static readonly TimeSpan AnswerWait = TimeSpan.FromSeconds(0);
+    private static readonly TimeSpan AnswerWait = TimeSpan.FromSeconds(1);
 
     private readonly IVpnDriverControlChannelCommunication _driver;
     private readonly string _siteId;

@@ -122,13 +122,13 @@ public class SessionCollectionLogic
 
     /// <summary>
     /// Asks the user, through the current session's actions, to apply a profile configuration.
-    /// With no session there is no one to ask, so it is applied at once.
+    /// With no session (or one not signed in yet) there is no one to ask, so it is applied at once.
     /// </summary>
     public async Task AddProfileConfigurationUserActionAsync(Func<Task> applyProfileConfigurations)
     {
-        if (Current is { } session)
+        if (Current?.UserActionLifeCycleLogic is { } userActions)
         {
-            await session.UserActionLifeCycleLogic.ConsumeAsync(new ProfileConfigurationUpdateConsumable(applyProfileConfigurations));
+            await userActions.ConsumeAsync(new ProfileConfigurationUpdateConsumable(applyProfileConfigurations));
         }
         else
         {
@@ -138,7 +138,7 @@ public class SessionCollectionLogic
 
     public void RemoveProfileConfigurationUserAction()
     {
-        Current?.UserActionLifeCycleLogic.RemoveRequests(typeof(ProfileConfigurationUpdateAction));
+        Current?.UserActionLifeCycleLogic?.RemoveRequests(typeof(ProfileConfigurationUpdateAction));
     }
 
     private void LogoutCurrent(bool clearCredentials)

@@ -220,7 +220,14 @@ public class VpnDriverStandIn(VpnDriverStandInSettings settings) : IDisposable
                 }
 
                 rpc.StartListening();
-                await rpc.NotifyAsync("hello");
+                try
+                {
+                    await rpc.NotifyAsync("hello");
+                }
+                catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException or IOException)
+                {
+                    // the client left at once
+                }
             }
         }
         catch (Exception e) when (e is SocketException or ObjectDisposedException)

@@ -50,6 +50,7 @@ internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
         Until(() => !Driver.OutOfSync);
     }
 
+    /// <summary>A claims token and an entitlement token ("e-" + site) for each site.</summary>
     public void LogIn(string claimsId, params string[] siteIds)
     {
         Tokens.ClaimsToken = new ClaimsToken(Token(claimsId, 1));
@@ -66,11 +67,7 @@ internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
         gateway.Process(new Time(_now));
     }
 
-    public void Connect(GatewayLogic gateway) => Until(() =>
-    {
-        Pass(gateway, 1);
-        return gateway.IsConnected;
-    });
+    public void Connect(GatewayLogic gateway) => Until(() => { Pass(gateway, 1); return gateway.IsConnected; });
 
     /// <summary>A token as the controller issues it: HMAC-SHA256 over header.payload (another key makes it invalid).</summary>
     public static string Token(string id, double hours, string site = null, byte[] key = null)

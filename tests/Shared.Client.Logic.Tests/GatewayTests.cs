@@ -11,6 +11,14 @@ public class GatewayTests
 
     private static AuthorizationData Entitlement(string id, double hours = 1) => new() { Tokens = [new EntitlementToken(DriverStandIn.Token(id, hours, "s1"))] };
 
+    private static DriverStandIn Rig(int apiVersion = 1)
+    {
+        var rig = new DriverStandIn(apiVersion);
+        rig.Configure("s1");
+        rig.LogIn("c1", "s1");
+        return rig;
+    }
+
     [Fact]
     public void GatewayLogsInWithTheTokensOfItsSite()
     {
@@ -32,9 +40,7 @@ public class GatewayTests
     [Fact]
     public void NewTokensAndDeviceClaimsAreSentWithUpdateTokens()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var gateway = rig.Gateway();
         rig.Connect(gateway);
 
@@ -51,9 +57,7 @@ public class GatewayTests
     [Fact]
     public void UnreachableSitesAreBundledAndSentAfterTheTokenRequest()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var gateway = rig.Gateway();
         rig.Connect(gateway);
 
@@ -73,9 +77,7 @@ public class GatewayTests
     [Fact]
     public void InvalidClaimsTokenAsksOneRefreshAndASecondInARowStopsRetries()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var otherKey = "not-the-controller-key"u8.ToArray();
         rig.Tokens.ClaimsToken = Claims("bad1", key: otherKey);
         var gateway = rig.Gateway();
@@ -94,9 +96,7 @@ public class GatewayTests
     [Fact]
     public void RequiredNewTokensAreAskedForAndNothingIsSentUntilTheyCome()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         rig.Tokens.ClaimsToken = Claims("old", -1);
         var gateway = rig.Gateway();
 
@@ -121,9 +121,7 @@ public class GatewayTests
     [Fact]
     public void SessionNotFoundLogsInAgain()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var gateway = rig.Gateway();
         rig.Connect(gateway);
 
@@ -140,9 +138,7 @@ public class GatewayTests
     [Fact]
     public void IncompatibleApiStopsTheGateway()
     {
-        using var rig = new DriverStandIn(apiVersion: 2);
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig(apiVersion: 2);
         var gateway = rig.Gateway();
 
         rig.Pass(gateway);
@@ -154,9 +150,7 @@ public class GatewayTests
     [Fact]
     public void LostDriverLinkIsRetriedWithAnIncreasingInterval()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var gateway = rig.Gateway();
         rig.Connect(gateway);
 
@@ -176,9 +170,7 @@ public class GatewayTests
     [Fact]
     public async Task TokenArrivingDuringARequestIsSentAgain()
     {
-        using var rig = new DriverStandIn();
-        rig.Configure("s1");
-        rig.LogIn("c1", "s1");
+        using var rig = Rig();
         var gateway = rig.Gateway();
 
         rig.StandIn.HoldAnswers();

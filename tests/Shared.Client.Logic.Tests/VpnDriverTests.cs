@@ -40,9 +40,8 @@ public class VpnDriverTests
 
         var unused = new TcpListener(IPAddress.Loopback, 0);
         unused.Start();
-        var port = ((IPEndPoint)unused.LocalEndpoint).Port;
         unused.Stop();
-        Assert.Throws<IOException>(() => Rpc(port).Connect());
+        Assert.Throws<IOException>(() => Rpc(((IPEndPoint)unused.LocalEndpoint).Port).Connect());
     }
 
     [Fact]

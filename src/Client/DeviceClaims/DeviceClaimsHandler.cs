@@ -15,7 +15,7 @@ namespace Shared.Client.DeviceClaims;
 public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsumer, ISystemInformationProvider
 {
     /// <summary>How long an issued device-claims token is valid.</summary>
-    public static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(24);
+    private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(24);
 
     private readonly object _lock = new();
     private readonly Dictionary<string, object> _claims = new();
