@@ -42,7 +42,6 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
     public const string ApiVersionHeader = "Api-Version";
     public const string ApiVersion = "1";
 
-    private const string RemedyIssue = "User actions: remedies, renewals and notices through UserActionLifeCycleLogic";
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan PushPollInterval = TimeSpan.FromMilliseconds(200);
 
@@ -52,6 +51,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
     private string _caCertificate;
     private HttpClient _client;
     private (string Message, bool InvalidCa) _refusal;
+    private CancellationTokenSource _remedyReset = new();
 
     public ControllerApi(ControllerUrl controllerUrl, ITokenProvider tokenProvider, ICertificateProvider certificateProvider)
     {
@@ -117,7 +117,19 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         }
     }
 
-    public ProviderNameObject FetchIdentityProviderById(Guid providerId) => throw new NotImplementedException(RemedyIssue);
+    /// <summary>The identity provider a remedy names; null when the controller cannot give it.</summary>
+    public ProviderNameObject FetchIdentityProviderById(Guid providerId)
+    {
+        try
+        {
+            return Sync(CallAsync<ProviderNameObject>(HttpMethod.Get, "api/remedy/providers/" + providerId, bearer: Bearer));
+        }
+        catch (Exception e) when (e is HttpException or IOException or FormatException or CertificateInvalidException)
+        {
+            Log.Warn($"Identity provider '{providerId}' could not be fetched: {e.Message}");
+            return null;
+        }
+    }
 
     public async Task<PostAuthenticationResponse> UpdateClaimsTokenAsync(IdentityProvider identityProvider)
     {
@@ -288,14 +300,130 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         }
     }
 
-    public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed) => throw new NotImplementedException(RemedyIssue);
+    /// <summary>The seed of the remedy's OTP for the session's user; false (seed null) when the controller gives none.</summary>
+    public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed)
+    {
+        try
+        {
+            otpSeed = Sync(CallAsync<OtpInitializationResponseContract>(HttpMethod.Post, "api/remedy/otp/init",
+                new RemedyRequest { ProviderId = providerId }, Bearer)).ToSeed();
+            return true;
+        }
+        catch (Exception e) when (e is HttpException or IOException or FormatException or CertificateInvalidException)
+        {
+            Log.Warn($"The OTP remedy of {identityProvider} could not be initialized: {e.Message}");
+            otpSeed = null;
+            return false;
+        }
+    }
 
-    public Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation otpInfo, Func<bool> isCanceled) => throw new NotImplementedException(RemedyIssue);
+    /// <summary>
+    /// Sends a remedy's OTP (typed, FIDO2 assertion, or "push", then waits for the approval until
+    /// <paramref name="isCanceled"/> or <see cref="ResetConnection"/>) and stores the new claims token.
+    /// A wrong code is an ErrorMessageException with the controller's text; a RADIUS re-challenge a
+    /// RadiusReinitializeException; a cancel an OperationCanceledException.
+    /// </summary>
+    public async Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation otpInfo, Func<bool> isCanceled)
+    {
+        var reset = _remedyReset.Token;
+        var request = new RemedyRequest
+        {
+            ProviderId = otpInfo.RemedyProperties?.ProviderId ?? Guid.Empty,
+            ClaimSuffix = otpInfo.RemedyProperties?.ClaimSuffix,
+            Otp = otpInfo.Otp,
+            RadiusState = otpInfo.RadiusState,
+            ProviderData = otpInfo.SendPassword ? await identityProvider.GetLatestProviderDataContractAsync().ConfigureAwait(false) : null
+        };
 
-    public bool ValidateEnterPassword(EnterPasswordInfo enterPasswordInfo, out ErrorMessage errorMessage) => throw new NotImplementedException(RemedyIssue);
+        while (true)
+        {
+            if (isCanceled?.Invoke() == true || reset.IsCancellationRequested)
+            {
+                throw new OperationCanceledException("The one-time password check was canceled.");
+            }
 
-    /// <summary>Drops the open connection, which ends a request still waiting (e.g. a push).</summary>
-    public void ResetConnection() => throw new NotImplementedException(RemedyIssue);
+            HttpStatusCode status;
+            string body;
+            try
+            {
+                (status, body) = await SendAsync(Client, HttpMethod.Post, "api/remedy/otp/validate", request, Bearer, reset).ConfigureAwait(false);
+            }
+            catch (HttpUnauthorizedException e)
+            {
+                throw new ErrorMessageException(e.Message);
+            }
+            catch (HttpException e)
+            {
+                throw new ErrorMessageException(DisplayMessages.InternalError, e.StatusCode);
+            }
+            catch (Exception e) when (e is IOException or CertificateInvalidException)
+            {
+                throw new IOErrorMessageException(e.Message, e);
+            }
+
+            if (status == HttpStatusCode.OK)
+            {
+                _tokenProvider.ClaimsToken = new ClaimsToken(Serializer.ToObject<ClaimsTokenResponse>(body).ClaimsToken);
+                return;
+            }
+
+            var pending = Serializer.ToObject<OtpInitializationResponseContract>(body);
+            if (pending.Type == "RadiusChallenge")
+            {
+                throw new RadiusReinitializeException(pending.ResponseMessage);
+            }
+
+            await Task.Delay(PushPollInterval, reset).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Proves the identity an enter-password remedy asks for (password, signed data, SAML or OIDC
+    /// token) and stores the new claims token; false with the error to show otherwise.
+    /// </summary>
+    public bool ValidateEnterPassword(EnterPasswordInfo enterPasswordInfo, out ErrorMessage errorMessage)
+    {
+        var providerData = new ProviderDataContract
+        {
+            Type = enterPasswordInfo.SignedData != null ? CertificateProvider.TypeName
+                : enterPasswordInfo.SamlToken != null ? SamlProvider.TypeName
+                : enterPasswordInfo.IdToken != null ? OidcProvider.TypeName : CredentialProvider.TypeName,
+            Password = enterPasswordInfo.Password,
+            SignedData = enterPasswordInfo.SignedData,
+            Token = enterPasswordInfo.SamlToken ?? enterPasswordInfo.IdToken
+        };
+        var request = new RemedyRequest
+        {
+            ProviderId = enterPasswordInfo.RemedyProperties?.ProviderId ?? Guid.Empty,
+            ClaimSuffix = enterPasswordInfo.RemedyProperties?.ClaimSuffix,
+            ProviderData = providerData
+        };
+        try
+        {
+            var response = Sync(CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/remedy/password", request, Bearer));
+            _tokenProvider.ClaimsToken = new ClaimsToken(response.ClaimsToken);
+            errorMessage = null;
+            return true;
+        }
+        catch (HttpUnauthorizedException e)
+        {
+            errorMessage = new ErrorMessage(e.Message);
+        }
+        catch (HttpException e)
+        {
+            errorMessage = new ErrorMessage(DisplayMessages.InternalError, e.StatusCode);
+        }
+        catch (Exception e) when (e is IOException or FormatException or CertificateInvalidException)
+        {
+            errorMessage = new ErrorMessage(e.Message);
+        }
+
+        Log.Warn($"Enter-password remedy {enterPasswordInfo} was refused: {errorMessage.Message}");
+        return false;
+    }
+
+    /// <summary>Ends the remedy requests still waiting (e.g. a push); later ones run as usual.</summary>
+    public void ResetConnection() => Interlocked.Exchange(ref _remedyReset, new CancellationTokenSource()).Cancel();
 
     /// <summary>Logs the session (its claims token) out of the controller.</summary>
     public void Logout()
@@ -405,7 +533,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
 
     /// <summary>Sends a request; a 2xx answer gives its status and body, any other one throws.</summary>
     private async Task<(HttpStatusCode Status, string Body)> SendAsync(HttpClient client, HttpMethod method, string path,
-        object body = null, string bearer = null)
+        object body = null, string bearer = null, CancellationToken cancellationToken = default)
     {
         using var request = new HttpRequestMessage(method, path);
         if (body != null)
@@ -422,7 +550,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         _refusal = default;
         try
         {
-            response = await client.SendAsync(request).ConfigureAwait(false);
+            response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
         }
         catch (HttpRequestException e) when (e.InnerException is AuthenticationException)
         {
@@ -433,7 +561,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         {
             throw new IOException(e.Message, e);
         }
-        catch (TaskCanceledException e)
+        catch (TaskCanceledException e) when (!cancellationToken.IsCancellationRequested)
         {
             throw new IOException("The controller did not answer in time.", e);
         }

@@ -1,5 +1,11 @@
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using System.Security;
+using System.Security.Cryptography;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Exceptions;
+using Shared.Extensions;
+using Shared.Service.Exceptions;
 
 namespace Shared.Client.Logic.IdentityProviders.Handler;
 
@@ -10,9 +16,6 @@ public class ProviderHandler(IdentityProvider provider, bool isRemedy)
 {
     protected const string ExternalSignInIssue =
         "Login: SAML and OIDC sign-in through the identity provider's link, with a sign-in stand-in";
-
-    protected const string UserActionsIssue =
-        "User actions: remedies, renewals and notices through UserActionLifeCycleLogic";
 
     public IdentityProvider Provider { get; } = provider;
 
@@ -34,14 +37,73 @@ public class ProviderHandler(IdentityProvider provider, bool isRemedy)
     {
     }
 
+    /// <summary>
+    /// The prompt of an enter-password remedy for this provider: a password, a certificate signing
+    /// (with a PIN prompt when the smart card needs one that is neither cached nor typed on the
+    /// reader; a refused cached PIN is dropped and reported as CryptographicCachedPinException), or
+    /// an external sign-in.
+    /// </summary>
     public virtual IUserAction CreateEnterPasswordAction(string actionIdentifier, string message,
         RemedyProperties remedyProperties, string groupId)
     {
-        throw new NotImplementedException(UserActionsIssue);
+        switch (Provider)
+        {
+            case CredentialProvider:
+                return new EnterPasswordCredentialsAction(actionIdentifier, message, remedyProperties, groupId);
+            case CertificateProvider certificate:
+                SignedData Sign(SecureString pin)
+                {
+                    certificate.CreateSignedData(pin);
+                    return certificate.SignedData;
+                }
+
+                bool pinPrompt;
+                try
+                {
+                    var card = certificate.GetSmartCardProperties();
+                    pinPrompt = card.PinRequired && !card.HardwarePin && certificate.SecureCertificate.FetchCertificatePin() == null;
+                }
+                catch (CryptographicException)
+                {
+                    pinPrompt = false; // signing reports the card's error
+                }
+
+                if (pinPrompt)
+                {
+                    return new EnterPasswordCertificatePinAction(actionIdentifier, message, remedyProperties, groupId,
+                        pin => Sign(pin.ToSecureString()));
+                }
+
+                return new EnterPasswordCertificateAction(actionIdentifier, message, remedyProperties, groupId, () =>
+                {
+                    var cached = certificate.SecureCertificate?.FetchCertificatePin() != null;
+                    try
+                    {
+                        return Sign(null);
+                    }
+                    catch (CryptographicException e) when (cached)
+                    {
+                        certificate.SecureCertificate.RemoveCertificatePin();
+                        throw new CryptographicCachedPinException(e.Message, e);
+                    }
+                });
+            case SamlProvider or OidcProvider:
+                return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, groupId, Provider.Name);
+            default:
+                throw new ProviderNotSupportedException($"No enter-password remedy for {Provider}");
+        }
     }
 
+    /// <summary>The sign-in renewal prompt for this provider.</summary>
     public virtual RenewUserAction CreateRenewAction()
     {
-        throw new NotImplementedException(UserActionsIssue);
+        return Provider switch
+        {
+            CredentialProvider => new RenewCredentialsAction(),
+            CertificateProvider => new RenewCertificatePinAction(),
+            SamlProvider => new RenewSamlTokenAction(),
+            OidcProvider => new RenewOidcTokenAction(),
+            _ => throw new ProviderNotSupportedException($"No renewal for {Provider}")
+        };
     }
 }
