@@ -183,7 +183,8 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         {
             Tokens = (response.EntitlementTokens ?? []).Select(token => new EntitlementToken(token)).ToList(),
             MessageOfTheDay = response.MessageOfTheDay,
-            ClientSettings = response.ClientSettings
+            ClientSettings = response.ClientSettings,
+            Gateways = response.Gateways ?? []
         };
         _tokenProvider.AuthorizationData = authorizationData;
         return authorizationData;

@@ -6,4 +6,7 @@ namespace Shared.Client.Logic.Components.Session;
 public class SessionDetails
 {
     public bool PortalBannerShown { get; set; }
+
+    /// <summary>Why the session last stopped (a failed first connect, a forced logout); null while none.</summary>
+    public string ErrorMessage { get; set; }
 }

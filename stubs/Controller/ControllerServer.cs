@@ -29,12 +29,15 @@ public class ControllerServer : IAsyncDisposable
         Settings = settings;
         SignInChecks["credentials"] = data =>
             Settings.Users.FirstOrDefault(user => user.Name == data.Username && data.Password != null && user.Password == data.Password);
+        SignInChecks["certificate"] = data => CertificateSignIn.Check(Settings, data);
+        IdentityProviders = new IdentityProviderSignIn(this);
     }
 
     public ControllerSettings Settings { get; }
     public ControllerCertificates Certificates { get; } = new();
     public TokenIssuer Tokens { get; } = new();
     public OtpChecks Otp { get; } = new();
+    public IdentityProviderSignIn IdentityProviders { get; }
 
     /// <summary>Sign-in checks by provider type: the user the provider data proves, or null.</summary>
     public Dictionary<string, Func<ProviderDataContract, ControllerUser>> SignInChecks { get; } = new();
@@ -47,6 +50,7 @@ public class ControllerServer : IAsyncDisposable
 
     public async Task StartAsync()
     {
+        await IdentityProviders.StartAsync();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseKestrelHttpsConfiguration();
@@ -68,6 +72,7 @@ public class ControllerServer : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        await IdentityProviders.DisposeAsync();
         if (_app != null)
         {
             await _app.StopAsync();
@@ -106,7 +111,7 @@ public class ControllerServer : IAsyncDisposable
             Settings.Providers.FirstOrDefault(provider => provider.Name == name) is { } found ? Results.Ok(found) : Results.NotFound());
         app.MapPost("/api/login", (LoginRequest request) => SignIn(request.ProviderData) switch
         {
-            null => Refused("The user name or password is not correct."),
+            null => IdentityProviders.SendToSignIn(request.ProviderData) ?? Refused("The user name or password is not correct."),
             { Otp: not null } user => Results.Json(new OnBoardingRestErrorContract
             {
                 OtpRequired = true, Username = user.Name, OtpMessage = OtpMessage(user), Message = "A second factor is required."
@@ -163,7 +168,8 @@ public class ControllerServer : IAsyncDisposable
             {
                 EntitlementTokens = user.Sites.Select(site => Tokens.Issue(user.Name, site, Settings.TokenLifetimeSeconds)).ToList(),
                 MessageOfTheDay = Settings.MessageOfTheDay,
-                ClientSettings = new ControllerDefinedClientSettings { KeepMeSignedIn = Settings.KeepMeSignedIn }
+                ClientSettings = new ControllerDefinedClientSettings { KeepMeSignedIn = Settings.KeepMeSignedIn, HelpUrl = Settings.HelpUrl },
+                Gateways = Settings.Gateways.Where(gateway => user.Sites.Contains(gateway.Site)).ToList()
             });
         });
         app.MapPost("/api/vpn-certificate", (HttpContext context, VpnCertificateRequest request) => Caller(context) is { } caller
@@ -188,6 +194,7 @@ public class ControllerServer : IAsyncDisposable
 
             return Results.NoContent();
         });
+        RemedyEndpoints.Map(app, this);
     }
 
     private ControllerUser SignIn(ProviderDataContract data)

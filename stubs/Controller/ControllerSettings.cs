@@ -18,8 +18,16 @@ public class ControllerSettings
 
     public string MessageOfTheDay { get; set; }
 
+    /// <summary>The user the identity providers (SAML, OIDC) sign in; null refuses every sign-in there.</summary>
+    public string SignInUser { get; set; }
+
     /// <summary>Keep-me-signed-in decided by the administrator; null leaves it to the user.</summary>
     public Toggle? KeepMeSignedIn { get; set; }
+
+    public string HelpUrl { get; set; }
+
+    /// <summary>The sites' gateways; a user gets those of the sites entitled.</summary>
+    public List<GatewayContract> Gateways { get; set; } = [];
 
     /// <summary>Users that may hold entitlements at once; 0 is no limit.</summary>
     public int MaxConcurrentUsers { get; set; }

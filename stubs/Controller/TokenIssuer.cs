@@ -17,6 +17,9 @@ public class TokenIssuer
     /// <summary>Grows at each CA change; tokens of an older generation need a refresh.</summary>
     public int Generation { get; set; }
 
+    /// <summary>The signing key, for a gateway stand-in that checks the tokens' signatures.</summary>
+    public byte[] Key => _key;
+
     /// <summary>A claims token (no site) or an entitlement token for the site.</summary>
     public string Issue(string user, string site, int lifetimeSeconds)
     {

@@ -296,7 +296,7 @@ public class ControllerTests : IAsyncLifetime
         }
 
         public ControllerLogic Logic(ISiteStatusProvider status) => new(Url, Provider, Api,
-            new UserActionLifeCycleLogic(Provider, new ActionCenter(), Api, null, new ProviderHandlerFactory(), new Fido2Handler(), Tokens, null, Url),
+            new UserActionLifeCycleLogic(Provider, new ActionCenter(), Api, null, new ProviderHandlerFactory(new ActionCenter(), null), new Fido2Handler(), Tokens, null, Url),
             Tokens, Certs, status, 0);
     }
 }

@@ -78,6 +78,9 @@ public class SecureStorage : ISecureStorage
         }
     }
 
+    public void StoreOidcRefreshToken(string providerName, string refreshToken) =>
+        Change(data => data.OidcRefreshTokens[providerName ?? ""] = refreshToken);
+
     public void RemoveOidcRefreshToken(string providerName) => Change(data => data.OidcRefreshTokens.Remove(providerName ?? ""));
 
     public List<SecureCertificate> FetchAuthenticationCertificates()

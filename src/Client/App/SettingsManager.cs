@@ -19,12 +19,11 @@ public class SettingsManager(SecureStorage storage, bool isService = false, bool
         set => storage.SetSetting(nameof(Profile), value);
     }
 
-    /// <summary>Kept as a JSON list without the profiles' identity providers.</summary>
+    /// <summary>Kept as a JSON list (a profile's fetched identity provider is not stored).</summary>
     public IReadOnlyList<Profile> Profiles
     {
         get => storage.GetSetting(nameof(Profiles)) is { } json ? Serializer.ToObject<List<Profile>>(json) : [];
-        set => storage.SetSetting(nameof(Profiles), Serializer.ToJson((value ?? []).Select(profile =>
-            new { profile.Id, profile.Name, profile.ControllerUrl, profile.CaFingerprint, profile.Grouping })));
+        set => storage.SetSetting(nameof(Profiles), Serializer.ToJson(value ?? []));
     }
 
     public bool IsService { get; } = isService;

@@ -12,4 +12,7 @@ public class AuthorizationData
     public string MessageOfTheDay { get; init; }
 
     public ControllerDefinedClientSettings ClientSettings { get; init; }
+
+    /// <summary>The gateways of the entitled sites.</summary>
+    public List<GatewayContract> Gateways { get; init; } = [];
 }

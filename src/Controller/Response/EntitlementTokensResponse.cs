@@ -11,4 +11,7 @@ public class EntitlementTokensResponse
     public List<string> EntitlementTokens { get; set; } = new();
     public string? MessageOfTheDay { get; set; }
     public ControllerDefinedClientSettings? ClientSettings { get; set; }
+
+    /// <summary>The gateways of the entitled sites.</summary>
+    public List<GatewayContract>? Gateways { get; set; }
 }

@@ -51,8 +51,8 @@ public abstract class IdentityProvider
         {
             CredentialProvider.TypeName => new CredentialProvider(contract.Name),
             CertificateProvider.TypeName => new CertificateProvider(contract.Name, contract.CertificatePriorities),
-            SamlProvider.TypeName => new SamlProvider(contract.Name),
-            OidcProvider.TypeName => new OidcProvider(contract.Name),
+            SamlProvider.TypeName => new SamlProvider(contract.Name) { RedirectUrl = contract.RedirectUrl },
+            OidcProvider.TypeName => new OidcProvider(contract.Name, contract),
             _ => throw new ProviderNotSupportedException($"Identity provider type '{contract.Type}' is not supported")
         };
     }

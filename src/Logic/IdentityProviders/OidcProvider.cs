@@ -13,18 +13,20 @@ namespace Shared.Client.Logic.IdentityProviders;
 /// Sign-in through an OIDC identity provider in the browser; the ID token, or a stored refresh
 /// token, goes to the controller.
 /// </summary>
-public class OidcProvider(string name) : IdentityProvider(name, TypeName)
+public class OidcProvider(string name, ProviderNameObject details = null) : IdentityProvider(name, TypeName)
 {
     public const string TypeName = "oidc";
 
     public string IdToken { get; set; }
+
+    public string AccessToken { get; set; }
 
     public string RefreshToken { get; set; }
 
     public string Username { get; set; }
 
     /// <summary>The provider's endpoints and client id, from the controller.</summary>
-    public ProviderNameObject Details { get; private set; }
+    public ProviderNameObject Details { get; private set; } = details;
 
     /// <summary>True with an ID token or a refresh token to authenticate with.</summary>
     public bool HasTokens => !string.IsNullOrEmpty(IdToken) || !string.IsNullOrEmpty(RefreshToken);
@@ -47,10 +49,11 @@ public class OidcProvider(string name) : IdentityProvider(name, TypeName)
         return Task.FromResult(contract);
     }
 
-    /// <summary>Drops the ID token; with <paramref name="discard"/> the refresh token too.</summary>
+    /// <summary>Drops the ID and access tokens; with <paramref name="discard"/> the refresh token too.</summary>
     public override void DiscardToken(bool discard = false)
     {
         IdToken = null;
+        AccessToken = null;
         if (discard)
         {
             RefreshToken = null;

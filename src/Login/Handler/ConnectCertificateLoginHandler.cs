@@ -266,6 +266,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 StoreSettings(action);
                 CleanUp(action);
                 Finish(LoginState.LoggingIn);
+                return;
             }
             catch (OnBoardingOtpException ex)
             {

@@ -29,6 +29,11 @@ public interface ISecureStorage
     /// </summary>
     string FetchOidcRefreshToken(string providerName);
 
+    /// <summary>
+    /// Keeps the provider's refresh token (as JSON, see OidcRefreshToken).
+    /// </summary>
+    void StoreOidcRefreshToken(string providerName, string refreshToken);
+
     void RemoveOidcRefreshToken(string providerName);
 
     List<SecureCertificate> FetchAuthenticationCertificates();

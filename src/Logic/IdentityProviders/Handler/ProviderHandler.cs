@@ -14,9 +14,6 @@ namespace Shared.Client.Logic.IdentityProviders.Handler;
 /// </summary>
 public class ProviderHandler(IdentityProvider provider, bool isRemedy)
 {
-    protected const string ExternalSignInIssue =
-        "Login: SAML and OIDC sign-in through the identity provider's link, with a sign-in stand-in";
-
     public IdentityProvider Provider { get; } = provider;
 
     /// <summary>True when the handler serves a remedy rather than the login.</summary>
@@ -24,12 +21,13 @@ public class ProviderHandler(IdentityProvider provider, bool isRemedy)
 
     /// <summary>
     /// Starts a new sign-in; <paramref name="onUserInput"/> runs when it has finished. True when
-    /// tokens are already there and nothing was started.
+    /// tokens are already there and nothing was started. Credentials and certificates sign in
+    /// without anything outside the client, so here it is always true.
     /// </summary>
     public virtual bool RenewToken(Action onUserInput, Guid? liveAppInstance = null, bool switchUser = false,
         bool autoLogin = false)
     {
-        throw new NotImplementedException(ExternalSignInIssue);
+        return true;
     }
 
     /// <summary>Stops a sign-in under way.</summary>

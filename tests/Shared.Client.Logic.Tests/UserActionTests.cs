@@ -1,0 +1,342 @@
+using System.Buffers.Text;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Shared.Client.App;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Resources;
+using Shared.Client.Tokens;
+using Shared.Cryptography;
+using Shared.Extensions;
+using Shared.FIDO2;
+using Shared.Http.Exceptions;
+using Stubs.Controller;
+using Stubs.Devices;
+using Xunit;
+
+namespace Shared.Client.Logic.Tests;
+
+[CollectionDefinition("Security key", DisableParallelization = true)]
+public class SecurityKeyCollection;
+
+/// <summary>
+/// A signed-in session's UserActionLifeCycleLogic with the controller stand-in; tests play the user.
+/// Runs alone: it uses the machine's one security key (Fido2Authenticator.Current).
+/// </summary>
+[Collection("Security key")]
+public class UserActionTests : IAsyncLifetime
+{
+    private const string Secret = "JBSWY3DPEHPK3PXP";
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "user-actions-" + Guid.NewGuid());
+    private readonly ActionCenter _center = new();
+    private readonly TokenProvider _tokens = new();
+    private readonly DeviceClaimsHandler _claims = new();
+    private readonly Guid _certsId = Guid.NewGuid();
+    private readonly HttpClient _browser = new();
+    private ControllerStandIn _s;
+    private ControllerApi _api;
+    private IdentityProvider _provider;
+    private UserActionLifeCycleLogic _logic;
+
+    public async Task InitializeAsync()
+    {
+        _s = await ControllerStandIn.StartAsync(s =>
+        {
+            s.Providers.AddRange([new() { Id = _certsId, Name = "certs", Type = "certificate" }, new() { Id = Guid.NewGuid(), Name = "idp", Type = "saml" },
+                new() { Id = Guid.NewGuid(), Name = "sso", Type = "oidc", ClientId = "vpn" }]);
+            s.SignInUser = "alice";
+        });
+        _center.OnSendSamlLink += (link, _) => _browser.GetAsync(link); // the UI opens the sign-in links
+        _center.OnSendWeblink += link => _browser.GetAsync(link);
+        await SignInAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        _logic.Dispose();
+        await _s.DisposeAsync();
+        Directory.Delete(_folder, true);
+    }
+
+    private ControllerUser Alice => _s.Settings.Users[0];
+    private string ClaimsId => _tokens.ClaimsToken.Info.TokenId;
+
+    /// <summary>Signs alice in as the session does (password, or the smart card with PIN 1234).</summary>
+    private async Task SignInAsync(string provider = "local", X509Certificate2 card = null)
+    {
+        var (url, certs) = (new ControllerUrl(_s.Url), new ControllerCertificateProvider());
+        _api = new ControllerApi(url, _tokens, certs);
+        var login = new ControllerLoginApi(_api, certs, null, _tokens, false);
+        login.InitializeController(url, _s.CaFingerprint, provider, null, out _provider, out var pem, out _);
+        certs.CaCertificate = pem;
+        if (_provider is CredentialProvider credentials) credentials.Credentials = new Credentials("alice", new SecureBytes("secret"u8.ToArray()));
+        if (_provider is CertificateProvider certificate)
+        {
+            certificate.SecureCertificate = new SecureCertificate(card, SecureCertificatePurpose.SmartCardReader);
+            certificate.CreateSignedData("1234".ToSecureString());
+        }
+
+        await login.LoginAsync(new LoginData(url, _provider), new AuthenticationDisplayMessages());
+        _logic?.Dispose();
+        var storage = new SecureStorage(_folder);
+        _logic = new UserActionLifeCycleLogic(_provider, _center, _api, _claims, new ProviderHandlerFactory(_center, storage), new Fido2Handler(),
+            _tokens, new SettingsManager(storage), url);
+    }
+
+    private T Pending<T>() where T : UserAction => _center.GetPendingConsumerActions().OfType<T>().Single();
+
+    /// <summary>The user fills and submits the action; the session's next tick processes it.</summary>
+    private async Task<T> AnswerAsync<T>(T action, Action<T> fill = null) where T : UserAction
+    {
+        fill?.Invoke(action);
+        action.Submit();
+        await _logic.ProcessAsync();
+        return action;
+    }
+
+    private Task RemedyAsync(IConsumable remedy) => _logic.ConsumeAsync(remedy);
+
+    private Task OtpRemedyAsync(string message = "Code?") =>
+        RemedyAsync(new RemedyOtp { ActionIdentifier = "otp", Message = message, RemedyProperties = new() });
+
+    private async Task Until(Func<bool> condition, bool process = false)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(5); !condition(); await Task.Delay(20))
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            if (process) await _logic.ProcessAsync();
+        }
+    }
+
+    [Fact]
+    public async Task U1_TypedOtpWrongCodeThenRadiusReChallenge()
+    {
+        (Alice.Otp, Alice.RadiusCodes, var before) = ("RadiusChallenge", ["111111", "222222"], ClaimsId);
+        await OtpRemedyAsync("RADIUS: " + RadiusChallenge.MessagePlaceholder);
+        var action = await AnswerAsync(Pending<OtpAction>(), a => a.Otp = "999999");
+        Assert.Equal(("RADIUS: Enter code 1 from your token.", "The one-time password is not correct."), (action.Message, action.ErrorMessage?.Message));
+        await AnswerAsync(action, a => a.Otp = "111111");
+        Assert.Equal(("RADIUS: Enter code 2 from your token.", DisplayMessages.RadiusReEnter, "Enter code 2 from your token.", before),
+            (action.Message, action.ErrorMessage.Message, action.ExtraErrorMessage.Message, ClaimsId));
+        await AnswerAsync(action, a => a.Otp = "222222");
+        Assert.Equal((true, true), (action.ShowSuccessfulCheck, before != ClaimsId));
+    }
+
+    [Fact]
+    public async Task U1_PushOtpCancelAndRetry()
+    {
+        (Alice.Otp, var before) = ("Push", ClaimsId);
+        await OtpRemedyAsync();
+        var action = Pending<OtpAction>();
+        action.Activate(); // shown: the push starts
+        var first = action.PushTask;
+        action.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first.Task);
+        Assert.Equal((true, before), (_center.GetPendingConsumerActions().Contains(action), ClaimsId));
+        action.Submit(); // retry
+        action.Activate();
+        await Until(() => _s.Server.Otp.ApprovePush("alice"));
+        await Until(() => action.ShowSuccessfulCheck, process: true);
+        Assert.NotEqual(before, ClaimsId);
+    }
+
+    [Fact]
+    public async Task U1_Fido2OtpWrongPinThenRight()
+    {
+        Fido2Authenticator.Current = new Fido2Authenticator("1234");
+        try
+        {
+            Alice.Otp = "Fido2";
+            await OtpRemedyAsync();
+            var action = Pending<OtpAction>();
+            action.Activate();
+            await Until(() => action.Fido2PinRequired);
+            await AnswerAsync(action, a => a.Fido2Pin = "0000");
+            await Until(() => action.Fido2PinRequired && _logic.Fido2Handler.Error.Item1 != null);
+            await AnswerAsync(action, a => a.Fido2Pin = "1234");
+            await Until(() => action.ShowSuccessfulCheck);
+            Assert.NotNull(Alice.Fido2PublicKey); // registered with the controller
+        }
+        finally
+        {
+            Fido2Authenticator.Current = null;
+        }
+    }
+
+    [Fact]
+    public async Task U2_U12_DisplayMessagesAndListeners()
+    {
+        var (first, second) = (new Listener(), new Listener());
+        foreach (var group in new[] { "g1", "g2" })
+            await _logic.CreateUserInteractionAsync(new RemedyDisplayMessage { ActionIdentifier = "a", GroupId = group }, first, new() { DisplayName = "IT" });
+        var a = await AnswerAsync(Pending<DisplayMessageAction>());
+        var props = new ConsumableProperties { ShowFullscreen = true };
+        await _logic.CreateMultipleUserInteractionsAsync([new RemedyDisplayMessage { ActionIdentifier = "b" }, new UnsupportedShortcutConsumable("x")], second, props);
+        _logic.TryRemoveExisting();
+        Pending<DisplayMessageAction>().Cancel();
+        _logic.RemoveRequests(typeof(UnsupportedShortcutAction));
+        Assert.Equal(("g1,g2", "IT", ActionState.Done, 1, 0, false, 0), (string.Join(",", a.GroupIds), a.Source, a.State, first.Calls,
+            second.Calls, props.ShowFullscreen, _center.GetPendingConsumerActions().Count));
+    }
+
+    [Fact]
+    public async Task U3_ReasonEmptyThenDeviceClaim()
+    {
+        await RemedyAsync(new RemedyReason { ActionIdentifier = "why", RemedyProperties = new() { ClaimSuffix = "vpn", DisplayName = "IT" } });
+        var action = await AnswerAsync(Pending<ReasonAction>());
+        Assert.Equal((null, false, "IT"), (_claims.DeviceClaimsToken, action.ShowSuccessfulCheck, action.Source));
+        await AnswerAsync(action, a => a.Reason = "Maintenance");
+        Assert.Contains("\"reason.vpn\":\"Maintenance\"", Encoding.UTF8.GetString(Base64Url.DecodeFromChars(_claims.DeviceClaimsToken.Token.Split('.')[1])));
+    }
+
+    [Fact]
+    public async Task U4_EnterPasswordCredentialsAndCertificateWithPin()
+    {
+        var before = ClaimsId;
+        await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "pw", RemedyProperties = new() { ProviderId = _s.Settings.Providers[0].Id } });
+        var action = await AnswerAsync(Pending<EnterPasswordCredentialsAction>(), a => a.Password = "wrong");
+        Assert.Equal(("The password is not correct.", before), (action.ErrorMessage?.Message, ClaimsId));
+        await AnswerAsync(action, a => a.Password = "secret");
+        Assert.Equal((true, true), (action.ShowSuccessfulCheck, before != ClaimsId));
+
+        var card = SmartCardReader.Current.InsertCard("alice", "1234");
+        try
+        {
+            await SignInAsync("certs", card);
+            before = ClaimsId;
+            await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "cert", RemedyProperties = new() { ProviderId = _certsId } });
+            var pin = await AnswerAsync(Pending<EnterPasswordCertificatePinAction>(), a => a.Pin = "0000");
+            Assert.Equal(("The smart card PIN is incorrect.", before), (pin.ErrorMessage?.Message, ClaimsId));
+            await AnswerAsync(pin, a => a.Pin = "1234");
+            Assert.Equal((true, true), (pin.ShowSuccessfulCheck, before != ClaimsId));
+        }
+        finally
+        {
+            SmartCardReader.Current.RemoveCard(card.Thumbprint);
+        }
+    }
+
+    [Fact]
+    public async Task U4_EnterPasswordExternalSignsInAtTheIdentityProvider()
+    {
+        foreach (var provider in _s.Settings.Providers.Where(p => p.Type is "saml" or "oidc"))
+        {
+            var before = ClaimsId;
+            await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = provider.Name, RemedyProperties = new() { ProviderId = provider.Id } });
+            var action = await AnswerAsync(Pending<EnterPasswordExternalAction>());
+            await Until(() => action.ShowSuccessfulCheck);
+            Assert.Equal((provider.Name, true), (action.Name, before != ClaimsId));
+            _center.RemoveRequest(action);
+        }
+    }
+
+    [Fact]
+    public async Task U5_RenewalErrorThenSuccess()
+    {
+        var renewals = 0;
+        await RemedyAsync(new TokenRenewalConsumable(() => renewals++));
+        var action = await AnswerAsync(Pending<RenewCredentialsAction>(), a => a.Password = new SecureBytes("wrong"u8.ToArray()));
+        // the controller logic signs in with the renewed credentials and reports the result
+        var refused = await Assert.ThrowsAsync<HttpUnauthorizedException>(() => _api.UpdateClaimsTokenAsync(_provider));
+        _logic.TokenRenewalResult(new ErrorMessage(refused.Message));
+        Assert.Equal((1, refused.Message, false), (renewals, action.ErrorMessage?.Message, action.ShowSuccessfulCheck));
+        await AnswerAsync(action, a => a.Password = new SecureBytes("secret"u8.ToArray()));
+        await _api.UpdateClaimsTokenAsync(_provider);
+        _logic.TokenRenewalResult(null);
+        Assert.Equal((2, true), (renewals, action.ShowSuccessfulCheck));
+    }
+
+    [Fact]
+    public async Task U6_MfaRenewalCachedCodeRefusedThenReplayed()
+    {
+        (Alice.Otp, Alice.TotpSecret) = ("Secret", Secret);
+        var (done, failovers) = (new List<PostAuthenticationResponse>(), 0);
+        RenewalMfaConsumable Renewal() => new("Code?", done.Add, () => { }, () => { }, () => failovers++);
+        await RemedyAsync(Renewal());
+        var action = await AnswerAsync(Pending<OtpAction>(), a => a.Otp = "000000"); // wrong, and cached
+        Assert.Equal("The one-time password is not correct.", action.ErrorMessage?.Message);
+        action.Cancel();
+
+        await RemedyAsync(Renewal()); // the cached code is refused: the user is asked
+        _s.Settings.InternalError = true; // the controller fails: failover, the code stays cached
+        action = await AnswerAsync(Pending<OtpAction>(), a => a.Otp = OtpChecks.Totp(Secret, DateTimeOffset.UtcNow));
+        Assert.Equal((DisplayMessages.InternalError, 1, 0), (action.ErrorMessage?.Message, failovers, done.Count));
+        action.Cancel();
+
+        _s.Settings.InternalError = false;
+        await RemedyAsync(Renewal()); // replayed without a prompt
+        Assert.Equal((ClaimsId, 0), (done.Single().ClaimsToken.Info.TokenId, _center.GetPendingConsumerActions().Count));
+    }
+
+    [Fact]
+    public async Task U7_U8_U10_Notices()
+    {
+        var starts = 0;
+        bool Start(out ErrorMessage error) => (error = ++starts == 1 ? new("No installer.") : null) == null;
+        await RemedyAsync(new UpdateClientConsumable(new UpdateResult { State = UpdateClientState.Complete, StartUpdateAction = Start }));
+        await RemedyAsync(new UpdateClientConsumable(new UpdateResult { State = UpdateClientState.Downloading }));
+        var update = Pending<NewClientUpdateAction>();
+        Assert.Equal((true, true), (update.IsInformed, update.IsDownloading));
+        await AnswerAsync(update);
+        Assert.Equal(("No installer.", true), (update.ErrorMessage?.Message, update.IsInformed));
+        await AnswerAsync(update);
+        Assert.Equal((2, null, false), (starts, update.ErrorMessage, update.IsInformed));
+
+        await RemedyAsync(new PasswordWarningConsumable("Expires soon.", DateTime.Now.AddDays(3)));
+        await AnswerAsync(Pending<PasswordExpirationAction>());
+        await RemedyAsync(new UnsupportedShortcutConsumable("mail-app"));
+        Pending<UnsupportedShortcutAction>().Deactivate();
+        Assert.Same(update, Assert.Single(_center.GetPendingConsumerActions()));
+    }
+
+    [Fact]
+    public async Task U9_MotdOncePerMessage()
+    {
+        _s.Settings.MessageOfTheDay = "Hi";
+        _api.UpdateEntitlementTokens();
+        var action = await AnswerAsync(Pending<MessageOfTheDayAction>());
+        _api.UpdateEntitlementTokens();
+        Assert.Equal(("Hi", "127.0.0.1", 0), (action.Message, action.Collective, _center.GetPendingConsumerActions().Count));
+        _s.Settings.MessageOfTheDay = "Bye";
+        _api.UpdateEntitlementTokens();
+        Assert.Equal("Bye", Pending<MessageOfTheDayAction>().Message);
+    }
+
+    [Fact]
+    public async Task U11_ConfigurationUpdateErrorThenRetry()
+    {
+        var attempts = 0;
+        await RemedyAsync(new ProfileConfigurationUpdateConsumable(async () =>
+        {
+            if (++attempts == 1) throw new ErrorMessageException("bad");
+        }));
+        var action = Pending<ProfileConfigurationUpdateAction>();
+        action.Submit();
+        await Until(() => action.ErrorMessage != null, process: true);
+        Assert.Equal($"{DisplayMessages.InvalidConfigurationUpdate}: bad", action.ErrorMessage.Message);
+        action.Submit();
+        await Until(() => action.State == ActionState.Done, process: true);
+        Assert.Equal(2, attempts);
+    }
+
+    private sealed class Listener : IUserActionEndListener
+    {
+        public int Calls;
+        public void UserActionFinished() => Calls++;
+    }
+}
