@@ -61,7 +61,7 @@ public class UserActionTests : IAsyncLifetime
                 new() { Id = Guid.NewGuid(), Name = "sso", Type = "oidc", ClientId = "vpn" }]);
             s.SignInUser = "alice";
         });
-        _center.OnSendSamlLink += (link, _) => _browser.GetAsync(link); // the UI opens the sign-in links
+        _center.OnSendSamlLink += (link, _) => _browser.GetAsync(link);
         _center.OnSendWeblink += link => _browser.GetAsync(link);
         await SignInAsync();
     }
@@ -71,6 +71,7 @@ public class UserActionTests : IAsyncLifetime
         _logic.Dispose();
         await _s.DisposeAsync();
         Directory.Delete(_folder, true);
+        _browser.Dispose();
     }
 
     private ControllerUser Alice => _s.Settings.Users[0];
@@ -98,7 +99,8 @@ public class UserActionTests : IAsyncLifetime
             _tokens, new SettingsManager(storage), url);
     }
 
-    private T Pending<T>() where T : UserAction => _center.GetPendingConsumerActions().OfType<T>().Single();
+    private List<IAction> Pendings => _center.GetPendingConsumerActions();
+    private T Pending<T>() where T : UserAction => Pendings.OfType<T>().Single();
 
     /// <summary>The user fills and submits the action; the session's next tick processes it.</summary>
     private async Task<T> AnswerAsync<T>(T action, Action<T> fill = null) where T : UserAction
@@ -147,7 +149,7 @@ public class UserActionTests : IAsyncLifetime
         var first = action.PushTask;
         action.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first.Task);
-        Assert.Equal((true, before), (_center.GetPendingConsumerActions().Contains(action), ClaimsId));
+        Assert.Equal((true, before), (Pendings.Contains(action), ClaimsId));
         action.Submit(); // retry
         action.Activate();
         await Until(() => _s.Server.Otp.ApprovePush("alice"));
@@ -191,7 +193,7 @@ public class UserActionTests : IAsyncLifetime
         Pending<DisplayMessageAction>().Cancel();
         _logic.RemoveRequests(typeof(UnsupportedShortcutAction));
         Assert.Equal(("g1,g2", "IT", ActionState.Done, 1, 0, false, 0), (string.Join(",", a.GroupIds), a.Source, a.State, first.Calls,
-            second.Calls, props.ShowFullscreen, _center.GetPendingConsumerActions().Count));
+            second.Calls, props.ShowFullscreen, Pendings.Count));
     }
 
     [Fact]
@@ -205,7 +207,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U4_EnterPasswordCredentialsAndCertificateWithPin()
+    public async Task U4_EnterPasswordCredentialsCertificateWithPinAndExternal()
     {
         var before = ClaimsId;
         await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "pw", RemedyProperties = new() { ProviderId = _s.Settings.Providers[0].Id } });
@@ -229,19 +231,15 @@ public class UserActionTests : IAsyncLifetime
         {
             SmartCardReader.Current.RemoveCard(card.Thumbprint);
         }
-    }
 
-    [Fact]
-    public async Task U4_EnterPasswordExternalSignsInAtTheIdentityProvider()
-    {
         foreach (var provider in _s.Settings.Providers.Where(p => p.Type is "saml" or "oidc"))
         {
-            var before = ClaimsId;
+            before = ClaimsId; // signs in at the identity provider through the link the UI opens
             await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = provider.Name, RemedyProperties = new() { ProviderId = provider.Id } });
-            var action = await AnswerAsync(Pending<EnterPasswordExternalAction>());
-            await Until(() => action.ShowSuccessfulCheck);
-            Assert.Equal((provider.Name, true), (action.Name, before != ClaimsId));
-            _center.RemoveRequest(action);
+            var external = await AnswerAsync(Pending<EnterPasswordExternalAction>());
+            await Until(() => external.ShowSuccessfulCheck);
+            Assert.Equal((provider.Name, true), (external.Name, before != ClaimsId));
+            _center.RemoveRequest(external);
         }
     }
 
@@ -280,7 +278,7 @@ public class UserActionTests : IAsyncLifetime
 
         _s.Settings.InternalError = false;
         await RemedyAsync(Renewal()); // replayed without a prompt
-        Assert.Equal((ClaimsId, 0), (done.Single().ClaimsToken.Info.TokenId, _center.GetPendingConsumerActions().Count));
+        Assert.Equal((ClaimsId, 0), (done.Single().ClaimsToken.Info.TokenId, Pendings.Count));
     }
 
     [Fact]
@@ -301,7 +299,7 @@ public class UserActionTests : IAsyncLifetime
         await AnswerAsync(Pending<PasswordExpirationAction>());
         await RemedyAsync(new UnsupportedShortcutConsumable("mail-app"));
         Pending<UnsupportedShortcutAction>().Deactivate();
-        Assert.Same(update, Assert.Single(_center.GetPendingConsumerActions()));
+        Assert.Same(update, Assert.Single(Pendings));
     }
 
     [Fact]
@@ -311,7 +309,7 @@ public class UserActionTests : IAsyncLifetime
         _api.UpdateEntitlementTokens();
         var action = await AnswerAsync(Pending<MessageOfTheDayAction>());
         _api.UpdateEntitlementTokens();
-        Assert.Equal(("Hi", "127.0.0.1", 0), (action.Message, action.Collective, _center.GetPendingConsumerActions().Count));
+        Assert.Equal(("Hi", "127.0.0.1", 0), (action.Message, action.Collective, Pendings.Count));
         _s.Settings.MessageOfTheDay = "Bye";
         _api.UpdateEntitlementTokens();
         Assert.Equal("Bye", Pending<MessageOfTheDayAction>().Message);
