@@ -128,8 +128,8 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
 
         _status.SwitchProfile(a.Id);
         var first = Current;
-        Until(() => _status.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any());
-        Assert.True(pending > 0);
+        // The update event follows the list change on the session's thread.
+        Until(() => pending > 0 && _status.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any());
         _status.SwitchProfile(b.Id);
         Until(() => Current != first && Current.ConnectionStatus == LoggingIn && first.ConnectionStatus == Idle);
         Assert.Empty(first.ActionCenter.GetPendingConsumerActions());
