@@ -1,6 +1,5 @@
 // Stands in for the controller's configuration: its users, identity providers, limits and the
-// message of the day. Tests build it in code; a program can load it from a JSON file.
-using System.Text.Json;
+// message of the day. Tests and the example build it in code.
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
@@ -43,7 +42,4 @@ public class ControllerSettings
 
     /// <summary>Answer every API call with 500 (a broken controller).</summary>
     public bool InternalError { get; set; }
-
-    public static ControllerSettings Load(string path) =>
-        JsonSerializer.Deserialize<ControllerSettings>(File.ReadAllText(path), new JsonSerializerOptions(JsonSerializerDefaults.Web));
 }
