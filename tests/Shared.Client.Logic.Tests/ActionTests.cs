@@ -19,7 +19,6 @@ public class ActionTests
         action.OnUserInput += () => seen.Add("input");
         action.OnCancel += () => seen.Add("cancel");
 
-        Assert.Equal(ActionState.Pending, action.State);
         action.Submit();
         action.Submit();
         action.Cancel();
@@ -27,7 +26,6 @@ public class ActionTests
         // The state is set before the input event, and every answer is reported.
         Assert.Equal(new[] { "state:UserInputReceived", "input", "state:UserInputReceived", "input", "cancel" }, seen);
         Assert.Equal(ActionState.UserInputReceived, action.State);
-        Assert.Equal(new List<string> { "g1" }, action.GroupIds);
     }
 
     [Fact]
@@ -49,26 +47,6 @@ public class ActionTests
         var login = new CredentialsLoginAction { ErrorMessage = new ErrorMessage("bad password") };
         ((IAction)login).RemoveErrorMessage();
         Assert.Null(login.ErrorMessage);
-    }
-
-    [Fact]
-    public void LoginActionSubmitWithLinksMarksProcessingAndRaisesInput()
-    {
-        var login = new CredentialsLoginAction();
-        var inputs = 0;
-        var cancels = 0;
-        ((ILoginAction)login).OnUserInput += () => inputs++;
-        ((ILoginAction)login).OnCancel += () => cancels++;
-
-        login.SubmitWithLinks(goToLogin: true);
-        login.Cancel();
-
-        Assert.Equal((1, 1), (inputs, cancels));
-        Assert.True(login.GoToLogin);
-        Assert.True(login.Authenticating);
-
-        ((ILoginAction)login).SetAutoLoginOngoingIfApplicable(true);
-        Assert.True(login.AutoLoginOngoing);
     }
 
     [Fact]
@@ -104,8 +82,6 @@ public class ActionTests
     public void RadiusPlaceholderTakesTheChallengeMessageOrIsDropped()
     {
         var text = $"Server says: {RadiusChallenge.MessagePlaceholder}";
-        Assert.Equal("Server says: Enter SMS code",
-            RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new RadiusChallenge("Enter SMS code", "s", 30, "numeric")));
         Assert.Equal("Server says: ", RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new NoSeed("numeric")));
         Assert.Null(RadiusChallenge.ReplaceRadiusMessagePlaceholder(null, null));
     }

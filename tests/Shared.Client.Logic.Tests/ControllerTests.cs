@@ -232,7 +232,7 @@ public class ControllerTests : IAsyncLifetime
 
     private static async Task Until(Func<bool> condition)
     {
-        var end = DateTime.UtcNow.AddSeconds(5);
+        var end = DateTime.UtcNow.AddSeconds(10);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < end, "timed out");

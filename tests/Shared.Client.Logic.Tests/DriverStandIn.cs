@@ -43,11 +43,26 @@ internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
     public GatewaySession Session(string siteId = "s1") => StandIn.Gateway(siteId).Session;
     public IReadOnlyList<string> Messages(string siteId = "s1") => StandIn.Gateway(siteId).Messages;
 
-    /// <summary>Sends the site configuration and waits until the driver confirms it.</summary>
+    /// <summary>
+    /// Sends the site configuration and waits until the driver confirms it and can reach the sites.
+    /// As a session does, it sends it again while out of sync: the driver's hello may come after
+    /// the confirmation of the first one and ask for it anew.
+    /// </summary>
     public void Configure(params string[] siteIds)
     {
-        Driver.SynchronizeSiteConfig(new SiteConfig { Sites = siteIds.Select(id => new Site { Id = id, Name = id, Gateways = [new Gateway($"gw-{id}", $"{id}.gateway.test", "udp", 1)] }).ToList() });
-        Until(() => !Driver.OutOfSync);
+        var config = new SiteConfig { Sites = siteIds.Select(id => new Site { Id = id, Name = id, Gateways = [new Gateway($"gw-{id}", $"{id}.gateway.test", "udp", 1)] }).ToList() };
+        Driver.SynchronizeSiteConfig(config);
+        var sent = DateTime.UtcNow;
+        Until(() =>
+        {
+            if (Driver.OutOfSync && DateTime.UtcNow - sent > TimeSpan.FromSeconds(1))
+            {
+                Driver.SynchronizeSiteConfig(config);
+                sent = DateTime.UtcNow;
+            }
+
+            return !Driver.OutOfSync && siteIds.All(Driver.CanReach);
+        });
     }
 
     /// <summary>A claims token and an entitlement token ("e-" + site) for each site.</summary>

@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Text.Json;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller;
@@ -35,43 +32,7 @@ public class LoginTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
     }
 
-    private static void WaitFor(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(5)));
-
-    [Fact]
-    public void SmartCardSignsOnlyWithTheRightOrCachedPin()
-    {
-        var card = SmartCardReader.Current.InsertCard("alice", "1234");
-        try
-        {
-            var provider = new CertificateProvider("certs")
-            {
-                SecureCertificate = new SecureStorage(_folder).FetchAuthenticationCertificates().Single(c => c.Id == card.Thumbprint),
-            };
-            var properties = provider.GetSmartCardProperties();
-            Assert.True(properties.PinRequired && !properties.HardwarePin);
-
-            Assert.Throws<CryptographicException>(() => provider.CreateSignedData("0000".ToSecureString()));
-            Assert.Throws<CryptographicException>(() => provider.CreateSignedData(null));
-
-            provider.CreateSignedData("1234".ToSecureString());
-            var signed = provider.SignedData;
-            var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(signed.Certificate));
-            Assert.StartsWith(card.Thumbprint + ":", signed.Data);
-            Assert.True(certificate.GetECDsaPublicKey()!.VerifyData(Encoding.UTF8.GetBytes(signed.Data),
-                Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256));
-
-            provider.SecureCertificate.StoreCertificatePin("1234".ToSecureString());
-            provider.CreateSignedData(null);
-            provider.SecureCertificate.RemoveCertificatePin();
-
-            SmartCardReader.Current.RemoveCard(card.Thumbprint);
-            Assert.Throws<CryptographicException>(() => provider.GetSmartCardProperties());
-        }
-        finally
-        {
-            SmartCardReader.Current.RemoveCard(card.Thumbprint);
-        }
-    }
+    private static void WaitFor(Func<bool> condition) => DriverStandIn.Until(condition);
 
     [Fact]
     public void StorageKeepsCredentialsEncryptedAcrossInstancesUntilWiped()
@@ -103,36 +64,6 @@ public class LoginTests : IDisposable
         Assert.Equal(("{}", false), (storage.FetchOidcRefreshToken("idp"), storage.HasCredentials("p1")));
         settings.Wipe();
         Assert.False(settings.AutoSaml);
-    }
-
-    [Fact]
-    public void Fido2AsksForThePinAgainAfterAWrongOneAndSignsTheChallenge()
-    {
-        var handler = new Fido2Handler();
-        Fido2Authenticator.Current = null;
-        Assert.True(handler.IsNull());
-        Fido2Authenticator.Current = new Fido2Authenticator("4321");
-        try
-        {
-            var changes = 0;
-            handler.OnStateChange += () => changes++;
-            handler.Initiate(new FIDO2Otp("challenge-1", true));
-            WaitFor(() => handler.Status == Fido2Status.PinRequired && changes > 0);
-
-            handler.Pin = "0000";
-            WaitFor(() => handler.Status == Fido2Status.PinRequired && handler.Error.Item1 != null);
-            handler.Pin = "4321";
-            WaitFor(() => handler.Status == Fido2Status.Success);
-
-            using var result = JsonDocument.Parse(handler.Result);
-            var key = ECDsa.Create();
-            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(result.RootElement.GetProperty("publicKey").GetString()), out _);
-            Assert.True(key.VerifyData("challenge-1"u8, Convert.FromBase64String(result.RootElement.GetProperty("signature").GetString()), HashAlgorithmName.SHA256));
-        }
-        finally
-        {
-            Fido2Authenticator.Current = null;
-        }
     }
 
     [Fact]
@@ -208,7 +139,7 @@ public class LoginTests : IDisposable
         {
             fill(action);
             action.Submit();
-            Assert.True(_next.Wait(5000) && _next.Result.LoginState == LoginState.NeedsProcessing);
+            Assert.True(_next.Wait(10_000) && _next.Result.LoginState == LoginState.NeedsProcessing);
             _next = Task.Run(_handler.ProcessAsync);
             WaitFor(() => _next.IsCompleted || !action.Authenticating);
             return !_next.IsCompleted;

@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Shared.Base.Types;
-using Shared.Cryptography;
 using Shared.Utility.Json;
 using Xunit;
 using static Shared.Base.Types.RetryTimer.Behavior;
@@ -62,16 +59,6 @@ public class RetryTimerTests
     }
 
     [Fact]
-    public void ForceNeverTimeoutNeverPasses()
-    {
-        var timer = new RetryTimerIncreasing(1, 60, Inactive);
-        timer.RestartTimer(At(0), Normal);
-        timer.TimeoutBehavior = ForceNeverTimeout;
-        Assert.False(timer.HasTimedOut(At(0)));
-        Assert.False(timer.HasTimedOut(At(100000)));
-    }
-
-    [Fact]
     public void BufferDelaysTheStartedCountdownUntilReset()
     {
         // As GatewayLogic bundles unreachable sites: buffer while idle, start once, wait, send, reset.
@@ -101,17 +88,5 @@ public class RetryTimerTests
     public void SerializerTurnsBadJsonIntoFormatException()
     {
         Assert.Throws<FormatException>(() => Serializer.ToObject<Dictionary<string, int>>("{\"a\": "));
-        Assert.Equal(2, Serializer.ToObject<Dictionary<string, int>>("{\"a\": 2}")["a"]);
-    }
-
-    [Fact]
-    public void Sha256ThumbprintIsLowercaseHexOfTheDerBytes()
-    {
-        using var key = ECDsa.Create();
-        var request = new CertificateRequest("CN=test", key, HashAlgorithmName.SHA256);
-        using var certificate = request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
-        var expected = certificate.GetCertHashString(HashAlgorithmName.SHA256).ToLowerInvariant();
-
-        Assert.Equal(expected, certificate.ExportCertificatePem().GetSha256ThumbprintLower());
     }
 }

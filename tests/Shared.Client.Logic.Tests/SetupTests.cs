@@ -80,7 +80,11 @@ public class SetupTests
 
         var failedAt = DateTimeOffset.Now;
         Current.Raise(failOver: true);
-        for (var i = 0; i < 300 && !(Current.Profile == p2 && Current.ConnectionStatus == LoggingIn); i++) await Task.Delay(10);
+        for (var end = DateTime.UtcNow.AddSeconds(10); !(Current.Profile == p2 && Current.ConnectionStatus == LoggingIn); await Task.Delay(10))
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+        }
+
         Assert.True(_logic.IsFallbackSession());
         Assert.InRange(_logic.GetFirstUnavailableAtAtInGroup(), failedAt, DateTimeOffset.Now);
         Current.Raise(Connected);

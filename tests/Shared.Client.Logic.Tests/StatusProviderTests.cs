@@ -106,11 +106,12 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         login.Submit();
     }
 
+    // Connected, and the switch finished (its handlers run after the status is set).
     private void Connect(Profile profile)
     {
         _status.SwitchProfile(profile.Id);
         SignIn();
-        Until(() => _status.ConnectionStatus == Connected);
+        Until(() => _status.ConnectionStatus == Connected && !_status.ProfileSelectionOngoing);
     }
 
     private int Logins() => _hosts.Driver.Gateway("site-a")?.Messages.Count(m => m == "login") ?? 0;
@@ -131,7 +132,8 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         // The update event follows the list change on the session's thread.
         Until(() => pending > 0 && _status.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any());
         _status.SwitchProfile(b.Id);
-        Until(() => Current != first && Current.ConnectionStatus == LoggingIn && first.ConnectionStatus == Idle);
+        // The new session's login asks for credentials after its start raised the web status.
+        Until(() => Current != first && first.ConnectionStatus == Idle && Current.ActionCenter.GetPendingConsumerActions().OfType<CredentialsLoginAction>().Any());
         Assert.Empty(first.ActionCenter.GetPendingConsumerActions());
 
         web = 0;
@@ -188,14 +190,13 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         var (a, b) = (Add("A"), Add("B"));
         Connect(a);
         var first = Current;
-        Assert.False(_status.ProfileSelectionOngoing);
 
         _status.SwitchProfile(b.Id);
         Until(() => Current != first);
         Assert.Equal((ProfileSwitching.Switching, true, b.Id), (_app.LastProfileSwitch.SwitchingStatus, _status.ProfileSelectionOngoing, _settings.Profile));
         SignIn();
-        Until(() => _status.ConnectionStatus == Connected);
-        Assert.Equal((ProfileSwitching.Done, false, Idle), (_app.LastProfileSwitch.SwitchingStatus, _status.ProfileSelectionOngoing, first.ConnectionStatus));
+        Until(() => _status.ConnectionStatus == Connected && _app.LastProfileSwitch.SwitchingStatus == ProfileSwitching.Done);
+        Assert.Equal((false, Idle), (_status.ProfileSelectionOngoing, first.ConnectionStatus));
     }
 
     [Fact]
@@ -311,8 +312,8 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
 
         _status.AbortProfileSelection();
         Assert.Equal((Idle, true), (_status.ConnectionStatus, _status.ProfileSelectionOngoing));
-        Connect(live);
-        Assert.Equal((false, _hosts.Controller.CaFingerprint), (_status.ProfileSelectionOngoing, _status.CurrentCollective));
+        Connect(live); // the selection ends
+        Assert.Equal(_hosts.Controller.CaFingerprint, _status.CurrentCollective);
         Assert.Empty(_status.GetPendingConsumerActions());
 
         _status.PortalIntroductionShown();

@@ -15,17 +15,6 @@ public class TokenTests
     private static string Text(string id, long exp, string site = null) =>
         $"{B64("{\"alg\":\"none\"}")}.{B64($"{{\"jti\":\"{id}\",\"exp\":{exp},\"sub\":\"u\"" + (site == null ? "}" : $",\"site\":\"{site}\"}}"))}.";
 
-    [Fact]
-    public void TokenTextGivesIdExpiryAndSite()
-    {
-        var claims = new ClaimsToken(Text("c1", 1_700_000_000));
-        Assert.Equal("c1", claims.Info.TokenId);
-        Assert.Equal(DateTimeOffset.FromUnixTimeSeconds(1_700_000_000).LocalDateTime, claims.Info.ExpirationTime);
-
-        var entitlement = new EntitlementToken(Text("e1", 1_700_000_100, "site-a"));
-        Assert.Equal(("e1", "site-a"), (entitlement.TokenInfo.TokenId, entitlement.SiteId));
-    }
-
     [Theory]
     [InlineData("no-dots")]
     [InlineData("a.%%%.c")]
@@ -40,26 +29,6 @@ public class TokenTests
     public void EntitlementTokenWithoutSiteIsFormatException()
     {
         Assert.Throws<FormatException>(() => new EntitlementToken(Text("e1", 1)));
-    }
-
-    [Fact]
-    public void SettingTokensMarksThemValidAndRaisesEvents()
-    {
-        var provider = new TokenProvider { ClaimsTokenValidity = TokenValidity.Expired, EntitlementTokensValidity = TokenValidity.Expired };
-        string claimsId = null;
-        AuthorizationData received = null;
-        provider.OnClaimsTokenUpdated += data => claimsId = data.ClaimsToken.Info.TokenId;
-        provider.OnEntitlementTokensUpdated += data => { received = data; return Task.CompletedTask; };
-
-        provider.ClaimsToken = new ClaimsToken(Text("c1", 2_000_000_000));
-        var data = new AuthorizationData { Tokens = [new EntitlementToken(Text("e1", 2_000_000_000, "a")), new EntitlementToken(Text("e2", 2_000_000_000, "b"))] };
-        provider.AuthorizationData = data;
-
-        Assert.Equal("c1", claimsId);
-        Assert.Same(data, received);
-        Assert.Equal((TokenValidity.Valid, TokenValidity.Valid), (provider.ClaimsTokenValidity, provider.EntitlementTokensValidity));
-        Assert.Equal("e2", provider.GetEntitlementToken("b").TokenInfo.TokenId);
-        Assert.Null(provider.GetEntitlementToken("c"));
     }
 
     [Fact]

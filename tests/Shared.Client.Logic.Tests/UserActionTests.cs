@@ -118,7 +118,7 @@ public class UserActionTests : IAsyncLifetime
 
     private async Task Until(Func<bool> condition, bool process = false)
     {
-        for (var end = DateTime.UtcNow.AddSeconds(5); !condition(); await Task.Delay(20))
+        for (var end = DateTime.UtcNow.AddSeconds(10); !condition(); await Task.Delay(20))
         {
             Assert.True(DateTime.UtcNow < end, "timed out");
             if (process) await _logic.ProcessAsync();

@@ -55,7 +55,7 @@ public class VpnDriverTests
         rig.Driver.OnNetworkIdleStatus += value => idle = value;
         rig.Driver.OnSiteStatusChanged += (sites, _, _) => status = sites;
         rig.Configure("s1");
-        Assert.True(status["s1"].Reachable);
+        DriverStandIn.Until(() => status?["s1"].Reachable == true); // the event follows the confirmation
         rig.LogIn("c1", "s1");
         var gateway = rig.Gateway();
         rig.Connect(gateway);
