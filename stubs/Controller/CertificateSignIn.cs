@@ -42,7 +42,7 @@ public static class CertificateSignIn
             var valid = ecdsa?.VerifyData(bytes, signature, HashAlgorithmName.SHA256)
                         ?? rsa?.VerifyData(bytes, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1) ?? false;
             var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
-            return valid ? settings.Users.FirstOrDefault(user => user.Name == name) : null;
+            return valid ? settings.FindUser(name) : null;
         }
         catch (Exception e) when (e is FormatException or CryptographicException)
         {

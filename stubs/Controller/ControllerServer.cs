@@ -127,26 +127,13 @@ public class ControllerServer : IAsyncDisposable
                 return Refused("No second factor for these credentials.");
             }
 
-            if (Otp.Validate(user, request, out var pending, out var error))
-            {
-                return IssueClaims(user.Name);
-            }
-
-            return pending != null ? Results.Json(pending, statusCode: 202) : Refused(error);
+            return OtpAnswer(user, request, () => IssueClaims(user.Name));
         });
         app.MapPost("/api/claims/refresh", (HttpContext context) =>
-        {
-            if (Caller(context) is not { } caller)
-            {
-                return Refused("The claims token is not valid.");
-            }
-
-            Tokens.Revoke(caller.TokenId);
-            return IssueClaims(caller.User);
-        });
+            Caller(context) is { } caller ? RenewClaims(caller.User, caller.TokenId) : Refused("The claims token is not valid."));
         app.MapGet("/api/entitlements", (HttpContext context) =>
         {
-            if (Caller(context) is not { } caller || Settings.Users.FirstOrDefault(user => user.Name == caller.User) is not { } user)
+            if (Caller(context) is not { } caller || Settings.FindUser(caller.User) is not { } user)
             {
                 return Refused("The claims token is not valid.");
             }
@@ -204,7 +191,7 @@ public class ControllerServer : IAsyncDisposable
     }
 
     /// <summary>The user and token id of the request's claims token (Bearer), or null.</summary>
-    private (string User, string TokenId)? Caller(HttpContext context)
+    internal (string User, string TokenId)? Caller(HttpContext context)
     {
         var header = context.Request.Headers.Authorization.ToString();
         var payload = header.StartsWith("Bearer ") ? Tokens.Read(header["Bearer ".Length..]) : null;
@@ -216,7 +203,19 @@ public class ControllerServer : IAsyncDisposable
     private IResult IssueClaims(string user) =>
         Results.Ok(new ClaimsTokenResponse { ClaimsToken = Tokens.Issue(user, null, Settings.TokenLifetimeSeconds) });
 
-    private static IResult Refused(string message) => Results.Text(message, statusCode: 401);
+    /// <summary>A new claims token for the user in place of the one with this id.</summary>
+    internal IResult RenewClaims(string user, string tokenId)
+    {
+        Tokens.Revoke(tokenId);
+        return IssueClaims(user);
+    }
+
+    /// <summary>The answer to a second-factor code: <paramref name="success"/>, 202 with what is still awaited, or 401.</summary>
+    internal IResult OtpAnswer(ControllerUser user, OtpRequest request, Func<IResult> success) =>
+        Otp.Validate(user, request, out var pending, out var error) ? success()
+            : pending != null ? Results.Json(pending, statusCode: 202) : Refused(error);
+
+    internal static IResult Refused(string message) => Results.Text(message, statusCode: 401);
 
     private static string OtpMessage(ControllerUser user) => user.Otp switch
     {

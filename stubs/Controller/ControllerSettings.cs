@@ -12,6 +12,9 @@ public class ControllerSettings
 
     public List<ControllerUser> Users { get; set; } = [];
 
+    /// <summary>The user with this name; null when there is none.</summary>
+    public ControllerUser FindUser(string name) => Users.FirstOrDefault(user => user.Name == name);
+
     /// <summary>The identity providers; the sign-in check is chosen by their Type.</summary>
     public List<ProviderNameObject> Providers { get; set; } = [new() { Id = Guid.NewGuid(), Name = "local", Type = "credentials" }];
 

@@ -2,13 +2,13 @@
 // 127.0.0.1, free port) with a SAML sign-in page and OIDC authorize and token endpoints (code with
 // PKCE S256, refresh-token grant). It signs the configured user (ControllerSettings.SignInUser; none
 // refuses the sign-in) in at once and sends the browser back to the client's loopback callback.
-// Its tokens (header.payload.signature, HMAC-SHA256), codes and refresh tokens are checked again
+// Its tokens (SignedToken), codes and refresh tokens are checked again
 // when the client signs in to the controller (the "saml" and "oidc" sign-in checks).
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -137,7 +137,7 @@ public sealed class IdentityProviderSignIn : IAsyncDisposable
         var grant = Form("grant_type") switch
         {
             "authorization_code" when _codes.TryRemove(Form("code"), out var code) && code.Expires > DateTime.UtcNow
-                && code.RedirectUri == Form("redirect_uri") && code.Challenge == Encode(SHA256.HashData(Encoding.ASCII.GetBytes(Form("code_verifier")))) => code,
+                && code.RedirectUri == Form("redirect_uri") && code.Challenge == Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(Form("code_verifier")))) => code,
             "refresh_token" when _refreshTokens.TryGetValue(Form("refresh_token"), out var refresh) => refresh,
             _ => null
         };
@@ -162,46 +162,26 @@ public sealed class IdentityProviderSignIn : IAsyncDisposable
         var name = Read(data.Token) is { } token && providers.Any(p => audience(p) == token.Audience) ? token.User
             : type == "oidc" && data.RefreshToken != null && _refreshTokens.TryGetValue(data.RefreshToken, out var grant)
               && providers.Any(p => p.ClientId == grant.ClientId) ? grant.User : null;
-        return name == null ? null : _server.Settings.Users.FirstOrDefault(user => user.Name == name);
+        return name == null ? null : _server.Settings.FindUser(name);
     }
 
     private IEnumerable<ProviderNameObject> Providers(string type, string name) =>
         _server.Settings.Providers.Where(p => p.Type == type && (name == null || p.Name == name));
 
-    private string Issue(string user, string audience)
+    private string Issue(string user, string audience) => SignedToken.Sign(_key, new Dictionary<string, object>
     {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, object>
-        {
-            ["jti"] = NewId(), ["aud"] = audience, ["sub"] = user, ["preferred_username"] = user,
-            ["exp"] = DateTimeOffset.UtcNow.AddSeconds(TokenSeconds).ToUnixTimeSeconds()
-        });
-        var body = Encode("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8.ToArray()) + "." + Encode(payload);
-        return body + "." + Encode(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(body)));
-    }
+        ["jti"] = NewId(), ["aud"] = audience, ["sub"] = user, ["preferred_username"] = user,
+        ["exp"] = DateTimeOffset.UtcNow.AddSeconds(TokenSeconds).ToUnixTimeSeconds()
+    });
 
     /// <summary>Audience and user of an unexpired token signed here; null otherwise.</summary>
-    private (string Audience, string User)? Read(string token)
-    {
-        var parts = token?.Split('.');
-        if (parts is not { Length: 3 } || !CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(parts[2]),
-                Encoding.ASCII.GetBytes(Encode(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))))))
-        {
-            return null;
-        }
-
-        var base64 = parts[1].Replace('-', '+').Replace('_', '/');
-        var payload = JsonDocument.Parse(Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='))).RootElement;
-        return payload.GetProperty("exp").GetInt64() < DateTimeOffset.UtcNow.ToUnixTimeSeconds()
-            ? null
-            : (payload.GetProperty("aud").GetString(), payload.GetProperty("sub").GetString());
-    }
+    private (string Audience, string User)? Read(string token) =>
+        SignedToken.Read(_key, token) is { } payload ? (payload.GetProperty("aud").GetString(), payload.GetProperty("sub").GetString()) : null;
 
     private static bool IsLoopback(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == "http" && uri.IsLoopback;
 
-    private static string NewId() => Encode(RandomNumberGenerator.GetBytes(24));
-
-    private static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string NewId() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
 
     private sealed record Grant(string User, string ClientId, string RedirectUri, string Challenge, DateTime Expires);
 }

@@ -2,6 +2,7 @@
 // challenges and re-challenges, push approvals from the user's phone, and FIDO2 assertions
 // (ECDSA P-256 over the challenge, checked with the registered public key).
 using System.Buffers.Binary;
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -165,7 +166,7 @@ public class OtpChecks
         ResponseMessage = $"Enter code {challenge.Round + 1} from your token."
     };
 
-    private static string NewId() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(16)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string NewId() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
 
     private static byte[] FromBase32(string text)
     {

@@ -5,7 +5,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Shared.Client.Logic.Components.Controller.Request;
-using Shared.Client.Logic.Components.Controller.Response;
+using static Stubs.Controller.ControllerServer;
 
 namespace Stubs.Controller;
 
@@ -24,12 +24,8 @@ public static class RemedyEndpoints
                 return Refused("No second factor for this session.");
             }
 
-            if (server.Otp.Validate(user, new OtpRequest { Otp = request.Otp, RadiusState = request.RadiusState }, out var pending, out var error))
-            {
-                return Replace(server, user, tokenId);
-            }
-
-            return pending != null ? Results.Json(pending, statusCode: 202) : Refused(error);
+            return server.OtpAnswer(user, new OtpRequest { Otp = request.Otp, RadiusState = request.RadiusState },
+                () => server.RenewClaims(user.Name, tokenId));
         });
         app.MapPost("/api/remedy/password", (HttpContext context, RemedyRequest request) =>
         {
@@ -44,29 +40,12 @@ public static class RemedyEndpoints
 
             (data.Type, data.Name, data.Username) = (provider.Type, provider.Name, data.Username ?? user.Name);
             return check(data)?.Name == user.Name
-                ? Replace(server, user, tokenId)
+                ? server.RenewClaims(user.Name, tokenId)
                 : Refused(provider.Type == "credentials" ? "The password is not correct." : "The sign-in could not be verified.");
         });
     }
 
     /// <summary>The user of a valid claims token in the Bearer header, and the token's id.</summary>
-    private static (ControllerUser User, string TokenId)? Caller(ControllerServer server, HttpContext context)
-    {
-        var header = context.Request.Headers.Authorization.ToString();
-        if (!header.StartsWith("Bearer ") || server.Tokens.Read(header["Bearer ".Length..]) is not { } claims || claims.TryGetProperty("site", out _))
-        {
-            return null;
-        }
-
-        var name = claims.GetProperty("sub").GetString();
-        return server.Settings.Users.FirstOrDefault(user => user.Name == name) is { } found ? (found, claims.GetProperty("jti").GetString()) : null;
-    }
-
-    private static IResult Replace(ControllerServer server, ControllerUser user, string tokenId)
-    {
-        server.Tokens.Revoke(tokenId);
-        return Results.Ok(new ClaimsTokenResponse { ClaimsToken = server.Tokens.Issue(user.Name, null, server.Settings.TokenLifetimeSeconds) });
-    }
-
-    private static IResult Refused(string message) => Results.Text(message, statusCode: 401);
+    private static (ControllerUser User, string TokenId)? Caller(ControllerServer server, HttpContext context) =>
+        server.Caller(context) is { } caller && server.Settings.FindUser(caller.User) is { } user ? (user, caller.TokenId) : null;
 }

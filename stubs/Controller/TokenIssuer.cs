@@ -1,16 +1,14 @@
-// Stands in for the controller's token service: claims and entitlement tokens as
-// header.payload.signature (base64url; payload jti, exp, sub, site, gen; HMAC-SHA256 with a key
-// made at start), checked on the way back in and revoked at logout.
+// Stands in for the controller's token service: claims and entitlement tokens as SignedToken
+// (payload jti, exp, sub, site, gen; a key made at start), checked on the way back in and revoked
+// at logout.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 namespace Stubs.Controller;
 
 public class TokenIssuer
 {
-    private static readonly string Header = Encode("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"u8.ToArray());
     private readonly byte[] _key = RandomNumberGenerator.GetBytes(32);
     private readonly ConcurrentDictionary<string, bool> _revoked = new();
 
@@ -35,37 +33,12 @@ public class TokenIssuer
             payload["site"] = site;
         }
 
-        var body = Header + "." + Encode(JsonSerializer.SerializeToUtf8Bytes(payload));
-        return body + "." + Encode(HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(body)));
+        return SignedToken.Sign(_key, payload);
     }
 
     /// <summary>The payload of a token this issuer signed that is neither expired nor revoked; null otherwise.</summary>
-    public JsonElement? Read(string token)
-    {
-        var parts = token?.Split('.');
-        if (parts is not { Length: 3 })
-        {
-            return null;
-        }
-
-        var signature = HMACSHA256.HashData(_key, Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]));
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Encode(signature)), Encoding.ASCII.GetBytes(parts[2])))
-        {
-            return null;
-        }
-
-        var payload = JsonDocument.Parse(Convert.FromBase64String(ToBase64(parts[1]))).RootElement.Clone();
-        var expired = payload.GetProperty("exp").GetInt64() < DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        return expired || _revoked.ContainsKey(payload.GetProperty("jti").GetString()) ? null : payload;
-    }
+    public JsonElement? Read(string token) =>
+        SignedToken.Read(_key, token) is { } payload && !_revoked.ContainsKey(payload.GetProperty("jti").GetString()) ? payload : null;
 
     public void Revoke(string tokenId) => _revoked[tokenId] = true;
-
-    private static string Encode(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private static string ToBase64(string text)
-    {
-        var base64 = text.Replace('-', '+').Replace('_', '/');
-        return base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
-    }
 }
