@@ -264,41 +264,9 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
             Otp = otp,
             RadiusState = (seed as RadiusChallenge)?.State
         };
-
-        while (true)
-        {
-            if (isCanceled?.Invoke() == true)
-            {
-                throw new OperationCanceledException("The one-time password check was canceled.");
-            }
-
-            HttpStatusCode status;
-            string body;
-            try
-            {
-                (status, body) = await SendAsync(Client, HttpMethod.Post, "api/otp/validate", request).ConfigureAwait(false);
-            }
-            catch (HttpUnauthorizedException e)
-            {
-                throw new ErrorMessageException(e.Message);
-            }
-
-            if (status == HttpStatusCode.OK)
-            {
-                var response = ToClaimsToken(Serializer.ToObject<ClaimsTokenResponse>(body));
-                _tokenProvider.ClaimsToken = response.ClaimsToken;
-                return response;
-            }
-
-            // 202: not done yet, a push still waiting or a new RADIUS challenge.
-            var pending = Serializer.ToObject<OtpInitializationResponseContract>(body);
-            if (pending.Type == "RadiusChallenge")
-            {
-                throw new RadiusReinitializeException(pending.ResponseMessage);
-            }
-
-            await Task.Delay(PushPollInterval).ConfigureAwait(false);
-        }
+        var response = ToClaimsToken(await SendOtpAsync("api/otp/validate", request, null, isCanceled, default).ConfigureAwait(false));
+        _tokenProvider.ClaimsToken = response.ClaimsToken;
+        return response;
     }
 
     /// <summary>The seed of the remedy's OTP for the session's user; false (seed null) when the controller gives none.</summary>
@@ -336,46 +304,21 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
             ProviderData = otpInfo.SendPassword ? await identityProvider.GetLatestProviderDataContractAsync().ConfigureAwait(false) : null
         };
 
-        while (true)
+        ClaimsTokenResponse response;
+        try
         {
-            if (isCanceled?.Invoke() == true || reset.IsCancellationRequested)
-            {
-                throw new OperationCanceledException("The one-time password check was canceled.");
-            }
-
-            HttpStatusCode status;
-            string body;
-            try
-            {
-                (status, body) = await SendAsync(Client, HttpMethod.Post, "api/remedy/otp/validate", request, Bearer, reset).ConfigureAwait(false);
-            }
-            catch (HttpUnauthorizedException e)
-            {
-                throw new ErrorMessageException(e.Message);
-            }
-            catch (HttpException e)
-            {
-                throw new ErrorMessageException(DisplayMessages.InternalError, e.StatusCode);
-            }
-            catch (Exception e) when (e is IOException or CertificateInvalidException)
-            {
-                throw new IOErrorMessageException(e.Message, e);
-            }
-
-            if (status == HttpStatusCode.OK)
-            {
-                _tokenProvider.ClaimsToken = new ClaimsToken(Serializer.ToObject<ClaimsTokenResponse>(body).ClaimsToken);
-                return;
-            }
-
-            var pending = Serializer.ToObject<OtpInitializationResponseContract>(body);
-            if (pending.Type == "RadiusChallenge")
-            {
-                throw new RadiusReinitializeException(pending.ResponseMessage);
-            }
-
-            await Task.Delay(PushPollInterval, reset).ConfigureAwait(false);
+            response = await SendOtpAsync("api/remedy/otp/validate", request, Bearer, isCanceled, reset).ConfigureAwait(false);
         }
+        catch (HttpException e)
+        {
+            throw new ErrorMessageException(DisplayMessages.InternalError, e.StatusCode);
+        }
+        catch (Exception e) when (e is IOException or CertificateInvalidException)
+        {
+            throw new IOErrorMessageException(e.Message, e);
+        }
+
+        _tokenProvider.ClaimsToken = new ClaimsToken(response.ClaimsToken);
     }
 
     /// <summary>
@@ -465,6 +408,47 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
     private async Task<PostAuthenticationResponse> LoginAsync(ProviderDataContract providerDataContract) =>
         ToClaimsToken(await CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/login",
             new LoginRequest { ProviderData = providerDataContract }).ConfigureAwait(false));
+
+    /// <summary>
+    /// Posts a one-time password until the controller answers 200, polling again while it answers 202
+    /// (a push not yet approved). A 401 is an ErrorMessageException with the controller's text; a new
+    /// RADIUS challenge a RadiusReinitializeException; a cancel an OperationCanceledException.
+    /// </summary>
+    private async Task<ClaimsTokenResponse> SendOtpAsync(string path, object request, string bearer, Func<bool> isCanceled, CancellationToken reset)
+    {
+        while (true)
+        {
+            if (isCanceled?.Invoke() == true || reset.IsCancellationRequested)
+            {
+                throw new OperationCanceledException("The one-time password check was canceled.");
+            }
+
+            HttpStatusCode status;
+            string body;
+            try
+            {
+                (status, body) = await SendAsync(Client, HttpMethod.Post, path, request, bearer, reset).ConfigureAwait(false);
+            }
+            catch (HttpUnauthorizedException e)
+            {
+                throw new ErrorMessageException(e.Message);
+            }
+
+            if (status == HttpStatusCode.OK)
+            {
+                return Serializer.ToObject<ClaimsTokenResponse>(body);
+            }
+
+            // 202: not done yet, a push still waiting or a new RADIUS challenge.
+            var pending = Serializer.ToObject<OtpInitializationResponseContract>(body);
+            if (pending.Type == "RadiusChallenge")
+            {
+                throw new RadiusReinitializeException(pending.ResponseMessage);
+            }
+
+            await Task.Delay(PushPollInterval, reset).ConfigureAwait(false);
+        }
+    }
 
     private async Task<bool> NeedsRefreshAsync(string token) =>
         token == null || (await CallAsync<TokenCheckResponse>(HttpMethod.Post, "api/token-check",
