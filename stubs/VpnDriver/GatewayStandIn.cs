@@ -1,5 +1,6 @@
 // Stands in for one site's gateway behind the VPN driver: answers the client's control-channel
 // messages (login, update-tokens, unreachable-sites) after checking the tokens it is given.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -116,13 +117,12 @@ public class GatewayStandIn(string siteId, VpnDriverStandInSettings settings)
         var parts = token?.Split('.');
         try
         {
-            if (parts is not { Length: 3 } || (key != null && parts[2] != Base64Url(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}")))))
+            if (parts is not { Length: 3 } || (key != null && parts[2] != Base64Url.EncodeToString(HMACSHA256.HashData(key, Encoding.ASCII.GetBytes($"{parts[0]}.{parts[1]}")))))
             {
                 return null;
             }
 
-            var padded = parts[1].Replace('-', '+').Replace('_', '/');
-            using var document = JsonDocument.Parse(Convert.FromBase64String(padded.PadRight(padded.Length + (4 - padded.Length % 4) % 4, '=')));
+            using var document = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
             return document.RootElement.ValueKind == JsonValueKind.Object ? document.RootElement.Clone() : null;
         }
         catch (Exception e) when (e is FormatException or JsonException)
@@ -130,6 +130,4 @@ public class GatewayStandIn(string siteId, VpnDriverStandInSettings settings)
             return null;
         }
     }
-
-    public static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -87,9 +88,9 @@ internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
     /// <summary>A token as the controller issues it: HMAC-SHA256 over header.payload (another key makes it invalid).</summary>
     public static string Token(string id, double hours, string site = null, byte[] key = null)
     {
-        static string Part(string json) => GatewayStandIn.Base64Url(Encoding.UTF8.GetBytes(json));
+        static string Part(string json) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json));
         var body = $"{Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")}.{Part(JsonSerializer.Serialize(new { jti = id, exp = DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds(), sub = "user", site }))}";
-        return $"{body}.{GatewayStandIn.Base64Url(HMACSHA256.HashData(key ?? Key, Encoding.ASCII.GetBytes(body)))}";
+        return $"{body}.{Base64Url.EncodeToString(HMACSHA256.HashData(key ?? Key, Encoding.ASCII.GetBytes(body)))}";
     }
 
     public static void Until(Func<bool> condition)

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -10,7 +11,7 @@ namespace Shared.Client.Logic.Tests;
 
 public class TokenTests
 {
-    private static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string B64(string s) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(s));
 
     private static string Text(string id, long exp, string site = null) =>
         $"{B64("{\"alg\":\"none\"}")}.{B64($"{{\"jti\":\"{id}\",\"exp\":{exp},\"sub\":\"u\"" + (site == null ? "}" : $",\"site\":\"{site}\"}}"))}.";

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -59,8 +60,5 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler, IDeviceClaimsTokenConsu
         DeviceClaimsUpdated?.Invoke(token);
     }
 
-    private static string Encode(string text)
-    {
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    }
+    private static string Encode(string text) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(text));
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 using System.Text.Json;
 
@@ -52,7 +53,7 @@ public readonly struct TokenInfo
 
         try
         {
-            var json = Encoding.UTF8.GetString(DecodeBase64Url(parts[1]));
+            var json = Encoding.UTF8.GetString(Base64Url.DecodeFromChars(parts[1])); // FormatException on bad text
             using var document = JsonDocument.Parse(json);
             if (document.RootElement.ValueKind != JsonValueKind.Object)
             {
@@ -76,12 +77,5 @@ public readonly struct TokenInfo
         }
 
         return value.GetString();
-    }
-
-    private static byte[] DecodeBase64Url(string text)
-    {
-        var base64 = text.Replace('-', '+').Replace('_', '/');
-        base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
-        return Convert.FromBase64String(base64); // FormatException on bad text
     }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Collections.Specialized;
 using System.Net;
 using System.Security.Cryptography;
@@ -59,10 +60,7 @@ public abstract class ExternalSignInHandler(IdentityProvider provider, bool isRe
         _callback = null;
     }
 
-    protected static string NewSecret() => Base64Url(RandomNumberGenerator.GetBytes(32));
-
-    protected static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    protected static string NewSecret() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     /// <summary>The URL with the query parameters added (values escaped).</summary>
     protected static string WithQuery(string url, params (string Name, string Value)[] parameters) =>
