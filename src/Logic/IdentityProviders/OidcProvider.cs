@@ -19,8 +19,6 @@ public class OidcProvider(string name, ProviderNameObject details = null) : Iden
 
     public string IdToken { get; set; }
 
-    public string AccessToken { get; set; }
-
     public string RefreshToken { get; set; }
 
     public string Username { get; set; }
@@ -49,11 +47,10 @@ public class OidcProvider(string name, ProviderNameObject details = null) : Iden
         return Task.FromResult(contract);
     }
 
-    /// <summary>Drops the ID and access tokens; with <paramref name="discard"/> the refresh token too.</summary>
+    /// <summary>Drops the ID token; with <paramref name="discard"/> the refresh token too.</summary>
     public override void DiscardToken(bool discard = false)
     {
         IdToken = null;
-        AccessToken = null;
         if (discard)
         {
             RefreshToken = null;
