@@ -46,11 +46,13 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
     private readonly DeviceClaimsHandler _deviceClaims;
     private readonly string _driverHost;
     private readonly int _driverPort;
+    private readonly ControllerUrl _controllerUrl;
     private readonly TokenProvider _tokens = new();
     private readonly ControllerCertificateProvider _certificates = new();
     private readonly ControllerApi _controllerApi;
     private readonly ControllerLoginApi _loginApi;
     private readonly ProviderHandlerFactory _providerHandlerFactory;
+    private readonly LoginHandlerFactory _loginHandlerFactory;
     private readonly Fido2Handler _fido2Handler = new();
     private readonly object _lock = new();
     private readonly SemaphoreSlim _logoutLock = new(1, 1);
@@ -76,9 +78,11 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
         _deviceClaims = deviceClaims;
         _driverHost = vpnDriverHost;
         _driverPort = vpnDriverPort;
-        _controllerApi = new ControllerApi(new ControllerUrl(profile.ControllerUrl), _tokens, _certificates);
+        _controllerUrl = new ControllerUrl(profile.ControllerUrl);
+        _controllerApi = new ControllerApi(_controllerUrl, _tokens, _certificates);
         _loginApi = new ControllerLoginApi(_controllerApi, _certificates, secureStorage, _tokens, false);
         _providerHandlerFactory = new ProviderHandlerFactory(ActionCenter, secureStorage);
+        _loginHandlerFactory = new LoginHandlerFactory(_providerHandlerFactory, ActionCenter, appSettings, settingsManager, secureStorage, _loginApi, _fido2Handler);
         _loginApi.OnCollectiveFailoverTriggered += RaiseFailover;
         SessionDetailsHandler.SessionDetails.PortalBannerShown = appSettings.NoIntroMessage;
     }
@@ -94,7 +98,7 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
     public ConnectionStatus ConnectionStatus => _status;
     public bool IsSuspended => _suspended;
-    public bool Suspended => _suspended;
+    bool ISiteStatusProvider.Suspended => _suspended;
 
     public void Start()
     {
@@ -209,18 +213,16 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
     private async Task<LoginData> LoginAsync(CancellationToken token)
     {
         SessionDetailsHandler.Update(details => details.ErrorMessage = null);
-        var url = new ControllerUrl(Profile.ControllerUrl);
-        _loginApi.InitializeController(url, Profile.CaFingerprint, Profile.IdentityProviderName, null, out var provider, out var newCertificate, out _);
+        _loginApi.InitializeController(_controllerUrl, Profile.CaFingerprint, Profile.IdentityProviderName, null, out var provider, out var newCertificate, out _);
         // Trust the CA whose fingerprint was just checked from now on (a login after logout reuses it).
         _certificates.CaCertificate ??= newCertificate;
         _appSettings.Setup.RestoreIdentityProvider(provider);
         Profile.IdentityProvider = provider;
         UserActionLifeCycleLogic = new UserActionLifeCycleLogic(provider, ActionCenter, _controllerApi, _deviceClaims,
-            _providerHandlerFactory, _fido2Handler, _tokens, _settingsManager, url);
-        var factory = new LoginHandlerFactory(_providerHandlerFactory, ActionCenter, _appSettings, _settingsManager, _secureStorage, _loginApi, _fido2Handler);
-        var loginData = new LoginData(url, provider);
+            _providerHandlerFactory, _fido2Handler, _tokens, _settingsManager, _controllerUrl);
+        var loginData = new LoginData(_controllerUrl, provider);
 
-        var handler = Use(factory.CreateFromProvider(loginData), token);
+        var handler = Use(_loginHandlerFactory.CreateFromProvider(loginData), token);
         bool done;
         LoginHandlerResult result;
         try
@@ -249,12 +251,12 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
                     return loginData;
                 case LoginState.OnBoardingOtp:
                     handler.Dispose();
-                    handler = Use(factory.CreateOnBoardingOtpLoginHandler(loginData), token);
+                    handler = Use(_loginHandlerFactory.CreateOnBoardingOtpLoginHandler(loginData), token);
                     result = await Next(handler.StartAsync());
                     break;
                 case LoginState.Login:
                     handler.Dispose();
-                    handler = Use(factory.CreateFromProvider(loginData), token);
+                    handler = Use(_loginHandlerFactory.CreateFromProvider(loginData), token);
                     result = await Next(handler.StartAsync(result.ErrorMessage));
                     break;
                 default:
