@@ -81,7 +81,9 @@ public class ActionTests
     [Fact]
     public void RadiusPlaceholderTakesTheChallengeMessageOrIsDropped()
     {
-        var text = $"Server says: {RadiusChallenge.MessagePlaceholder}";
+        // The placeholder as the controller writes it, and as the push on-boarding handler strips it.
+        const string text = "Server says: %RADIUS_MESSAGE%";
+        Assert.Equal("Server says: Enter code", RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new RadiusChallenge("Enter code", "s", 30, "numeric")));
         Assert.Equal("Server says: ", RadiusChallenge.ReplaceRadiusMessagePlaceholder(text, new NoSeed("numeric")));
         Assert.Null(RadiusChallenge.ReplaceRadiusMessagePlaceholder(null, null));
     }

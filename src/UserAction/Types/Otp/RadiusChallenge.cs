@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 public class RadiusChallenge(string responseMessage, string state, int timeout, string inputType) : IOtpSeed
 {
     /// <summary>Where an OTP message wants the RADIUS server's message.</summary>
-    public const string MessagePlaceholder = "{radiusMessage}";
+    public const string MessagePlaceholder = "%RADIUS_MESSAGE%";
 
     public string ResponseMessage { get; } = responseMessage;
     public string State { get; } = state;
