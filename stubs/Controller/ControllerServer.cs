@@ -200,8 +200,12 @@ public class ControllerServer : IAsyncDisposable
             : null;
     }
 
-    private IResult IssueClaims(string user) =>
-        Results.Ok(new ClaimsTokenResponse { ClaimsToken = Tokens.Issue(user, null, Settings.TokenLifetimeSeconds) });
+    private IResult IssueClaims(string user) => Results.Ok(new ClaimsTokenResponse
+    {
+        ClaimsToken = Tokens.Issue(user, null, Settings.TokenLifetimeSeconds),
+        PasswordWarning = Settings.FindUser(user)?.PasswordExpires is { } expires && expires - DateTime.UtcNow < TimeSpan.FromDays(14)
+            ? new PasswordWarningContract { Message = "Your password expires soon.", Expires = expires } : null,
+    });
 
     /// <summary>A new claims token for the user in place of the one with this id.</summary>
     internal IResult RenewClaims(string user, string tokenId)

@@ -1,5 +1,6 @@
 // Stands in for the controller's configuration: its users, identity providers, limits and the
 // message of the day. Tests and the example build it in code.
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller.Contracts;
 
@@ -14,6 +15,9 @@ public class ControllerSettings
 
     /// <summary>The user with this name; null when there is none.</summary>
     public ControllerUser FindUser(string name) => Users.FirstOrDefault(user => user.Name == name);
+
+    /// <summary>The CAs whose certificates (smart cards) may sign in with a certificate provider.</summary>
+    public List<X509Certificate2> CardIssuers { get; set; } = [];
 
     /// <summary>The identity providers; the sign-in check is chosen by their Type.</summary>
     public List<ProviderNameObject> Providers { get; set; } = [new() { Id = Guid.NewGuid(), Name = "local", Type = "credentials" }];

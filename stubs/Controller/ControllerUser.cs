@@ -6,6 +6,9 @@ public class ControllerUser
     public string Name { get; set; }
     public string Password { get; set; }
 
+    /// <summary>When the password expires; within two weeks of it a sign-in warns.</summary>
+    public DateTime? PasswordExpires { get; set; }
+
     /// <summary>Site ids the user gets an entitlement token for.</summary>
     public List<string> Sites { get; set; } = [];
 

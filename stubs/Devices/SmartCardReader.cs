@@ -32,13 +32,7 @@ public class SmartCardReader
     /// </summary>
     public X509Certificate2 InsertCard(string subject, string pin, string issuer = "Card CA")
     {
-        var ca = Issuers.GetOrAdd(issuer, name =>
-        {
-            var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var caRequest = new CertificateRequest($"CN={name}", caKey, HashAlgorithmName.SHA256);
-            caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-            return caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
-        });
+        var ca = Authority(issuer);
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN={subject}", key, HashAlgorithmName.SHA256);
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
@@ -49,6 +43,17 @@ public class SmartCardReader
         _cards[certificate.Thumbprint] = new Card(certificate, key, pin);
         return certificate;
     }
+
+    /// <summary>The certificate (public part) of the CA "CN=<paramref name="issuer"/>" that issues cards, for a server to trust.</summary>
+    public static X509Certificate2 Issuer(string issuer = "Card CA") => X509CertificateLoader.LoadCertificate(Authority(issuer).RawData);
+
+    private static X509Certificate2 Authority(string issuer) => Issuers.GetOrAdd(issuer, name =>
+    {
+        var caKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var caRequest = new CertificateRequest($"CN={name}", caKey, HashAlgorithmName.SHA256);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        return caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+    });
 
     public void RemoveCard(string thumbprint) => _cards.TryRemove(thumbprint, out _);
 

@@ -92,6 +92,7 @@ public class LoginTests : IDisposable
     {
         s.Users.AddRange(new[] { ("totp", "Secret"), ("radius", "RadiusChallenge"), ("push", "Push"), ("fido", "Fido2") }.Select(user => new ControllerUser
             { Name = user.Item1, Password = "secret", Sites = ["site-a"], Otp = user.Item2, TotpSecret = "JBSWY3DPEHPK3PXP", RadiusCodes = ["111111", "222222"] }));
+        s.CardIssuers.Add(SmartCardReader.Issuer());
         s.Providers.AddRange([new() { Name = "certs", Type = "certificate", CertificatePriorities = [new() { Priority = 1, Issuer = "Card CA" }] },
             new() { Name = "idp", Type = "saml" }, new() { Name = "oidc", Type = "oidc" }]);
     });
