@@ -20,6 +20,7 @@ using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -81,7 +82,7 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
         _controllerUrl = new ControllerUrl(profile.ControllerUrl);
         _controllerApi = new ControllerApi(_controllerUrl, _tokens, _certificates);
         _loginApi = new ControllerLoginApi(_controllerApi, _certificates, secureStorage, _tokens, false);
-        _providerHandlerFactory = new ProviderHandlerFactory(ActionCenter, secureStorage);
+        _providerHandlerFactory = new ProviderHandlerFactory(ActionCenter, secureStorage, settingsManager);
         _loginHandlerFactory = new LoginHandlerFactory(_providerHandlerFactory, ActionCenter, appSettings, settingsManager, secureStorage, _loginApi, _fido2Handler);
         _loginApi.OnCollectiveFailoverTriggered += RaiseFailover;
         SessionDetailsHandler.SessionDetails.PortalBannerShown = appSettings.NoIntroMessage;
@@ -129,7 +130,8 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
             lock (_lock)
             {
                 _cancel?.Cancel();
-                (run, handler) = (_run, _loginHandler);
+                run = _run;
+                handler = _loginHandler;
             }
 
             handler?.Dispose();
@@ -217,9 +219,13 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
         // Trust the CA whose fingerprint was just checked from now on (a login after logout reuses it).
         _certificates.CaCertificate ??= newCertificate;
         _appSettings.Setup.RestoreIdentityProvider(provider);
+        if (provider is CredentialProvider credentials && _secureStorage.HasCredentials(Profile.Id))
+        {
+            // Credentials are stored only with remember-me on, which the kept choices lose on a restart.
+            credentials.RememberMe = true;
+        }
+
         Profile.IdentityProvider = provider;
-        UserActionLifeCycleLogic = new UserActionLifeCycleLogic(provider, ActionCenter, _controllerApi, _deviceClaims,
-            _providerHandlerFactory, _fido2Handler, _tokens, _settingsManager, _controllerUrl);
         var loginData = new LoginData(_controllerUrl, provider);
 
         var handler = Use(_loginHandlerFactory.CreateFromProvider(loginData), token);
@@ -231,7 +237,8 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
         }
         catch (ErrorMessageException e)
         {
-            (done, result) = (false, new LoginHandlerResult(LoginState.Login, e.ErrorMessage));
+            done = false;
+            result = new LoginHandlerResult(LoginState.Login, e.ErrorMessage);
         }
 
         if (!done && result?.LoginState != LoginState.NeedsProcessing)
@@ -268,10 +275,15 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
     }
 
     /// <summary>
-    /// Awaits a handler's result off the thread that completed it (a UI's Submit must not run the login).
+    /// Goes on off the thread that completed the handler's result (a UI's Submit, or a push task
+    /// that ends in RequireProcessing, must not run the login).
     /// </summary>
-    private static async Task<LoginHandlerResult> Next(Task<LoginHandlerResult> result) =>
-        await result.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
+    private static async Task<LoginHandlerResult> Next(Task<LoginHandlerResult> result)
+    {
+        var next = await result;
+        await Task.Yield();
+        return next;
+    }
 
     private ILoginHandler Use(ILoginHandler handler, CancellationToken token)
     {
@@ -291,6 +303,9 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
     private async Task ConnectAsync(LoginData loginData)
     {
         SetStatus(Connecting);
+        // Made after the login, so the login's own events (a fullscreen message of the day) come first.
+        UserActionLifeCycleLogic = new UserActionLifeCycleLogic(loginData.IdentityProvider, ActionCenter, _controllerApi, _deviceClaims,
+            _providerHandlerFactory, _fido2Handler, _tokens, _settingsManager, _controllerUrl);
         var userActions = UserActionLifeCycleLogic;
         await userActions.ConsumeAsync(loginData.Consumables);
         _controllerLogic = new ControllerLogic(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, userActions,
@@ -309,10 +324,21 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
             }).ToList()
         };
         _driver = new VpnDriverCommunication(new TcpTextCommunicationFactory(_driverHost, _driverPort));
+        _driver.OnSiteStatusChanged += HandleSiteStatusChanged;
         _gateways = _siteConfig.Sites.SelectMany(site => site.Gateways.Select(gateway => (site.Id, new GatewayLogic(site.Id, gateway.Id,
             $"{site.Id}/{gateway.Id}", new ControlChannelFactory(_driver, site.Id, userActions), _tokens, _deviceClaims,
             new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive), new RetryTimer(0, RetryTimer.Behavior.Normal))))).ToList();
         Log.Info($"Connecting {_gateways.Count} gateway(s) of {_siteConfig.Sites.Count} site(s).");
+    }
+
+    /// <summary>Hands every gateway the sites the driver cannot reach, to send with its tokens.</summary>
+    private void HandleSiteStatusChanged(Dictionary<string, SiteStatus> sites, string ip4, string ip6)
+    {
+        var unreachable = sites.Where(site => !site.Value.Reachable).Select(site => site.Key).ToList();
+        foreach (var (_, gateway) in _gateways)
+        {
+            gateway.NotifySitesUnreachableUpdated(unreachable);
+        }
     }
 
     private async Task TickAsync()
@@ -413,7 +439,11 @@ public class SessionLogic : ISessionLogic, ISiteStatusProvider
             ActionCenter.RemoveRequest(action);
         }
 
-        (_gateways, _driver, _controllerLogic, _loginHandler, UserActionLifeCycleLogic) = ([], null, null, null, null);
+        _gateways = [];
+        _driver = null;
+        _controllerLogic = null;
+        _loginHandler = null;
+        UserActionLifeCycleLogic = null;
     }
 
     private void HandleControllerLogout(bool clearCredentials, ErrorMessage errorMessage)

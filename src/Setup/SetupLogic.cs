@@ -109,49 +109,43 @@ public class SetupLogic
             return true;
         }
 
-        Task.Run(ApplyProfileConfigurationsFromDiskAsync).GetAwaiter().GetResult();
+        try
+        {
+            Task.Run(ApplyProfileConfigurationsFromDiskAsync).GetAwaiter().GetResult();
+        }
+        catch (ErrorMessageException e)
+        {
+            Log.Error($"Profile configuration of collective {collective} not applied: {e.Message}");
+        }
+
         return false;
     }
 
     /// <summary>
     /// Applies the configurations kept by <see cref="HandleProfileConfiguration"/>: each replaces
     /// the profiles its collective configured before (a profile keeps its id when its name stays)
-    /// and marks the collective as managed by an administrator. Nothing is changed when a profile
-    /// is invalid.
+    /// and marks the collective as managed by an administrator. A collective with an invalid
+    /// profile changes nothing and is dropped; the others are applied, then its error is thrown.
     /// </summary>
     /// <exception cref="ErrorMessageException">a profile without name, controller URL, CA fingerprint or identity provider, or a name twice</exception>
     public async Task ApplyProfileConfigurationsFromDiskAsync()
     {
         List<Profile> profiles;
-        List<string> collectives;
+        List<string> collectives = [];
+        ErrorMessageException error = null;
         lock (_pendingConfigurations)
         {
             profiles = _sessionCollection.Profiles.ToList();
-            collectives = _pendingConfigurations.Keys.ToList();
             foreach (var (collective, contracts) in _pendingConfigurations)
             {
-                var old = profiles.Where(p => p.ConfiguringCollective == collective).ToList();
-                profiles.RemoveAll(old.Contains);
-                foreach (var contract in contracts)
+                try
                 {
-                    if (string.IsNullOrEmpty(contract.CaFingerprint) || string.IsNullOrEmpty(contract.IdentityProvider)
-                        || profiles.Any(p => p.ConfiguringCollective == collective && p.Name == contract.Name))
-                    {
-                        throw new ErrorMessageException($"Profile '{contract.Name}' is incomplete or named twice.");
-                    }
-
-                    Profile profile;
-                    try
-                    {
-                        profile = CreateProfile(contract.Name, contract.ControllerUrl, contract.CaFingerprint, contract.IdentityProvider, contract.Group, collective);
-                    }
-                    catch (FormatException e)
-                    {
-                        throw new ErrorMessageException(e.Message);
-                    }
-
-                    profile.Id = old.FirstOrDefault(p => p.Name == profile.Name)?.Id ?? profile.Id;
-                    profiles.Add(profile);
+                    profiles = Configure(profiles, collective, contracts);
+                    collectives.Add(collective);
+                }
+                catch (ErrorMessageException e)
+                {
+                    error = e;
                 }
             }
 
@@ -162,6 +156,41 @@ public class SetupLogic
         _settingsManager.ProfilesControlledByAdminCollectives = (_settingsManager.ProfilesControlledByAdminCollectives ?? []).Union(collectives).ToList();
         Save(profiles);
         await EndSessionOfRemovedProfileAsync();
+        if (error != null)
+        {
+            throw error;
+        }
+    }
+
+    /// <summary>The profiles with the collective's configured ones replaced by its contracts'.</summary>
+    private static List<Profile> Configure(List<Profile> current, string collective, List<ProfileContract> contracts)
+    {
+        var profiles = current.ToList();
+        var old = profiles.Where(p => p.ConfiguringCollective == collective).ToList();
+        profiles.RemoveAll(old.Contains);
+        foreach (var contract in contracts)
+        {
+            if (string.IsNullOrEmpty(contract.CaFingerprint) || string.IsNullOrEmpty(contract.IdentityProvider)
+                || profiles.Any(p => p.ConfiguringCollective == collective && p.Name == contract.Name))
+            {
+                throw new ErrorMessageException($"Profile '{contract.Name}' is incomplete or named twice.");
+            }
+
+            Profile profile;
+            try
+            {
+                profile = CreateProfile(contract.Name, contract.ControllerUrl, contract.CaFingerprint, contract.IdentityProvider, contract.Group, collective);
+            }
+            catch (FormatException e)
+            {
+                throw new ErrorMessageException(e.Message);
+            }
+
+            profile.Id = old.FirstOrDefault(p => p.Name == profile.Name)?.Id ?? profile.Id;
+            profiles.Add(profile);
+        }
+
+        return profiles;
     }
 
     private static Profile CreateProfile(string name, string controllerUrl, string caFingerprint, string identityProviderName, string grouping, string collective)

@@ -28,8 +28,8 @@ namespace Shared.Client.Logic.Components.UserAction
             }
 
             // Only one action exists at a time. A later update replaces the pending one, and the
-            // task uses whichever update is current when it starts.
-            if (_profileConfigurationUpdate == null)
+            // task uses whichever update is current when it starts. A withdrawn action is shown anew.
+            if (_profileConfigurationUpdate == null || !Logic.GetActionWithLock(new ProfileConfigurationUpdateAction().Id, out _))
             {
                 Log.Info($"Creating update profile configuration action");
                 _profileConfigurationUpdate = profileConfigurationUpdate;

@@ -12,6 +12,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 using Shared.FIDO2;
 using Xunit;
 
@@ -87,6 +88,18 @@ public class ExternalLoginTests : IAsyncLifetime
         Assert.False(renewal.RenewToken(() => calls++));
         Assert.Equal((2, null), (s.Links.Count, _storage.FetchOidcRefreshToken("oidc-idp")));
         renewal.CleanUp();
+    }
+
+    [Fact]
+    public async Task OidcRefusedRefreshTokenIsDroppedFromStorage()
+    {
+        _storage.StoreOidcRefreshToken("oidc-idp", Serializer.ToJson(new OidcRefreshToken { Username = "alice", RefreshToken = "not-issued" }));
+        var s = new Session(_s, "oidc-idp", _storage) { OpenLinks = false };
+        var run = s.LoginAsync();
+        await Until(() => s.Action?.ErrorMessage != null);
+        Assert.Null(_storage.FetchOidcRefreshToken("oidc-idp"));
+        s.Handler.Dispose();
+        await run;
     }
 
     [Theory, MemberData(nameof(Providers))]

@@ -63,9 +63,14 @@ public class SetupTests
         var y = _sessions.Profiles.Single(p => p.Name == "Y");
         Assert.False(_setup.HandleProfileConfiguration(Config("Y", "Z"), ca, true));
         Assert.Equal([(own.Id, null), (y.Id, "ca1")], _sessions.Profiles.Take(2).Select(p => (p.Id, p.ConfiguringCollective)));
-        var before = _sessions.Profiles;
-        Assert.Throws<ErrorMessageException>(() => _setup.HandleProfileConfiguration(Config("Q", "Bad"), ca, true));
-        Assert.Same(before, _sessions.Profiles);
+        // A bad collective is dropped with its error, and does not hold back another one.
+        var names = _sessions.Profiles.Select(p => p.Name).ToList();
+        Assert.False(_setup.HandleProfileConfiguration(Config("Q", "Bad"), ca, true));
+        Assert.Equal(names, _sessions.Profiles.Select(p => p.Name));
+        Assert.True(_setup.HandleProfileConfiguration(Config("Q", "Bad"), ca, false));
+        Assert.True(_setup.HandleProfileConfiguration(Config("W"), new ConfiguringCollectiveIdentifier { CaFingerprint = "ca2" }, false));
+        await Assert.ThrowsAsync<ErrorMessageException>(_setup.ApplyProfileConfigurationsFromDiskAsync);
+        Assert.Equal(names.Append("W"), _sessions.Profiles.Select(p => p.Name));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ using static Shared.Client.App.Connection.ConnectionStatus;
 
 namespace Shared.Client.Logic.Tests;
 
-/// <summary>The controller and driver stand-ins, shared by the tests of a class (user alice: site-a, site-b).</summary>
+/// <summary>The controller and driver stand-ins, shared by the tests of a class (users alice: site-a, site-b; push: site-a, push on-boarding).</summary>
 public sealed class StandInHosts : IAsyncLifetime
 {
     public ControllerStandIn Controller { get; private set; }
@@ -34,9 +34,13 @@ public sealed class StandInHosts : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Controller = await ControllerStandIn.StartAsync(s => (s.HelpUrl, s.Gateways) = ("https://help.test/",
-            [new() { Site = "site-a", Id = "gw-a", Address = "a.gateway.test", Protocol = "udp", Weight = 1 },
-             new() { Site = "site-b", Id = "gw-b", Address = "b.gateway.test", Protocol = "udp", Weight = 1 }]));
+        Controller = await ControllerStandIn.StartAsync(s =>
+        {
+            s.HelpUrl = "https://help.test/";
+            s.Gateways = [new() { Site = "site-a", Id = "gw-a", Address = "a.gateway.test", Protocol = "udp", Weight = 1 },
+                new() { Site = "site-b", Id = "gw-b", Address = "b.gateway.test", Protocol = "udp", Weight = 1 }];
+            s.Users.Add(new() { Name = "push", Password = "secret", Sites = ["site-a"], Otp = "Push" });
+        });
         Driver = new VpnDriverStandIn(new VpnDriverStandInSettings { TokenKey = Controller.Server.Tokens.Key });
         Driver.Start();
     }
@@ -66,12 +70,13 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         (_storage, _settings, _sessions) = Caller(_folder, false, out _status);
     }
 
-    private (SecureStorage, SettingsManager, SessionCollection) Caller(string folder, bool service, out StatusProvider status)
+    private (SecureStorage, SettingsManager, SessionCollection) Caller(string folder, bool service, out StatusProvider status, AppSettings app = null)
     {
+        app ??= _app;
         var storage = new SecureStorage(folder);
         var settings = new SettingsManager(storage, service);
-        var sessions = new SessionCollection(p => new SessionLogic(p, settings, storage, _app, _claims, "127.0.0.1", _hosts.Driver.Port));
-        status = new StatusProvider(new SetupLogic(settings, sessions), new LogPackageHandler(), settings, storage, _claims, _app, sessions)
+        var sessions = new SessionCollection(p => new SessionLogic(p, settings, storage, app, _claims, "127.0.0.1", _hosts.Driver.Port));
+        status = new StatusProvider(new SetupLogic(settings, sessions), new LogPackageHandler(), settings, storage, _claims, app, sessions)
             { SessionCollectionLogic = new SessionCollectionLogic(sessions) };
         return (storage, settings, sessions);
     }
@@ -98,11 +103,13 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
 
     private static void Until(Func<bool> condition) => DriverStandIn.Until(condition);
 
-    private void SignIn()
+    private void SignIn(string user = "alice", bool rememberMe = false)
     {
         CredentialsLoginAction login = null;
         Until(() => (login = _status.GetPendingConsumerActions().OfType<CredentialsLoginAction>().FirstOrDefault(a => !a.Authenticating)) != null);
-        (login.Username, login.Password) = ("alice", new SecureBytes("secret"u8.ToArray()));
+        login.Username = user;
+        login.Password = new SecureBytes("secret"u8.ToArray());
+        login.RememberMe = rememberMe;
         login.Submit();
     }
 
@@ -295,9 +302,85 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         await _status.NotifyOnProfileConfigurationsUpdatedAsync(config, new() { CaFingerprint = "ca" }, false);
         var action = Assert.IsType<ProfileConfigurationUpdateAction>(_status.GetUserActionFromId("profile-configuration-update"));
         Assert.Single(_sessions.Profiles);
+        // One that changes nothing withdraws it; a later one is shown again.
+        await _status.NotifyOnProfileConfigurationsUpdatedAsync(new() { Profiles = [] }, new() { CaFingerprint = "ca" }, false);
+        Assert.Null(_status.GetUserActionFromId(action.Id));
+        await _status.NotifyOnProfileConfigurationsUpdatedAsync(config, new() { CaFingerprint = "ca" }, false);
+        action = Assert.IsType<ProfileConfigurationUpdateAction>(_status.GetUserActionFromId(action.Id));
         action.Submit();
         Until(() => _sessions.Profiles.Count == 2 && _status.GetUserActionFromId(action.Id) == null);
         Assert.Equal(["ca"], _status.ProfilesControlledByAdminCollectives);
+    }
+
+    [Fact]
+    public void L2_RememberMeSurvivesARestart()
+    {
+        var a = Add("A");
+        _status.SwitchProfile(a.Id);
+        SignIn(rememberMe: true);
+        Until(() => _status.ConnectionStatus == Connected);
+        _status.Logout(false);
+
+        Caller(_folder, false, out var restarted, new AppSettings()); // the caller's objects made anew on the same storage
+        restarted.SetAutoStart(true);
+        restarted.SwitchProfile(a.Id);
+        try
+        {
+            Until(() => restarted.ConnectionStatus == Connected);
+        }
+        finally
+        {
+            restarted.Logout(false);
+        }
+    }
+
+    [Fact]
+    public void L6_ApprovedPushOnBoardingConnects()
+    {
+        _status.SwitchProfile(Add("A").Id);
+        SignIn("push");
+        Until(() => _status.GetPendingConsumerActions().OfType<OnBoardingOtpAction>().Any(a => a.WaitingPush));
+        Until(() => _hosts.Controller.Server.Otp.ApprovePush("push"));
+        Until(() => _status.ConnectionStatus == Connected);
+        _status.Logout(false);
+        Assert.Equal(Idle, _status.ConnectionStatus);
+    }
+
+    [Fact]
+    public async Task G3_SitesTheDriverCannotReachAreSentThroughTheOthers()
+    {
+        Connect(Add("A"));
+        await _hosts.Driver.SetGatewayDownAsync("site-b", true);
+        try
+        {
+            _hosts.Driver.DropClient(); // the session links again and logs its gateways in; site-b's fails
+            Until(() => _hosts.Driver.Gateway("site-a").UnreachableSites?.SequenceEqual(["site-b"]) == true);
+        }
+        finally
+        {
+            await _hosts.Driver.SetGatewayDownAsync("site-b", false);
+        }
+    }
+
+    [Fact]
+    public void U8_U9_LoginNoticesReachTheUser()
+    {
+        var settings = _hosts.Controller.Settings;
+        settings.MessageOfTheDay = "Welcome";
+        settings.FindUser("alice").PasswordExpires = DateTime.UtcNow.AddDays(3);
+        var fullscreen = false;
+        _status.OnPendingConsumerActionsUpdated += () => fullscreen |= _status.GetPendingConsumerActions().OfType<MessageOfTheDayAction>().Any(a => a.ShowFullscreen);
+        try
+        {
+            Connect(Add("A"));
+            Until(() => _status.GetPendingConsumerActions().OfType<PasswordExpirationAction>().Any());
+            Assert.True(fullscreen);
+        }
+        finally
+        {
+            settings.MessageOfTheDay = null;
+            settings.FindUser("alice").PasswordExpires = null;
+        }
     }
 
     [Fact]

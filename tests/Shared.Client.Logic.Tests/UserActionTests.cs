@@ -60,6 +60,7 @@ public class UserActionTests : IAsyncLifetime
             s.Providers.AddRange([new() { Id = _certsId, Name = "certs", Type = "certificate" }, new() { Id = Guid.NewGuid(), Name = "idp", Type = "saml" },
                 new() { Id = Guid.NewGuid(), Name = "sso", Type = "oidc", ClientId = "vpn" }]);
             s.SignInUser = "alice";
+            s.CardIssuers.Add(SmartCardReader.Issuer());
         });
         _center.OnSendSamlLink += (link, _) => _browser.GetAsync(link);
         _center.OnSendWeblink += link => _browser.GetAsync(link);
@@ -78,7 +79,7 @@ public class UserActionTests : IAsyncLifetime
     private string ClaimsId => _tokens.ClaimsToken.Info.TokenId;
 
     /// <summary>Signs alice in as the session does (password, or the smart card with PIN 1234).</summary>
-    private async Task SignInAsync(string provider = "local", X509Certificate2 card = null)
+    private async Task SignInAsync(string provider = "local")
     {
         var (url, certs) = (new ControllerUrl(_s.Url), new ControllerCertificateProvider());
         _api = new ControllerApi(url, _tokens, certs);
@@ -86,11 +87,6 @@ public class UserActionTests : IAsyncLifetime
         login.InitializeController(url, _s.CaFingerprint, provider, null, out _provider, out var pem, out _);
         certs.CaCertificate = pem;
         if (_provider is CredentialProvider credentials) credentials.Credentials = new Credentials("alice", new SecureBytes("secret"u8.ToArray()));
-        if (_provider is CertificateProvider certificate)
-        {
-            certificate.SecureCertificate = new SecureCertificate(card, SecureCertificatePurpose.SmartCardReader);
-            certificate.CreateSignedData("1234".ToSecureString());
-        }
 
         await login.LoginAsync(new LoginData(url, _provider), new AuthenticationDisplayMessages());
         _logic?.Dispose();
@@ -169,9 +165,10 @@ public class UserActionTests : IAsyncLifetime
             action.Activate();
             await Until(() => action.Fido2PinRequired);
             await AnswerAsync(action, a => a.Fido2Pin = "0000");
-            await Until(() => action.Fido2PinRequired && _logic.Fido2Handler.Error.Item1 != null);
+            await Until(() => action.ErrorMessage?.Message == "The security key PIN is incorrect.");
             await AnswerAsync(action, a => a.Fido2Pin = "1234");
             await Until(() => action.ShowSuccessfulCheck);
+            Assert.Null(action.ErrorMessage?.Message); // the new try started without the old error
             Assert.NotNull(Alice.Fido2PublicKey); // registered with the controller
         }
         finally
@@ -219,7 +216,7 @@ public class UserActionTests : IAsyncLifetime
         var card = SmartCardReader.Current.InsertCard("alice", "1234");
         try
         {
-            await SignInAsync("certs", card);
+            // A certificate provider no login chose a certificate for: the remedy takes the card.
             before = ClaimsId;
             await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "cert", RemedyProperties = new() { ProviderId = _certsId } });
             var pin = await AnswerAsync(Pending<EnterPasswordCertificatePinAction>(), a => a.Pin = "0000");

@@ -7,7 +7,8 @@ namespace Shared.FIDO2;
 /// <summary>
 /// Signs a controller's FIDO2 challenge with the security key plugged into this machine
 /// (<see cref="Fido2Authenticator.Current"/>). The signing runs in the background: PinRequired
-/// (until <see cref="Pin"/> is given; a wrong PIN asks again with Error set), WaitingForAuthenticator,
+/// (until <see cref="Pin"/> is given), WaitingForAuthenticator (a wrong PIN is reported there, with Error
+/// set, until the next <see cref="Pin"/>; each new try starts without it),
 /// then Success (Result) or Error. Each change raises OnStateChange; a change raised while nobody
 /// listened is raised once more to the next listener. A handler made with <c>supported: false</c>,
 /// or with no key plugged in, is IsNull.
@@ -132,7 +133,7 @@ public class Fido2Handler(bool supported = true)
             {
                 _pin = null;
                 asked = true;
-                SetState(run, Fido2Status.PinRequired, (e.Message, false));
+                SetState(run, Fido2Status.WaitingForAuthenticator, (e.Message, false));
             }
         }
     }
@@ -150,7 +151,7 @@ public class Fido2Handler(bool supported = true)
             }
 
             Status = status;
-            Error = error ?? Error;
+            Error = error ?? (null, false);
             listeners = _listeners;
             _unannounced = listeners == null;
         }

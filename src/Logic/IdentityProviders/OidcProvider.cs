@@ -17,6 +17,9 @@ public class OidcProvider(string name, ProviderNameObject details = null) : Iden
 {
     public const string TypeName = "oidc";
 
+    // Where the login handler keeps the refresh token.
+    private ISecureStorage _secureStorage;
+
     public string IdToken { get; set; }
 
     public string RefreshToken { get; set; }
@@ -47,13 +50,14 @@ public class OidcProvider(string name, ProviderNameObject details = null) : Iden
         return Task.FromResult(contract);
     }
 
-    /// <summary>Drops the ID token; with <paramref name="discard"/> the refresh token too.</summary>
+    /// <summary>Drops the ID token; with <paramref name="discard"/> the refresh token too, the stored one included.</summary>
     public override void DiscardToken(bool discard = false)
     {
         IdToken = null;
         if (discard)
         {
             RefreshToken = null;
+            _secureStorage?.RemoveOidcRefreshToken(Name);
         }
     }
 
@@ -61,6 +65,7 @@ public class OidcProvider(string name, ProviderNameObject details = null) : Iden
         IControllerLoginApi controllerLoginApi, ProviderHandlerFactory providerHandlerFactory,
         ISettingsManager settingsManager, ISecureStorage secureStorage, LoginData loginData)
     {
+        _secureStorage = secureStorage;
         return new ConnectOidcLoginHandler(secureStorage, actionCenter, appSettings, controllerLoginApi, loginData,
             providerHandlerFactory, this);
     }
