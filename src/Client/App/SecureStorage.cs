@@ -90,15 +90,24 @@ public class SecureStorage : ISecureStorage
             .ToList() ?? [];
     }
 
-    public void Wipe() => Change(data => (data.Credentials, data.OidcRefreshTokens, data.Settings) = (new(), new(), new()));
+    public void Wipe() => Change(data =>
+    {
+        data.Credentials = new();
+        data.OidcRefreshTokens = new();
+        data.Settings = new();
+    });
 
     /// <summary>Replaces all stored data with the blob's, then raises OnReload.</summary>
     /// <exception cref="FormatException">a blob that is not the storage's JSON</exception>
     public void SaveFromBlob(string blob)
     {
         var data = Serializer.ToObject<StoredData>(blob) ?? throw new FormatException("Empty stored-settings blob");
-        Change(stored => (stored.Credentials, stored.OidcRefreshTokens, stored.Settings) =
-            (data.Credentials ?? new(), data.OidcRefreshTokens ?? new(), data.Settings ?? new()));
+        Change(stored =>
+        {
+            stored.Credentials = data.Credentials ?? new();
+            stored.OidcRefreshTokens = data.OidcRefreshTokens ?? new();
+            stored.Settings = data.Settings ?? new();
+        });
         OnReload?.Invoke();
     }
 

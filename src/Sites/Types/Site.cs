@@ -2,8 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Shared.Client.Logic.Components.Sites.Types;
 
-using Shared.Client.Logic.Components.Gateway.Types;
-
 /// <summary>
 /// One site of the site configuration.
 /// </summary>
@@ -16,8 +14,5 @@ public class Site
     public string Name { get; init; }
 
     [JsonPropertyName("gateways")]
-    public List<Gateway> Gateways { get; init; } = [];
-
-    [JsonPropertyName("connection-brokers")]
-    public List<ConnectionBroker> ConnectionBrokers { get; init; } = [];
+    public List<Gateway.Types.Gateway> Gateways { get; init; } = [];
 }

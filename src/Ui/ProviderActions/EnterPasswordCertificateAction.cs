@@ -18,7 +18,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public Func<SignedData> CreateSignedDataFunction { get; }
 
         public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, string groupId, Func<SignedData> createSignedDataFunction)
-            : base(id, message, null, groupId, false) => (RemedyProperties, CreateSignedDataFunction) = (remedyProperties, createSignedDataFunction);
+            : base(id, message, null, groupId, false)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
 
         public override string Type => "enterPasswordCertificate";
     }

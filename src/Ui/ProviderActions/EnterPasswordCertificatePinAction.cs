@@ -17,7 +17,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public Func<string, SignedData> CreateSignedDataFunction { get; }
         
         public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, string groupId, Func<string, SignedData> createSignedDataFunction)
-            : base(id, message, null, groupId, false) => (RemedyProperties, CreateSignedDataFunction) = (remedyProperties, createSignedDataFunction);
+            : base(id, message, null, groupId, false)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
 
         public string Pin { get; set; }
 

@@ -10,7 +10,10 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public RemedyProperties RemedyProperties { get; }
         
         public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties, string groupId)
-            : base(id, message, null, groupId, false) => RemedyProperties = remedyProperties;
+            : base(id, message, null, groupId, false)
+        {
+            RemedyProperties = remedyProperties;
+        }
 
         public string Password { get; set; }
 

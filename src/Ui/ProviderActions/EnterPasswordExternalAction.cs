@@ -15,7 +15,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public string Name { get; }
 
         public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId, string name)
-            : base(id, message, null, groupId, false) => (RemedyProperties, Name) = (remedyProperties, name);
+            : base(id, message, null, groupId, false)
+        {
+            RemedyProperties = remedyProperties;
+            Name = name;
+        }
 
         public override string Type => "enterPasswordExternal";
     }
