@@ -1,25 +1,21 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
-using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Cryptography;
-using Shared.FIDO2;
 using Stubs.Controller;
 using Stubs.Devices;
 using Xunit;
@@ -49,7 +45,7 @@ public class ControllerTests : IAsyncLifetime
     [Fact]
     public void C1_FirstConnectChecksTheFingerprintAndFindsTheProvider()
     {
-        var c = new Client(_s.Url);
+        var c = new ControllerClient(_s.Url);
         Assert.Equal(DisplayMessages.InvalidCertificateError, Assert.Throws<ErrorMessageException>(() => c.Connect(new string('0', 64))).Message);
         Assert.Equal(DisplayMessages.InvalidCertificateError, Assert.Throws<ErrorMessageException>(() => c.Connect(null)).Message);
         Assert.Null(c.Certs.CaCertificate);
@@ -64,22 +60,22 @@ public class ControllerTests : IAsyncLifetime
     [Fact]
     public void C1_FirstConnectErrors()
     {
-        Assert.Equal(DisplayMessages.NotAController, Assert.Throws<ErrorMessageException>(() => new Client(_s.Url + "other/").Connect(_s.CaFingerprint)).Message);
+        Assert.Equal(DisplayMessages.NotAController, Assert.Throws<ErrorMessageException>(() => new ControllerClient(_s.Url + "other/").Connect(_s.CaFingerprint)).Message);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         listener.Stop(); // nothing listens on its port now
-        Assert.Throws<IOErrorMessageException>(() => new Client($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/").Connect(_s.CaFingerprint));
+        Assert.Throws<IOErrorMessageException>(() => new ControllerClient($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/").Connect(_s.CaFingerprint));
         _s.Settings.MinApiVersion = 2;
-        Assert.Equal(DisplayMessages.ApiIncompatibleError, Assert.Throws<ErrorMessageException>(() => new Client(_s.Url).Connect(_s.CaFingerprint)).Message);
+        Assert.Equal(DisplayMessages.ApiIncompatibleError, Assert.Throws<ErrorMessageException>(() => new ControllerClient(_s.Url).Connect(_s.CaFingerprint)).Message);
         _s.Settings.InternalError = true;
-        Assert.Equal(DisplayMessages.InternalError, Assert.Throws<ErrorMessageException>(() => new Client(_s.Url).Connect(_s.CaFingerprint)).Message);
+        Assert.Equal(DisplayMessages.InternalError, Assert.Throws<ErrorMessageException>(() => new ControllerClient(_s.Url).Connect(_s.CaFingerprint)).Message);
     }
 
     [Fact]
     public async Task C2_LoginGetsClaimsEntitlementsAndVpnCertificate()
     {
         (_s.Settings.MessageOfTheDay, _s.Settings.KeepMeSignedIn) = ("Welcome", Toggle.Disabled);
-        var c = await Client.LoggedInAsync(_s, "alice");
+        var c = await ControllerClient.LoggedInAsync(_s, "alice");
         Assert.InRange(c.Tokens.ClaimsToken.Info.ExpirationTime, DateTime.Now.AddMinutes(59), DateTime.Now.AddMinutes(61));
         Assert.Equal(["site-a", "site-b"], c.Tokens.EntitlementTokens.Select(token => token.SiteId));
         Assert.Equal(Toggle.Disabled, c.Data.ForceKeepMeSignedIn);
@@ -91,7 +87,7 @@ public class ControllerTests : IAsyncLifetime
     [Fact]
     public async Task C2_LoginErrorsClearTheTokens()
     {
-        var c = new Client(_s.Url);
+        var c = new ControllerClient(_s.Url);
         c.Connect(_s.CaFingerprint);
         Assert.Equal(new AuthenticationDisplayMessages().AuthenticationFailed, (await Assert.ThrowsAsync<ErrorMessageException>(() => c.LoginAsync("alice", "wrong"))).Message);
         Assert.Equal("totp", (await Assert.ThrowsAsync<OnBoardingOtpException>(() => c.LoginAsync("totp"))).Username);
@@ -105,7 +101,7 @@ public class ControllerTests : IAsyncLifetime
     public async Task C2_LoginRetriesOnTheNextCaAfterTheCaChange()
     {
         _s.Settings.AnnounceNextCa = true;
-        var c = await Client.LoggedInAsync(_s, "alice");
+        var c = await ControllerClient.LoggedInAsync(_s, "alice");
         await c.Logic(new Status()).ProcessAsync(Time.Now); // learns the next CA over the trusted connection
         _s.Server.SwitchToNextCa();
         await c.LoginAsync("alice");
@@ -116,7 +112,7 @@ public class ControllerTests : IAsyncLifetime
     [Fact]
     public async Task C3_OnBoardingWithTotpSecret()
     {
-        var c = await Client.OnBoardingAsync(_s, "totp");
+        var c = await ControllerClient.OnBoardingAsync(_s, "totp");
         var secret = Assert.IsType<SecretOtp>(c.Data.OnBoardingOtpSeed);
         var code = OtpChecks.Totp(secret.Secret, DateTimeOffset.UtcNow);
         var wrong = ((int.Parse(code) + 500_000) % 1_000_000).ToString("D6");
@@ -124,13 +120,13 @@ public class ControllerTests : IAsyncLifetime
         await c.Login.LoginWithOnBoardingOtpAsync(c.Data, code, () => false);
         Assert.Equal("site-a", c.Tokens.EntitlementTokens.Single().SiteId);
         Assert.NotNull(c.Certs.VpnCertificate);
-        Assert.IsType<NoSeed>((await Client.OnBoardingAsync(_s, "totp")).Data.OnBoardingOtpSeed); // enrolled now
+        Assert.IsType<NoSeed>((await ControllerClient.OnBoardingAsync(_s, "totp")).Data.OnBoardingOtpSeed); // enrolled now
     }
 
     [Fact]
     public async Task C3_OnBoardingWithRadiusPushAndFido2()
     {
-        var c = await Client.OnBoardingAsync(_s, "radius");
+        var c = await ControllerClient.OnBoardingAsync(_s, "radius");
         var first = (RadiusChallenge)c.Data.OnBoardingOtpSeed;
         var again = await Assert.ThrowsAsync<RadiusReinitializeException>(() => c.Login.LoginWithOnBoardingOtpAsync(c.Data, "111111", () => false));
         var second = Assert.IsType<RadiusChallenge>(c.Data.OnBoardingOtpSeed = c.Login.InitializeOnBoardingOtpSeed());
@@ -138,7 +134,7 @@ public class ControllerTests : IAsyncLifetime
         await c.Login.LoginWithOnBoardingOtpAsync(c.Data, "222222", () => false);
         Assert.NotNull(c.Certs.VpnCertificate);
 
-        c = await Client.OnBoardingAsync(_s, "push");
+        c = await ControllerClient.OnBoardingAsync(_s, "push");
         Assert.IsType<PushOtp>(c.Data.OnBoardingOtpSeed);
         var polls = 0;
         await Assert.ThrowsAsync<OperationCanceledException>(() => c.Login.LoginWithOnBoardingOtpAsync(c.Data, "push", () => ++polls > 2));
@@ -147,11 +143,11 @@ public class ControllerTests : IAsyncLifetime
         await pushing;
         Assert.NotNull(c.Tokens.ClaimsToken);
 
-        c = await Client.OnBoardingAsync(_s, "fido");
+        c = await ControllerClient.OnBoardingAsync(_s, "fido");
         var fido = (FIDO2Otp)c.Data.OnBoardingOtpSeed;
         Assert.True(fido.IsRegistrationFlow);
         await c.Login.LoginWithOnBoardingOtpAsync(c.Data, new Fido2Authenticator().GetAssertion(fido.Challenge, null), () => false);
-        c = await Client.OnBoardingAsync(_s, "fido");
+        c = await ControllerClient.OnBoardingAsync(_s, "fido");
         fido = (FIDO2Otp)c.Data.OnBoardingOtpSeed;
         Assert.False(fido.IsRegistrationFlow);
         await Assert.ThrowsAsync<ErrorMessageException>(() => c.Login.LoginWithOnBoardingOtpAsync(c.Data, new Fido2Authenticator().GetAssertion(fido.Challenge, null), () => false));
@@ -160,7 +156,7 @@ public class ControllerTests : IAsyncLifetime
     [Fact]
     public async Task C4_C5_ProviderDetailsAndDnsProbeWithoutController()
     {
-        var c = new Client(_s.Url);
+        var c = new ControllerClient(_s.Url);
         c.Connect(_s.CaFingerprint);
         Assert.Equal(1, c.Login.GetProviderDetails("certs").CertificatePriorities.Single().Priority);
         Assert.Equal("https://127.0.0.1/saml", c.Login.GetProviderDetails("idp").RedirectUrl);
@@ -172,7 +168,7 @@ public class ControllerTests : IAsyncLifetime
     public async Task C6_ControllerLogicRenewsVpnCertificateLearnsNextCaAndRefreshesDeviceClaims()
     {
         _s.Settings.AnnounceNextCa = true;
-        var c = await Client.LoggedInAsync(_s, "alice");
+        var c = await ControllerClient.LoggedInAsync(_s, "alice");
         var (vpn, claims, status) = (c.Certs.VpnCertificate.Thumbprint, c.Tokens.ClaimsToken.Info.TokenId, new Status());
         c.Certs.CertificationForceUpdate = CertificationForceUpdate.VpnCert;
         var logic = c.Logic(status);
@@ -197,7 +193,7 @@ public class ControllerTests : IAsyncLifetime
     public async Task C6_RefusedCertificateSwitchesToNextCaAfterTheRetryTimerAnd406Throws()
     {
         _s.Settings.AnnounceNextCa = true;
-        var c = await Client.LoggedInAsync(_s, "alice");
+        var c = await ControllerClient.LoggedInAsync(_s, "alice");
         var logic = c.Logic(new Status());
         var t = DateTime.UtcNow;
         await logic.ProcessAsync(new Time(t));
@@ -218,8 +214,8 @@ public class ControllerTests : IAsyncLifetime
     public async Task C7_LogoutFreesTheLicenceAndCleanUpForgetsTheController()
     {
         _s.Settings.MaxConcurrentUsers = 1;
-        var alice = await Client.LoggedInAsync(_s, "alice");
-        var bob = new Client(_s.Url);
+        var alice = await ControllerClient.LoggedInAsync(_s, "alice");
+        var bob = new ControllerClient(_s.Url);
         bob.Connect(_s.CaFingerprint);
         Assert.Equal(DisplayMessages.LicenseError, (await Assert.ThrowsAsync<ErrorMessageException>(() => bob.LoginAsync("bob"))).Message);
         alice.Logic(new Status()).Dispose();
@@ -230,73 +226,10 @@ public class ControllerTests : IAsyncLifetime
         Assert.False(bob.Login.IsControllerInitialized());
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            await Task.Delay(20);
-        }
-    }
+    private static Task Until(Func<bool> condition) => DriverStandIn.UntilAsync(condition);
 
     private sealed class Status : ISiteStatusProvider
     {
         public bool Suspended { get; set; }
-    }
-
-    /// <summary>One session's client side.</summary>
-    private sealed class Client
-    {
-        public readonly TokenProvider Tokens = new();
-        public readonly ControllerCertificateProvider Certs = new();
-        public readonly ControllerUrl Url;
-        public readonly ControllerApi Api;
-        public readonly ControllerLoginApi Login;
-        public CredentialProvider Provider;
-        public LoginData Data;
-
-        public Client(string url)
-        {
-            Url = new ControllerUrl(url);
-            Api = new ControllerApi(Url, Tokens, Certs);
-            Login = new ControllerLoginApi(Api, Certs, null, Tokens, false);
-        }
-
-        public static async Task<Client> LoggedInAsync(ControllerStandIn s, string user)
-        {
-            var c = new Client(s.Url);
-            c.Connect(s.CaFingerprint);
-            await c.LoginAsync(user);
-            return c;
-        }
-
-        public static async Task<Client> OnBoardingAsync(ControllerStandIn s, string user)
-        {
-            var c = new Client(s.Url);
-            c.Connect(s.CaFingerprint);
-            await Assert.ThrowsAsync<OnBoardingOtpException>(() => c.LoginAsync(user));
-            c.Data.OnBoardingOtpSeed = c.Login.InitializeOnBoardingOtpSeed();
-            return c;
-        }
-
-        /// <summary>First connect; the verified CA is kept, as the session does.</summary>
-        public void Connect(string fingerprint, string provider = "local")
-        {
-            Login.InitializeController(Url, fingerprint, provider, null, out var identityProvider, out var pem, out _);
-            Certs.CaCertificate ??= pem;
-            Provider = identityProvider as CredentialProvider;
-        }
-
-        public Task LoginAsync(string user, string password = "secret")
-        {
-            Provider.Credentials = new Credentials(user, new SecureBytes(Encoding.UTF8.GetBytes(password)));
-            Data = new LoginData(Url, Provider);
-            return Login.LoginAsync(Data, new AuthenticationDisplayMessages());
-        }
-
-        public ControllerLogic Logic(ISiteStatusProvider status) => new(Url, Provider, Api,
-            new UserActionLifeCycleLogic(Provider, new ActionCenter(), Api, null, new ProviderHandlerFactory(new ActionCenter(), null), new Fido2Handler(), Tokens, null, Url),
-            Tokens, Certs, status, 0);
     }
 }

@@ -1,7 +1,3 @@
-using System.Buffers.Text;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using Shared.Base.Stream;
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims;
@@ -13,6 +9,7 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
+using Stubs.Controller;
 using Stubs.VpnDriver;
 using Xunit;
 
@@ -85,21 +82,22 @@ internal sealed class DriverStandIn : IDisposable, IRemedyConsumer
 
     public void Connect(GatewayLogic gateway) => Until(() => { Pass(gateway, 1); return gateway.IsConnected; });
 
-    /// <summary>A token as the controller issues it: HMAC-SHA256 over header.payload (another key makes it invalid).</summary>
-    public static string Token(string id, double hours, string site = null, byte[] key = null)
-    {
-        static string Part(string json) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(json));
-        var body = $"{Part("{\"alg\":\"HS256\",\"typ\":\"JWT\"}")}.{Part(JsonSerializer.Serialize(new { jti = id, exp = DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds(), sub = "user", site }))}";
-        return $"{body}.{Base64Url.EncodeToString(HMACSHA256.HashData(key ?? Key, Encoding.ASCII.GetBytes(body)))}";
-    }
+    /// <summary>A token as the controller issues it (another key makes it invalid).</summary>
+    public static string Token(string id, double hours, string site = null, byte[] key = null) => SignedToken.Sign(key ?? Key,
+        new() { ["jti"] = id, ["exp"] = DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds(), ["sub"] = "user", ["site"] = site });
 
-    public static void Until(Func<bool> condition)
+    public static void Until(Func<bool> condition) => UntilAsync(condition).GetAwaiter().GetResult();
+
+    /// <summary>Waits up to 10 s for the condition; <paramref name="between"/> runs between the checks.</summary>
+    public static async Task UntilAsync(Func<bool> condition, Func<Task> between = null)
     {
-        var end = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
+        for (var end = DateTime.UtcNow.AddSeconds(10); !condition(); await Task.Delay(20).ConfigureAwait(false))
         {
             Assert.True(DateTime.UtcNow < end, "Timed out waiting.");
-            Thread.Sleep(20);
+            if (between != null)
+            {
+                await between().ConfigureAwait(false);
+            }
         }
     }
 

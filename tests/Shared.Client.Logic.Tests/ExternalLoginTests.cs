@@ -1,9 +1,7 @@
 using Shared.Client.App;
-using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
-using Shared.Client.Logic.Components.Login.Handler.Factory;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
@@ -13,7 +11,6 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Utility.Json;
-using Shared.FIDO2;
 using Xunit;
 
 namespace Shared.Client.Logic.Tests;
@@ -146,19 +143,13 @@ public class ExternalLoginTests : IAsyncLifetime
 
     private string User(ClaimsToken token) => _s.Server.Tokens.Read(token.Token)?.GetProperty("sub").GetString();
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var end = DateTime.UtcNow + Timeout; !condition(); await Task.Delay(20))
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-        }
-    }
+    private static Task Until(Func<bool> condition) => DriverStandIn.UntilAsync(condition);
 
     /// <summary>A session's login as SessionLogic joins it, and the UI with its browser.</summary>
     private sealed class Session
     {
         public readonly ActionCenter Actions = new();
-        public readonly TokenProvider Tokens = new();
+        public readonly TokenProvider Tokens;
         public readonly List<string> Links = [];
         public readonly HttpClient Browser = new(); // follows the redirects to the loopback callback
         public readonly LoginData Data;
@@ -167,15 +158,13 @@ public class ExternalLoginTests : IAsyncLifetime
 
         public Session(ControllerStandIn s, string provider, SecureStorage storage)
         {
-            var (url, certs) = (new ControllerUrl(s.Url), new ControllerCertificateProvider());
-            var login = new ControllerLoginApi(new ControllerApi(url, Tokens, certs), certs, storage, Tokens, false);
-            login.InitializeController(url, s.CaFingerprint, provider, null, out var identityProvider, out var ca, out _);
-            certs.CaCertificate = ca;
+            var client = new ControllerClient(s.Url, storage);
+            client.Connect(s.CaFingerprint, provider);
             Actions.OnSendSamlLink += (link, _) => Open(link);
             Actions.OnSendWeblink += Open;
-            Data = new LoginData(url, identityProvider);
-            Handler = new LoginHandlerFactory(new ProviderHandlerFactory(Actions, storage), Actions, new AppSettings(),
-                new SettingsManager(storage), storage, login, new Fido2Handler()).CreateFromProvider(Data);
+            Tokens = client.Tokens;
+            Data = client.Data;
+            Handler = client.Handlers(Actions, new AppSettings(), new SettingsManager(storage), storage).CreateFromProvider(Data);
         }
 
         public ExternalLoginAction Action => Actions.GetPendingConsumerActions().OfType<ExternalLoginAction>().SingleOrDefault();

@@ -1,7 +1,6 @@
 using System.Text;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
-using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
@@ -9,13 +8,11 @@ using Shared.Client.Logic.Components.Login.Handler.Factory;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
-using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
 using Shared.Cryptography;
 using Shared.Extensions;
-using Shared.FIDO2;
 using Shared.Service.Exceptions;
 using Stubs.Controller;
 using Stubs.Devices;
@@ -33,58 +30,6 @@ public class LoginTests : IDisposable
     }
 
     private static void WaitFor(Func<bool> condition) => DriverStandIn.Until(condition);
-
-    [Fact]
-    public void StorageKeepsCredentialsEncryptedAcrossInstancesUntilWiped()
-    {
-        new SecureStorage(_folder).StoreCredentials(new Credentials("bob", new SecureBytes("s3cret!"u8.ToArray())), "p1");
-        Assert.DoesNotContain("s3cret", File.ReadAllText(Path.Combine(_folder, "storage.dat")));
-
-        var storage = new SecureStorage(_folder);
-        var credentials = storage.FetchCredentials("p1");
-        Assert.Equal(("bob", "s3cret!"), (credentials.Username, Encoding.UTF8.GetString(credentials.SecurePassword.ToArray())));
-        Assert.False(storage.HasCredentials("p2"));
-
-        storage.Wipe();
-        Assert.False(new SecureStorage(_folder).HasCredentials("p1"));
-    }
-
-    [Fact]
-    public void SettingsFollowALoadedBlob()
-    {
-        var storage = new SecureStorage(_folder);
-        var settings = new SettingsManager(storage) { AutoSaml = false, PinCaching = true };
-        storage.StoreCredentials(new Credentials("bob", new SecureBytes([1])), "p1");
-        var reloads = 0;
-        storage.OnReload += () => reloads++;
-
-        storage.SaveFromBlob("""{"settings":{"AutoSaml":"true","PreferredAuthenticationCertificateName":"alice"},"oidcRefreshTokens":{"idp":"{}"}}""");
-
-        Assert.Equal((true, false, "alice", 1), (settings.AutoSaml, settings.PinCaching, settings.PreferredAuthenticationCertificateName, reloads));
-        Assert.Equal(("{}", false), (storage.FetchOidcRefreshToken("idp"), storage.HasCredentials("p1")));
-        settings.Wipe();
-        Assert.False(settings.AutoSaml);
-    }
-
-    [Fact]
-    public void Fido2CancelStopsTheSigning()
-    {
-        Fido2Authenticator.Current = new Fido2Authenticator("4321");
-        try
-        {
-            var handler = new Fido2Handler();
-            handler.Initiate(new FIDO2Otp("challenge-2", false));
-            WaitFor(() => handler.Status == Fido2Status.PinRequired);
-            handler.Cancel();
-            handler.Pin = "4321";
-            Thread.Sleep(300);
-            Assert.Equal((Fido2Status.Inactive, true, null), (handler.Status, handler.IsCanceled(), handler.Result));
-        }
-        finally
-        {
-            Fido2Authenticator.Current = null;
-        }
-    }
 
     // Part 2: the login handlers driven as the session drives them, against the controller stand-in.
 
@@ -107,8 +52,6 @@ public class LoginTests : IDisposable
         public readonly SecureStorage Storage = new(folder);
         public readonly AppSettings App = new();
         public readonly ActionCenter Actions = new();
-        public readonly TokenProvider Tokens = new();
-        public readonly ControllerCertificateProvider Certs = new();
         public SettingsManager Settings => _settings ??= new(Storage, service, web) { Profile = "p1" };
         public LoginHandlerFactory Factory;
         public LoginData Data;
@@ -118,13 +61,11 @@ public class LoginTests : IDisposable
 
         public ILoginHandler Connect(ControllerStandIn s, string providerName)
         {
-            var url = new ControllerUrl(s.Url);
-            var loginApi = new ControllerLoginApi(new ControllerApi(url, Tokens, Certs), Certs, Storage, Tokens, false);
-            loginApi.InitializeController(url, s.CaFingerprint, providerName, null, out var provider, out var pem, out _);
-            Certs.CaCertificate ??= pem;
-            App.Setup.RestoreIdentityProvider(provider);
-            Data = new LoginData(url, provider);
-            Factory = new LoginHandlerFactory(new ProviderHandlerFactory(Actions, Storage), Actions, App, Settings, Storage, loginApi, new Fido2Handler());
+            var client = new ControllerClient(s.Url, Storage);
+            client.Connect(s.CaFingerprint, providerName);
+            App.Setup.RestoreIdentityProvider(client.Provider);
+            Data = client.Data;
+            Factory = client.Handlers(Actions, App, Settings, Storage);
             return Factory.CreateFromProvider(Data);
         }
 
@@ -170,9 +111,15 @@ public class LoginTests : IDisposable
         var c = new Caller(_folder);
         Assert.Equal([typeof(ConnectCredentialsLoginHandler), typeof(ConnectCertificateLoginHandler), typeof(ConnectSamlLoginHandler), typeof(ConnectOidcLoginHandler)],
             new[] { "local", "certs", "idp", "oidc" }.Select(name => c.Connect(s, name).GetType()));
+        var onBoarding = new List<Type>();
+        foreach (var seed in new IOtpSeed[] { new PushOtp(false, 60), new FIDO2Otp("x", true), new RadiusChallenge("m", "s", 60, "numeric"), null })
+        {
+            c.Data.OnBoardingOtpSeed = seed;
+            onBoarding.Add(c.Factory.CreateOnBoardingOtpLoginHandler(c.Data).GetType());
+        }
+
         Assert.Equal([typeof(OnboardingOtpPushLoginHandler), typeof(OnboardingOtpFido2LoginHandler), typeof(OnboardingOtpLoginHandler), typeof(OnboardingOtpLoginHandler)],
-            new IOtpSeed[] { new PushOtp(false, 60), new FIDO2Otp("x", true), new RadiusChallenge("m", "s", 60, "numeric"), null }
-                .Select(seed => (c.Data.OnBoardingOtpSeed = seed) == seed ? c.Factory.CreateOnBoardingOtpLoginHandler(c.Data).GetType() : null));
+            onBoarding);
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using Shared.Base.Types;
-using Shared.Utility.Json;
 using Xunit;
 using static Shared.Base.Types.RetryTimer.Behavior;
 
@@ -82,11 +81,5 @@ public class RetryTimerTests
         timer.RestartTimer(At(0));
         Assert.Equal(TimeSpan.FromSeconds(20), timer.TimePassed(At(10)));
         Assert.Equal(TimeSpan.Zero, timer.TimePassed(At(40)));
-    }
-
-    [Fact]
-    public void SerializerTurnsBadJsonIntoFormatException()
-    {
-        Assert.Throws<FormatException>(() => Serializer.ToObject<Dictionary<string, int>>("{\"a\": "));
     }
 }

@@ -1,10 +1,8 @@
 using System.Buffers.Text;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Tokens;
+using Shared.Utility.Json;
 using Xunit;
 
 namespace Shared.Client.Logic.Tests;
@@ -24,6 +22,12 @@ public class TokenTests
     public void BadTokenTextIsFormatException(string text)
     {
         Assert.Throws<FormatException>(() => new ClaimsToken(text));
+    }
+
+    [Fact]
+    public void SerializerTurnsBadJsonIntoFormatException()
+    {
+        Assert.Throws<FormatException>(() => Serializer.ToObject<Dictionary<string, int>>("{\"a\": "));
     }
 
     [Fact]
@@ -50,24 +54,5 @@ public class TokenTests
         Assert.Equal((TokenValidity.Valid, TokenValidity.Expired), (provider.ClaimsTokenValidity, provider.EntitlementTokensValidity));
         Assert.True(provider.RefreshClaimsToken("c1"));
         Assert.Equal(TokenValidity.Expired, provider.ClaimsTokenValidity);
-    }
-
-    private static SecureCertificate Cert(string issuer)
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest($"CN={issuer}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return new SecureCertificate(request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1)), SecureCertificatePurpose.CertificateStore);
-    }
-
-    [Fact]
-    public void CertificatesAreOrderedByTheControllersPriorities()
-    {
-        var (a, b, c) = (Cert("A"), Cert("B"), Cert("C"));
-        var priorities = new List<CertificatePrioritiesContract> { new() { Issuer = "C", Priority = 1 }, new() { Issuer = "CN=B", Priority = 2 } };
-
-        Assert.Equal(new[] { c, b, a }, new[] { a, b, c }.SortCertificates(priorities));
-        Assert.Equal(new[] { a, b, c }, new[] { a, b, c }.SortCertificates(null));
-        Assert.Same(c, new[] { a, b, c }.GetFirstPrioritizedCertificate(priorities));
-        Assert.Null(new[] { a }.GetFirstPrioritizedCertificate(priorities));
     }
 }

@@ -1,5 +1,4 @@
 using System.Buffers.Text;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Shared.Client.App;
 using Shared.Client.DeviceClaims;
@@ -7,7 +6,6 @@ using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Types;
-using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -20,9 +18,7 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
-using Shared.Client.Tokens;
 using Shared.Cryptography;
-using Shared.Extensions;
 using Shared.FIDO2;
 using Shared.Http.Exceptions;
 using Stubs.Controller;
@@ -44,12 +40,12 @@ public class UserActionTests : IAsyncLifetime
     private const string Secret = "JBSWY3DPEHPK3PXP";
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "user-actions-" + Guid.NewGuid());
     private readonly ActionCenter _center = new();
-    private readonly TokenProvider _tokens = new();
     private readonly DeviceClaimsHandler _claims = new();
     private readonly Guid _certsId = Guid.NewGuid();
     private readonly HttpClient _browser = new();
     private ControllerStandIn _s;
     private ControllerApi _api;
+    private TokenProvider _tokens;
     private IdentityProvider _provider;
     private UserActionLifeCycleLogic _logic;
 
@@ -64,7 +60,12 @@ public class UserActionTests : IAsyncLifetime
         });
         _center.OnSendSamlLink += (link, _) => _browser.GetAsync(link);
         _center.OnSendWeblink += link => _browser.GetAsync(link);
-        await SignInAsync();
+        // Alice signed in with her password, as the session does.
+        var client = await ControllerClient.LoggedInAsync(_s, "alice");
+        (_api, _tokens, _provider) = (client.Api, client.Tokens, client.Provider);
+        var storage = new SecureStorage(_folder);
+        _logic = new UserActionLifeCycleLogic(_provider, _center, _api, _claims, new ProviderHandlerFactory(_center, storage), new Fido2Handler(),
+            _tokens, new SettingsManager(storage), client.Url);
     }
 
     public async Task DisposeAsync()
@@ -77,23 +78,6 @@ public class UserActionTests : IAsyncLifetime
 
     private ControllerUser Alice => _s.Settings.Users[0];
     private string ClaimsId => _tokens.ClaimsToken.Info.TokenId;
-
-    /// <summary>Signs alice in as the session does (password, or the smart card with PIN 1234).</summary>
-    private async Task SignInAsync(string provider = "local")
-    {
-        var (url, certs) = (new ControllerUrl(_s.Url), new ControllerCertificateProvider());
-        _api = new ControllerApi(url, _tokens, certs);
-        var login = new ControllerLoginApi(_api, certs, null, _tokens, false);
-        login.InitializeController(url, _s.CaFingerprint, provider, null, out _provider, out var pem, out _);
-        certs.CaCertificate = pem;
-        if (_provider is CredentialProvider credentials) credentials.Credentials = new Credentials("alice", new SecureBytes("secret"u8.ToArray()));
-
-        await login.LoginAsync(new LoginData(url, _provider), new AuthenticationDisplayMessages());
-        _logic?.Dispose();
-        var storage = new SecureStorage(_folder);
-        _logic = new UserActionLifeCycleLogic(_provider, _center, _api, _claims, new ProviderHandlerFactory(_center, storage), new Fido2Handler(),
-            _tokens, new SettingsManager(storage), url);
-    }
 
     private List<IAction> Pendings => _center.GetPendingConsumerActions();
     private T Pending<T>() where T : UserAction => Pendings.OfType<T>().Single();
@@ -112,14 +96,7 @@ public class UserActionTests : IAsyncLifetime
     private Task OtpRemedyAsync(string message = "Code?") =>
         RemedyAsync(new RemedyOtp { ActionIdentifier = "otp", Message = message, RemedyProperties = new() });
 
-    private async Task Until(Func<bool> condition, bool process = false)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(10); !condition(); await Task.Delay(20))
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            if (process) await _logic.ProcessAsync();
-        }
-    }
+    private Task Until(Func<bool> condition, bool process = false) => DriverStandIn.UntilAsync(condition, process ? _logic.ProcessAsync : null);
 
     [Fact]
     public async Task U1_TypedOtpWrongCodeThenRadiusReChallenge()
