@@ -24,7 +24,7 @@ public interface ISessionLogic
     /// <summary>Never null; created with the session.</summary>
     IActionCenter ActionCenter { get; }
 
-    /// <summary>Null until the session knows its identity provider (the controller's first answer), and after logout.</summary>
+    /// <summary>Null until the session has signed in, and after logout.</summary>
     UserActionLifeCycleLogic UserActionLifeCycleLogic { get; }
 
     ControllerDefinedClientSettings ClientSettings { get; }
