@@ -77,9 +77,8 @@ public class SetupLogic
     /// Takes a collective's profile configuration. Applied at once with
     /// <paramref name="applyProfilesDirectly"/> (false is returned); otherwise kept for
     /// <see cref="ApplyProfileConfigurationsFromDiskAsync"/> and true is returned. False as well
-    /// when it changes nothing.
+    /// when it changes nothing. Applied at once, an invalid configuration is logged and dropped.
     /// </summary>
-    /// <exception cref="ErrorMessageException">applied at once, and a profile is invalid</exception>
     public bool HandleProfileConfiguration(ProfileSettingsContract profileSettings, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly)
     {
         var collective = configuringCollectiveIdentifier?.CaFingerprint;
