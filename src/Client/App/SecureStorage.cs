@@ -94,7 +94,6 @@ public class SecureStorage : ISecureStorage
     {
         data.Credentials = new();
         data.OidcRefreshTokens = new();
-        data.Settings = new();
     });
 
     /// <summary>Replaces all stored data with the blob's, then raises OnReload.</summary>

@@ -38,6 +38,9 @@ public interface ISecureStorage
 
     List<SecureCertificate> FetchAuthenticationCertificates();
 
+    /// <summary>
+    /// Drops the credentials and refresh tokens; the settings go with ISettingsManager.Wipe.
+    /// </summary>
     void Wipe();
 
     /// <summary>
