@@ -124,7 +124,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         {
             return Sync(CallAsync<ProviderNameObject>(HttpMethod.Get, "api/remedy/providers/" + providerId, bearer: Bearer));
         }
-        catch (Exception e) when (e is HttpException or IOException or FormatException or CertificateInvalidException)
+        catch (Exception e) when (CallFailed(e))
         {
             Log.Warn($"Identity provider '{providerId}' could not be fetched: {e.Message}");
             return null;
@@ -278,7 +278,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
                 new RemedyRequest { ProviderId = providerId }, Bearer)).ToSeed();
             return true;
         }
-        catch (Exception e) when (e is HttpException or IOException or FormatException or CertificateInvalidException)
+        catch (Exception e) when (CallFailed(e))
         {
             Log.Warn($"The OTP remedy of {identityProvider} could not be initialized: {e.Message}");
             otpSeed = null;
@@ -357,7 +357,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         {
             errorMessage = new ErrorMessage(DisplayMessages.InternalError, e.StatusCode);
         }
-        catch (Exception e) when (e is IOException or FormatException or CertificateInvalidException)
+        catch (Exception e) when (CallFailed(e))
         {
             errorMessage = new ErrorMessage(e.Message);
         }
@@ -587,4 +587,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
     }
 
     private static T Sync<T>(Task<T> task) => task.GetAwaiter().GetResult();
+
+    /// <summary>A call that failed at the controller, on the way or in its answer.</summary>
+    private static bool CallFailed(Exception e) => e is HttpException or IOException or FormatException or CertificateInvalidException;
 }
