@@ -23,6 +23,9 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
 
     private bool _loginOngoing;
 
+    // Set once the login of the Success state has run; the state is seen before its login starts.
+    private bool _loginDone;
+
     private OnBoardingOtpAction? _action;
 
     private readonly Fido2Handler _fido2Handler;
@@ -119,6 +122,7 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
         } catch (OnBoardingLoginException) {
             _backToLoginError = new ErrorMessage(DisplayMessages.OnBoardingLoginFailed);
         } finally {
+            _loginDone = true;
             _loginOngoing = false;
             RequireProcessing();
         }
@@ -146,7 +150,7 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
             return Task.CompletedTask;
         }
 
-        if (_fido2Handler.IsActive() || _loginOngoing) {
+        if (_fido2Handler.IsActive() || _loginOngoing || _fido2Handler.Status == Fido2Status.Success && !_loginDone) {
             return Task.CompletedTask;
         }
 
@@ -168,6 +172,7 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
         // attempt starts fresh.
         _fido2Handler.Reset();
         _backToLoginError = null;
+        _loginDone = false;
         action.Fido2Pin = null;
         return Task.CompletedTask;
     }
