@@ -211,7 +211,7 @@ namespace Shared.Client.Logic.Components.Ui
             // does nothing.
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
             
             // With a null session, nothing is rewired and the UI keeps its own handlers on this
@@ -222,7 +222,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
             
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
     
             // Raised at once so the UI refreshes web status for the incoming session.
             OnWebStatusUpdated?.Invoke();
@@ -608,6 +608,11 @@ namespace Shared.Client.Logic.Components.Ui
             { 
                 OnSendSamlLink?.Invoke(url, instance); 
             }
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private void NotifyOnSendWeblink(string url)

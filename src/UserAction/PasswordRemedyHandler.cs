@@ -63,8 +63,8 @@ namespace Shared.Client.Logic.Components.UserAction
                 // Use saved token
                 _providerHandler?.RenewToken(() =>
                 {
-                    if (_providerHandler?.Provider is not SamlProvider { Token: not null }
-                        && _providerHandler?.Provider is OidcProvider { HasTokens: false })
+                    if (_providerHandler?.Provider is SamlProvider { Token: null }
+                        || _providerHandler?.Provider is OidcProvider { HasTokens: false })
                     {
                         CleanUpProviderHandler();
                         action.ErrorMessage = new(DisplayMessages.InternalError);

@@ -19,6 +19,7 @@ namespace Shared.Client.Logic.Components.UserAction
     {
         private ProfileConfigurationUpdateConsumable? _profileConfigurationUpdate;
         private Task? _applyConfigurationTask;
+        private ProfileConfigurationUpdateConsumable? _appliedUpdate;
 
         public override Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
         {
@@ -53,10 +54,11 @@ namespace Shared.Client.Logic.Components.UserAction
             if (_applyConfigurationTask is null)
             {
                 // Started only once per attempt. Later passes only inspect the task's state.
+                _appliedUpdate = _profileConfigurationUpdate;
                 _applyConfigurationTask = Task.Run(async () =>
                 {
                     Log.Info("Trigger profile configuration update");
-                    await _profileConfigurationUpdate.ApplyProfileConfigurationAsync();
+                    await _appliedUpdate.ApplyProfileConfigurationAsync();
                     // Clears any error left from an earlier failed attempt.
                     profileConfigurationUpdateAction.ErrorMessage = null!;
                 });
@@ -65,8 +67,15 @@ namespace Shared.Client.Logic.Components.UserAction
             if (_applyConfigurationTask.IsCompletedSuccessfully)
             {
                 Log.Info("Profile configuration update successfully applied");
-                _profileConfigurationUpdate = null;
                 _applyConfigurationTask = null;
+                // An update consumed while this one was applied is applied on the next pass.
+                if (_profileConfigurationUpdate != _appliedUpdate)
+                {
+                    Logic.EnqueueAction(profileConfigurationUpdateAction);
+                    return Task.CompletedTask;
+                }
+
+                _profileConfigurationUpdate = null;
                 Logic.RemoveRequest(profileConfigurationUpdateAction);
             }
             else if (_applyConfigurationTask.IsFaulted || _applyConfigurationTask.IsCanceled)

@@ -80,7 +80,7 @@ namespace Shared.Client.Logic.Components.UserAction
             }
 
             action.ShowFullscreen = false;
-            Logic.RequestNewInput(action);
+            Logic.RequestNewInput(action, action.Processing);
         }
 
         protected void RequestAction(IUserAction action, ConsumableProperties props)

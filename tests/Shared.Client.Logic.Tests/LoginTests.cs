@@ -203,6 +203,12 @@ public class LoginTests : IDisposable
             form = c.Start<CertificateLoginAction>(c.Connect(s, "certs")); // the next login takes the cached PIN
             c.Answer(form, _ => { });
             Assert.Equal((LoginState.LoggingIn, false), (await c.EndAsync(), form.ShowPinUi));
+            var other = SmartCardReader.Current.InsertCard("alice", "1111");
+            form = c.Start<CertificateLoginAction>(c.Connect(s, "certs")); // another card: the cached PIN is not its own
+            Assert.True(c.Answer(form, f => f.SetCertificateThumbprint(other.Thumbprint)) && form.ShowPinUi);
+            c.Answer(form, f => f.Pin = "1111".ToSecureString());
+            Assert.Equal(LoginState.LoggingIn, await c.EndAsync());
+            SmartCardReader.Current.RemoveCard(other.Thumbprint);
 
             SmartCardReader.Current.PinPad = () => "1234";
             var service = new Caller(Path.Combine(_folder, "service"), service: true);

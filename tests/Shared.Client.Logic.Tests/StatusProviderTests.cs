@@ -144,6 +144,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         Assert.Empty(first.ActionCenter.GetPendingConsumerActions());
 
         web = 0;
+        _status.OnWebStatusUpdated += () => web += 10; // subscribed after the session was set
         first.ActionCenter.SendWeblink("old");
         Current.ActionCenter.SendWeblink("new");
         Current.ActionCenter.SendSamlLink("s1", null);
@@ -151,7 +152,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         Current.SessionDetailsHandler.Update(d => d.PortalBannerShown = true);
         Assert.Equal(["new"], links);
         Assert.Equal(["first s1", "first s2", "second s2"], saml);
-        Assert.Equal(1, web);
+        Assert.Equal(11, web);
     }
 
     [Fact]

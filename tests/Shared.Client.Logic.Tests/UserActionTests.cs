@@ -141,8 +141,10 @@ public class UserActionTests : IAsyncLifetime
             var action = Pending<OtpAction>();
             action.Activate();
             await Until(() => action.Fido2PinRequired);
-            await AnswerAsync(action, a => a.Fido2Pin = "0000");
+            action.Fido2Pin = "0000";
+            action.Submit(); // the key answers before the session's next tick
             await Until(() => action.ErrorMessage?.Message == "The security key PIN is incorrect.");
+            await _logic.ProcessAsync();
             await AnswerAsync(action, a => a.Fido2Pin = "1234");
             await Until(() => action.ShowSuccessfulCheck);
             Assert.Null(action.ErrorMessage?.Message); // the new try started without the old error
@@ -160,7 +162,11 @@ public class UserActionTests : IAsyncLifetime
         var (first, second) = (new Listener(), new Listener());
         foreach (var group in new[] { "g1", "g2" })
             await _logic.CreateUserInteractionAsync(new RemedyDisplayMessage { ActionIdentifier = "a", GroupId = group }, first, new() { DisplayName = "IT" });
-        var a = await AnswerAsync(Pending<DisplayMessageAction>());
+        var a = Pending<DisplayMessageAction>();
+        a.Submit(); // a fullscreen update before the next tick leaves it processing
+        await _logic.ConsumeAsync(new RemedyDisplayMessage { ActionIdentifier = "a", GroupId = "g2" }, new() { ShowFullscreen = true });
+        Assert.True(a.Processing);
+        await _logic.ProcessAsync();
         var props = new ConsumableProperties { ShowFullscreen = true };
         await _logic.CreateMultipleUserInteractionsAsync([new RemedyDisplayMessage { ActionIdentifier = "b" }, new UnsupportedShortcutConsumable("x")], second, props);
         _logic.TryRemoveExisting();
@@ -205,6 +211,14 @@ public class UserActionTests : IAsyncLifetime
         {
             SmartCardReader.Current.RemoveCard(card.Thumbprint);
         }
+
+        _s.Settings.SignInUser = null; // a SAML sign-in that brings no token back
+        await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "none", RemedyProperties = new() { ProviderId = _s.Settings.Providers[2].Id } });
+        var refused = await AnswerAsync(Pending<EnterPasswordExternalAction>());
+        await Until(() => refused.ErrorMessage != null);
+        Assert.Equal(DisplayMessages.InternalError, refused.ErrorMessage.Message);
+        _s.Settings.SignInUser = "alice";
+        _center.RemoveRequest(refused);
 
         foreach (var provider in _s.Settings.Providers.Where(p => p.Type is "saml" or "oidc"))
         {
@@ -292,18 +306,22 @@ public class UserActionTests : IAsyncLifetime
     [Fact]
     public async Task U11_ConfigurationUpdateErrorThenRetry()
     {
-        var attempts = 0;
+        var (attempts, newer, applying) = (0, 0, new TaskCompletionSource());
         await RemedyAsync(new ProfileConfigurationUpdateConsumable(async () =>
         {
             if (++attempts == 1) throw new ErrorMessageException("bad");
+            await applying.Task;
         }));
         var action = Pending<ProfileConfigurationUpdateAction>();
         action.Submit();
         await Until(() => action.ErrorMessage != null, process: true);
         Assert.Equal($"{DisplayMessages.InvalidConfigurationUpdate}: bad", action.ErrorMessage.Message);
         action.Submit();
+        await Until(() => attempts == 2, process: true);
+        await RemedyAsync(new ProfileConfigurationUpdateConsumable(async () => newer++)); // arrives while applying
+        applying.SetResult();
         await Until(() => action.State == ActionState.Done, process: true);
-        Assert.Equal(2, attempts);
+        Assert.Equal((2, 1), (attempts, newer));
     }
 
     private sealed class Listener : IUserActionEndListener

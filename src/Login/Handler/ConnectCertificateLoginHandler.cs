@@ -172,10 +172,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 return;
             }
 
-            // The cached PIN is dropped before this attempt, so CreateSignedData cannot reuse it.
+            // The cached PIN is dropped before this attempt, from the store and from the form, so
+            // CreateSignedData cannot reuse it; the flag is cleared so a PIN typed afterwards is used.
             if (action.CleanPin)
             {
                 _certificateProvider.SecureCertificate?.RemoveCertificatePin();
+                action.Pin = null;
+                action.CleanPin = false;
             }
 
             action.UsePinCaching = _settingsManager.PinCaching;

@@ -225,12 +225,13 @@ public class ConnectOidcLoginHandler(
 
                     if (AutoLoginOngoing)
                     {
+                        // The handler that failed is freed, so the next input starts a new one.
+                        CleanProviderHandler();
                         HandleExceptionsThatCanBeRetried(action);
                         throw;
                     }
 
-                    // Outside auto-login the attempt is reset, so the next input starts a new
-                    // handler.
+                    // Outside auto-login the whole attempt is reset.
                     action.LoginInProgress = false;
                     action.Username = null;
                     CleanProviderHandler();

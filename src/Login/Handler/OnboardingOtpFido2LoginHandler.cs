@@ -74,6 +74,8 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
 
         _action = action;
         _fido2Handler.Initiate(fido2Otp);
+        // A restarted key flow keeps one subscription.
+        _fido2Handler.OnStateChange -= HandleFido2StateChange;
         _fido2Handler.OnStateChange += HandleFido2StateChange;
 
     }
@@ -93,7 +95,8 @@ public class OnboardingOtpFido2LoginHandler : ConnectLoginHandler<OnBoardingOtpA
                 _backToLoginError = new ErrorMessage(_fido2Handler.Error.Item1!);
                 break;
             case Fido2Status.Success:
-                LoginWithOtpAsync().GetAwaiter().GetResult();
+                // Not waited for here: HandleInputAsync waits while the login runs.
+                _ = LoginWithOtpAsync();
                 break;
             case Fido2Status.WaitingForAuthenticator:
                 // While waiting for the key, a reported error is shown but the attempt continues.
