@@ -317,8 +317,9 @@ public class GatewayLogic : IGatewayLogic
         if (_controlChannelClient is { Connection: Connection.Disconnected })
         {
             Log.Warn(_debugName.CreateCallerLog("Gateway connection is lost. Will reconnect."));
-            // The client is recreated in this same pass, below.
+            // The client is recreated in this same pass, below; until it logs in, none is connected.
             DisposeControlChannel();
+            IsConnected = false;
         }
 
         if (_controlChannelClient != null)

@@ -525,7 +525,7 @@ namespace Shared.Client.Logic.Components.Ui
             // Do not cache pin any more
             if (!settings.PinCaching)
             {
-                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate?.RemoveCertificatePin();
             }
 
             SendCurrentState();

@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.Login.Handler.Factory;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Resources;
@@ -154,6 +155,13 @@ public class LoginTests : IDisposable
         s.Settings.KeepMeSignedIn = Toggle.Disabled;
         c.Answer(form, f => (f.Password, f.RememberMe) = (Secret("secret"), true));
         Assert.Equal((LoginState.LoggingIn, false), (await c.EndAsync(), c.Storage.HasCredentials("p1")));
+
+        var web = new Caller(Path.Combine(_folder, "web"), web: true);
+        web.Storage.StoreCredentials(new Credentials("alice", Secret("secret")), "p1");
+        var handler = web.Connect(s, "local");
+        await s.DisposeAsync(); // the controller goes away after the first connect
+        await Assert.ThrowsAsync<IOErrorMessageException>(() => handler.AutoLoginAsync(false));
+        Assert.False(web.Start<CredentialsLoginAction>(handler).Authenticating); // the form asks the user
     }
 
     [Fact]

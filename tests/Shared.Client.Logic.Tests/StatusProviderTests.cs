@@ -261,6 +261,9 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
         _status.SwitchProfile(dead.Id);
         Until(() => Current.ConnectionStatus == Idle);
         Assert.NotNull(Current.SessionDetailsHandler.SessionDetails.ErrorMessage);
+        dead.IdentityProvider = new CertificateProvider("certs"); // no certificate chosen yet
+        _status.SetAutoStart(false);
+        Assert.False(_settings.AutoStart);
         using var key = ECDsa.Create();
         var certificate = new CertificateRequest("CN=user", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
         var provider = new CertificateProvider("certs") { SecureCertificate = new SecureCertificate(certificate, SecureCertificatePurpose.CertificateStore) };

@@ -91,6 +91,13 @@ public class VpnDriverTests
         rig.Connect(gateway);
         Assert.Equal("c3", rig.Session().ClaimsTokenId);
         Assert.Equal(["login", "update-tokens", "login"], rig.Messages());
+
+        // An idle gateway whose site the driver reports unreachable is connected no more.
+        await rig.StandIn.SetGatewayDownAsync("s1", true);
+        await rig.StandIn.SetGatewayDownAsync("none", false); // a status report
+        DriverStandIn.Until(() => !status["s1"].Reachable);
+        rig.Pass(gateway);
+        Assert.False(gateway.IsConnected);
     }
 
     [Fact]

@@ -50,8 +50,15 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
 
         // Registering for new data may change the state of the handler due to auto-start so must be before task handling
         RequestNewInput(_consumerLoginAction, true);
-        await HandleInputAsync(_consumerLoginAction);
-        AutoLoginOngoing = false;
+        try
+        {
+            await HandleInputAsync(_consumerLoginAction);
+        }
+        finally
+        {
+            // Also after an error rethrown to the caller, whose next input is no auto-login.
+            AutoLoginOngoing = false;
+        }
 
         ((ILoginAction)_consumerLoginAction).SetAutoLoginOngoingIfApplicable(false);
 
