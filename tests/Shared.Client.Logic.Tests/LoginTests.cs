@@ -216,6 +216,9 @@ public class LoginTests : IDisposable
             Assert.True(c.Answer(form, f => f.SetCertificateThumbprint(other.Thumbprint)) && form.ShowPinUi);
             c.Answer(form, f => f.Pin = "1111".ToSecureString());
             Assert.Equal(LoginState.LoggingIn, await c.EndAsync());
+            form = c.Start<CertificateLoginAction>(c.Connect(s, "certs")); // a new selection and its PIN in one answer
+            Assert.False(c.Answer(form, f => { f.SetCertificateThumbprint(card.Thumbprint); f.Pin = "1234".ToSecureString(); }));
+            Assert.Equal(LoginState.LoggingIn, await c.EndAsync());
             SmartCardReader.Current.RemoveCard(other.Thumbprint);
 
             SmartCardReader.Current.PinPad = () => "1234";

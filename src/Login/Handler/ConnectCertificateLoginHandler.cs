@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Shared.Client.App;
@@ -31,6 +32,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private readonly ISecureStorage _secureStorage;
         private readonly CertificateProvider _certificateProvider;
         private List<SecureCertificate> _certificates = [];
+        private SecureString? _cachedPin;
 
         public ConnectCertificateLoginHandler(IActionCenter actionCenter,
             AppSettings appSettings,
@@ -96,6 +98,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 // Otherwise the Pin is null.
                 action.Pin = _certificateProvider.SecureCertificate?.FetchCertificatePin();
             }
+
+            // The PIN the form opens with, so a changed selection can tell it from one the answer gives.
+            _cachedPin = action.Pin;
 
             if (certificate == null)
             {
@@ -172,12 +177,17 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 return;
             }
 
-            // The cached PIN is dropped before this attempt, from the store and from the form, so
-            // CreateSignedData cannot reuse it; the flag is cleared so a PIN typed afterwards is used.
+            // The cached PIN is dropped before this attempt, from the store, and from the form while it
+            // is the one the form opened with, so CreateSignedData cannot reuse it. A PIN given with the
+            // new selection is kept; the flag is cleared so a PIN typed afterwards is used too.
             if (action.CleanPin)
             {
                 _certificateProvider.SecureCertificate?.RemoveCertificatePin();
-                action.Pin = null;
+                if (action.Pin == _cachedPin)
+                {
+                    action.Pin = null;
+                }
+
                 action.CleanPin = false;
             }
 
