@@ -160,7 +160,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
 
     /// <summary>A new claims token for the current one with the latest device claims.</summary>
     public async Task<ClaimsToken> RefreshDeviceClaimsAsync() =>
-        ToClaimsToken(await CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/claims/refresh", bearer: Bearer).ConfigureAwait(false)).ClaimsToken;
+        ToPostAuthenticationResponse(await CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/claims/refresh", bearer: Bearer).ConfigureAwait(false)).ClaimsToken;
 
     /// <summary>A new claims token for the given provider data with the latest device claims.</summary>
     public async Task<ClaimsToken> RefreshDeviceClaimsAsync(ProviderDataContract providerDataContract) =>
@@ -264,7 +264,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
             Otp = otp,
             RadiusState = (seed as RadiusChallenge)?.State
         };
-        var response = ToClaimsToken(await SendOtpAsync("api/otp/validate", request, null, isCanceled, default).ConfigureAwait(false));
+        var response = ToPostAuthenticationResponse(await SendOtpAsync("api/otp/validate", request, null, isCanceled, default).ConfigureAwait(false));
         _tokenProvider.ClaimsToken = response.ClaimsToken;
         return response;
     }
@@ -406,7 +406,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
     }
 
     private async Task<PostAuthenticationResponse> LoginAsync(ProviderDataContract providerDataContract) =>
-        ToClaimsToken(await CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/login",
+        ToPostAuthenticationResponse(await CallAsync<ClaimsTokenResponse>(HttpMethod.Post, "api/login",
             new LoginRequest { ProviderData = providerDataContract }).ConfigureAwait(false));
 
     /// <summary>
@@ -454,7 +454,7 @@ public class ControllerApi : IControllerApi, IRemedyActionHandler
         token == null || (await CallAsync<TokenCheckResponse>(HttpMethod.Post, "api/token-check",
             new TokenCheckRequest { Token = token }).ConfigureAwait(false)).NeedsRefresh;
 
-    private static PostAuthenticationResponse ToClaimsToken(ClaimsTokenResponse response) =>
+    private static PostAuthenticationResponse ToPostAuthenticationResponse(ClaimsTokenResponse response) =>
         new(new ClaimsToken(response.ClaimsToken), response.PasswordWarning);
 
     private string TrustedCaCertificate() =>

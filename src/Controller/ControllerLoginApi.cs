@@ -91,8 +91,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             if (_controllerUrl == null)
             {
-                string message = $"Login called without Controller URL.";
-                Log.Error(message);
+                Log.Error("Login called without Controller URL.");
 
                 // The exception carries no message. The reason appears only in the log.
                 throw new InvalidOperationException();
@@ -107,8 +106,7 @@ namespace Shared.Client.Logic.Components.Controller
 
             if (_identityProvider == null)
             {
-                string message = $"Login called without Identity Provider.";
-                Log.Error(message);
+                Log.Error("Login called without Identity Provider.");
 
                 throw new InvalidOperationException();
             }
@@ -490,8 +488,8 @@ namespace Shared.Client.Logic.Components.Controller
 
                 // The claims token request is retried once, after the API has switched to the next
                 // CA certificate.
-                PostAuthenticationResponse response2 = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false);
-                AddPasswordWarningUserActionIfNeeded(loginData, response2.PasswordWarning);
+                PostAuthenticationResponse retriedResponse = await _controllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider).ConfigureAwait(false);
+                AddPasswordWarningUserActionIfNeeded(loginData, retriedResponse.PasswordWarning);
             }
             catch (HttpSeeOtherException)
             {
