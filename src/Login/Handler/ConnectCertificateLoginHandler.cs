@@ -149,12 +149,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 // In service mode, the form's selection is ignored. With no preferred name
                 // configured, the provider's existing certificate stays as it is.
-                var preferredCertificate = _settingsManager.PreferredAuthenticationCertificateName;
+                var preferredCertificateName = _settingsManager.PreferredAuthenticationCertificateName;
 
-                if (!string.IsNullOrEmpty(preferredCertificate))
+                if (!string.IsNullOrEmpty(preferredCertificateName))
                 {
                     var preferredCertificates = _certificates
-                        .Where(cert => string.Equals(cert.Name, preferredCertificate, StringComparison.CurrentCultureIgnoreCase))
+                        .Where(cert => string.Equals(cert.Name, preferredCertificateName, StringComparison.CurrentCultureIgnoreCase))
                         .ToList();
 
                     _provider.SecureCertificate = preferredCertificates.GetFirstPrioritizedCertificate(_certificatePriorities)

@@ -79,9 +79,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         protected ProviderNameObject? FetchProviderDetails()
         {
             Initialize(LoginData);
-            // The identity provider name is what is passed as the url argument.
-            var url = LoginData.IdentityProvider.Name;
-            return LoginApi.GetProviderDetails(url);
+            return LoginApi.GetProviderDetails(LoginData.IdentityProvider.Name);
         }
 
         private void Initialize(LoginData loginData)

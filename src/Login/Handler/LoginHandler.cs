@@ -46,7 +46,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
 
         AutoLoginOngoing = true;
         DefaultActionData(_consumerLoginAction);
-        ((ILoginAction)_consumerLoginAction).SetAutoLoginOngoingIfApplicable(true);
+        _consumerLoginAction.SetAutoLoginOngoingIfApplicable(true);
 
         // Registering for new data may change the state of the handler due to auto-start so must be before task handling
         RequestNewInput(_consumerLoginAction, true);
@@ -60,7 +60,7 @@ public abstract class LoginHandler<T> : ILoginHandler where T : class, ILoginAct
             AutoLoginOngoing = false;
         }
 
-        ((ILoginAction)_consumerLoginAction).SetAutoLoginOngoingIfApplicable(false);
+        _consumerLoginAction.SetAutoLoginOngoingIfApplicable(false);
 
         // HandleInputAsync may return without completing the task, and awaiting it would then
         // block. Instead the action's error is reported with state Login.

@@ -51,7 +51,7 @@ public class OnboardingOtpPushLoginHandler : ConnectLoginHandler<OnBoardingOtpAc
     }
 
     protected override void DefaultActionData(OnBoardingOtpAction action) {
-        action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
+        action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.MessagePlaceholder, string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
         action.Push = true;
         action.WaitingPush = true;
 
