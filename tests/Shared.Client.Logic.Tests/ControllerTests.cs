@@ -43,7 +43,7 @@ public class ControllerTests : IAsyncLifetime
     public async Task DisposeAsync() => await _s.DisposeAsync();
 
     [Fact]
-    public void C1_FirstConnectChecksTheFingerprintAndFindsTheProvider()
+    public void FirstConnectChecksTheFingerprintAndFindsTheProvider()
     {
         var c = new ControllerClient(_s.Url);
         Assert.Equal(DisplayMessages.InvalidCertificateError, Assert.Throws<ErrorMessageException>(() => c.Connect(new string('0', 64))).Message);
@@ -58,7 +58,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public void C1_FirstConnectErrors()
+    public void FirstConnectErrors()
     {
         Assert.Equal(DisplayMessages.NotAController, Assert.Throws<ErrorMessageException>(() => new ControllerClient(_s.Url + "other/").Connect(_s.CaFingerprint)).Message);
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -72,7 +72,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C2_LoginGetsClaimsEntitlementsAndVpnCertificate()
+    public async Task LoginGetsClaimsEntitlementsAndVpnCertificate()
     {
         (_s.Settings.MessageOfTheDay, _s.Settings.KeepMeSignedIn) = ("Welcome", Toggle.Disabled);
         var c = await ControllerClient.LoggedInAsync(_s, "alice");
@@ -85,7 +85,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C2_LoginErrorsClearTheTokens()
+    public async Task LoginErrorsClearTheTokens()
     {
         var c = new ControllerClient(_s.Url);
         c.Connect(_s.CaFingerprint);
@@ -98,7 +98,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C2_LoginRetriesOnTheNextCaAfterTheCaChange()
+    public async Task LoginRetriesOnTheNextCaAfterTheCaChange()
     {
         _s.Settings.AnnounceNextCa = true;
         var c = await ControllerClient.LoggedInAsync(_s, "alice");
@@ -110,7 +110,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C3_OnBoardingWithTotpSecret()
+    public async Task OnBoardingWithTotpSecret()
     {
         var c = await ControllerClient.OnBoardingAsync(_s, "totp");
         var secret = Assert.IsType<SecretOtp>(c.Data.OnBoardingOtpSeed);
@@ -124,7 +124,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C3_OnBoardingWithRadiusPushAndFido2()
+    public async Task OnBoardingWithRadiusPushAndFido2()
     {
         var c = await ControllerClient.OnBoardingAsync(_s, "radius");
         var first = (RadiusChallenge)c.Data.OnBoardingOtpSeed;
@@ -154,7 +154,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C4_C5_ProviderDetailsAndDnsProbeWithoutController()
+    public async Task ProviderDetailsAndDnsProbeWithoutController()
     {
         var c = new ControllerClient(_s.Url);
         c.Connect(_s.CaFingerprint);
@@ -165,7 +165,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C6_ControllerLogicRenewsVpnCertificateLearnsNextCaAndRefreshesDeviceClaims()
+    public async Task ControllerLogicRenewsVpnCertificateLearnsNextCaAndRefreshesDeviceClaims()
     {
         _s.Settings.AnnounceNextCa = true;
         var c = await ControllerClient.LoggedInAsync(_s, "alice");
@@ -190,7 +190,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C6_RefusedCertificateSwitchesToNextCaAfterTheRetryTimerAnd406Throws()
+    public async Task RefusedCertificateSwitchesToNextCaAfterTheRetryTimerAnd406Throws()
     {
         _s.Settings.AnnounceNextCa = true;
         var c = await ControllerClient.LoggedInAsync(_s, "alice");
@@ -211,7 +211,7 @@ public class ControllerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task C7_LogoutFreesTheLicenceAndCleanUpForgetsTheController()
+    public async Task LogoutFreesTheLicenceAndCleanUpForgetsTheController()
     {
         _s.Settings.MaxConcurrentUsers = 1;
         var alice = await ControllerClient.LoggedInAsync(_s, "alice");

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Shared.Client.Logic.Tests;
 
-/// <summary>L4 (OIDC) and L5 (SAML): the test plays the session and the UI, whose browser opens the links.</summary>
+/// <summary>OIDC and SAML: the test plays the session and the UI, whose browser opens the links.</summary>
 public class ExternalLoginTests : IAsyncLifetime
 {
     public static readonly TheoryData<string> Providers = new() { "saml-idp", "oidc-idp" };
@@ -156,10 +156,10 @@ public class ExternalLoginTests : IAsyncLifetime
         public readonly ILoginHandler Handler;
         public bool OpenLinks = true;
 
-        public Session(ControllerStandIn s, string provider, SecureStorage storage)
+        public Session(ControllerStandIn controller, string provider, SecureStorage storage)
         {
-            var client = new ControllerClient(s.Url, storage);
-            client.Connect(s.CaFingerprint, provider);
+            var client = new ControllerClient(controller.Url, storage);
+            client.Connect(controller.CaFingerprint, provider);
             Actions.OnSendSamlLink += (link, _) => Open(link);
             Actions.OnSendWeblink += Open;
             Tokens = client.Tokens;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Shared.Client.Logic.Tests;
 
-// G1-G4: GatewayLogic through ControlChannelFactory and VpnDriverCommunication against the driver stand-in.
+// GatewayLogic through ControlChannelFactory and VpnDriverCommunication against the driver stand-in.
 public class GatewayTests
 {
     private static ClaimsToken Claims(string id, double hours = 1, byte[] key = null) => new(DriverStandIn.Token(id, hours, key: key));

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Shared.Client.Logic.Tests;
 
-// G5: the site configuration types as the driver receives them, and their equality.
+// The site configuration types as the driver receives them, and their equality.
 public class GatewayTypesTests
 {
     // Sends the value over a link made as the driver link makes it; returns the "params" the driver gets.

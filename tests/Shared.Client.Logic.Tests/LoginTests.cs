@@ -32,7 +32,7 @@ public class LoginTests : IDisposable
 
     private static void WaitFor(Func<bool> condition) => DriverStandIn.Until(condition);
 
-    // Part 2: the login handlers driven as the session drives them, against the controller stand-in.
+    // The login handlers driven as the session drives them, against the controller stand-in.
 
     private static Task<ControllerStandIn> StartAsync() => ControllerStandIn.StartAsync(s =>
     {
@@ -106,7 +106,7 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
-    public async Task L1_FactoryPicksTheHandlerOfProviderAndSeed()
+    public async Task FactoryPicksTheHandlerOfProviderAndSeed()
     {
         await using var s = await StartAsync();
         var c = new Caller(_folder);
@@ -124,7 +124,7 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
-    public async Task L2_RememberedCredentialsLogInAutomatically()
+    public async Task RememberedCredentialsLogInAutomatically()
     {
         await using var s = await StartAsync();
         var c = new Caller(_folder);
@@ -165,7 +165,7 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
-    public async Task L3_SmartCardLoginSortsRefreshesAndAsksForThePin()
+    public async Task SmartCardLoginSortsRefreshesAndAsksForThePin()
     {
         await using var s = await StartAsync();
         var other = SmartCardReader.Current.InsertCard("alice", "1111", "Other CA");
@@ -235,7 +235,7 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
-    public async Task L6_OnBoardingWithATypedCode()
+    public async Task OnBoardingWithATypedCode()
     {
         await using var s = await StartAsync();
         var c = new Caller(_folder);
@@ -281,7 +281,7 @@ public class LoginTests : IDisposable
     }
 
     [Fact]
-    public async Task L7_ActionsAnsweredByConfigurationOrLinks()
+    public async Task ActionsAnsweredByConfigurationOrLinks()
     {
         await using var s = await StartAsync();
         var c = new Caller(_folder, service: true);

@@ -52,7 +52,7 @@ public sealed class StandInHosts : IAsyncLifetime
     }
 }
 
-// S1-S10: StatusProvider over real sessions (SessionLogic) against the stand-ins, joined as a caller joins them.
+// StatusProvider over real sessions (SessionLogic) against the stand-ins, joined as a caller joins them.
 public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
 {
     private readonly StandInHosts _hosts;
@@ -124,7 +124,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     private int Logins() => _hosts.Driver.Gateway("site-a")?.Messages.Count(m => m == "login") ?? 0;
 
     [Fact]
-    public void S1_SessionChangeRewiresUiEvents_SamlLinkToFirstSubscriber()
+    public void SessionChangeRewiresUiEvents_SamlLinkToFirstSubscriber()
     {
         var (a, b) = (Add("A"), Add("B"));
         var (pending, links, saml, web) = (0, new List<string>(), new List<string>(), 0);
@@ -156,7 +156,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S2_LogoutEndsSession_ReloadPutOffWhileConnected()
+    public void LogoutEndsSession_ReloadPutOffWhileConnected()
     {
         var a = Add("A");
         Connect(a);
@@ -175,7 +175,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public async Task S3_SuspendStopsTicks_ResumeRelinksDriver()
+    public async Task SuspendStopsTicks_ResumeRelinksDriver()
     {
         Connect(Add("A"));
         var (logins, events) = (Logins(), 0);
@@ -193,7 +193,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S4_SwitchRecordedUntilNewSessionConnects()
+    public void SwitchRecordedUntilNewSessionConnects()
     {
         var (a, b) = (Add("A"), Add("B"));
         Connect(a);
@@ -208,7 +208,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S5_ReloadWhenIdle_ClearProfiles_WipeData()
+    public void ReloadWhenIdle_ClearProfiles_WipeData()
     {
         var a = Add("A");
         _settings.Profiles = [a, Web];
@@ -228,7 +228,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S6_ReadyLoadsStoredSettingsBlob()
+    public void ReadyLoadsStoredSettingsBlob()
     {
         var a = Add("A");
         var blob = Serializer.ToJson(new { settings = new Dictionary<string, string>
@@ -247,7 +247,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S7_SettersStoreExceptInServiceMode_PinCachingOffDropsPin()
+    public void SettersStoreExceptInServiceMode_PinCachingOffDropsPin()
     {
         _status.SetAutoStart(true);
         _status.SetKeepCredentials(true);
@@ -282,7 +282,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S8_SaveLogsAddsSessionInformation()
+    public void SaveLogsAddsSessionInformation()
     {
         Connect(Add("A"));
         using var zip = ZipFile.OpenRead(_status.SaveLogs());
@@ -293,7 +293,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public async Task S9_ConfigurationAppliedByUserAction_IgnoredWithoutCollective()
+    public async Task ConfigurationAppliedByUserAction_IgnoredWithoutCollective()
     {
         Connect(Add("A"));
         var config = new ProfileSettingsContract { Profiles = [new() { Name = "Admin", ControllerUrl = _hosts.Controller.Url, CaFingerprint = "ca", IdentityProvider = "local" }] };
@@ -317,7 +317,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void L2_RememberMeSurvivesARestart()
+    public void RememberMeSurvivesARestart()
     {
         var a = Add("A");
         _status.SwitchProfile(a.Id);
@@ -339,7 +339,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void L6_ApprovedPushOnBoardingConnects()
+    public void ApprovedPushOnBoardingConnects()
     {
         _status.SwitchProfile(Add("A").Id);
         SignIn("push");
@@ -351,7 +351,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public async Task G3_SitesTheDriverCannotReachAreSentThroughTheOthers()
+    public async Task SitesTheDriverCannotReachAreSentThroughTheOthers()
     {
         Connect(Add("A"));
         await _hosts.Driver.SetGatewayDownAsync("site-b", true);
@@ -367,7 +367,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void U8_U9_LoginNoticesReachTheUser()
+    public void LoginNoticesReachTheUser()
     {
         var settings = _hosts.Controller.Settings;
         settings.MessageOfTheDay = "Welcome";
@@ -388,7 +388,7 @@ public class StatusProviderTests : IClassFixture<StandInHosts>, IDisposable
     }
 
     [Fact]
-    public void S10_FailOverInGroup_AndQueries()
+    public void FailOverInGroup_AndQueries()
     {
         var dead = Add("P1", DeadUrl(), "g");
         var live = Add("P2", group: "g");

@@ -99,7 +99,7 @@ public class UserActionTests : IAsyncLifetime
     private Task Until(Func<bool> condition, bool process = false) => DriverStandIn.UntilAsync(condition, process ? _logic.ProcessAsync : null);
 
     [Fact]
-    public async Task U1_TypedOtpWrongCodeThenRadiusReChallenge()
+    public async Task TypedOtpWrongCodeThenRadiusReChallenge()
     {
         (Alice.Otp, Alice.RadiusCodes, var before) = ("RadiusChallenge", ["111111", "222222"], ClaimsId);
         await OtpRemedyAsync("RADIUS: " + RadiusChallenge.MessagePlaceholder);
@@ -113,7 +113,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U1_PushOtpCancelAndRetry()
+    public async Task PushOtpCancelAndRetry()
     {
         (Alice.Otp, var before) = ("Push", ClaimsId);
         await OtpRemedyAsync();
@@ -131,7 +131,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U1_Fido2OtpWrongPinThenRight()
+    public async Task Fido2OtpWrongPinThenRight()
     {
         Fido2Authenticator.Current = new Fido2Authenticator("1234");
         try
@@ -157,7 +157,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U2_U12_DisplayMessagesAndListeners()
+    public async Task DisplayMessagesAndListeners()
     {
         var (first, second) = (new Listener(), new Listener());
         foreach (var group in new[] { "g1", "g2" })
@@ -177,7 +177,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U3_ReasonEmptyThenDeviceClaim()
+    public async Task ReasonEmptyThenDeviceClaim()
     {
         await RemedyAsync(new RemedyReason { ActionIdentifier = "why", RemedyProperties = new() { ClaimSuffix = "vpn", DisplayName = "IT" } });
         var action = await AnswerAsync(Pending<ReasonAction>());
@@ -187,7 +187,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U4_EnterPasswordCredentialsCertificateWithPinAndExternal()
+    public async Task EnterPasswordCredentialsCertificateWithPinAndExternal()
     {
         var before = ClaimsId;
         await RemedyAsync(new RemedyEnterPassword { ActionIdentifier = "pw", RemedyProperties = new() { ProviderId = _s.Settings.Providers[0].Id } });
@@ -232,7 +232,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U5_RenewalErrorThenSuccess()
+    public async Task RenewalErrorThenSuccess()
     {
         var renewals = 0;
         await RemedyAsync(new TokenRenewalConsumable(() => renewals++));
@@ -248,7 +248,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U6_MfaRenewalCachedCodeRefusedThenReplayed()
+    public async Task MfaRenewalCachedCodeRefusedThenReplayed()
     {
         (Alice.Otp, Alice.TotpSecret) = ("Secret", Secret);
         var (done, failovers) = (new List<PostAuthenticationResponse>(), 0);
@@ -270,7 +270,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U7_U8_U10_Notices()
+    public async Task UpdatePasswordAndShortcutNotices()
     {
         var starts = 0;
         bool Start(out ErrorMessage error) => (error = ++starts == 1 ? new("No installer.") : null) == null;
@@ -291,7 +291,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U9_MotdOncePerMessage()
+    public async Task MotdOncePerMessage()
     {
         _s.Settings.MessageOfTheDay = "Hi";
         _api.UpdateEntitlementTokens();
@@ -304,7 +304,7 @@ public class UserActionTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task U11_ConfigurationUpdateErrorThenRetry()
+    public async Task ConfigurationUpdateErrorThenRetry()
     {
         var (attempts, newer, applying) = (0, 0, new TaskCompletionSource());
         await RemedyAsync(new ProfileConfigurationUpdateConsumable(async () =>

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Shared.Client.Logic.Tests;
 
-// V1-V3: VpnRpc, VpnDriverRpcService and VpnDriverCommunication against the driver stand-in.
+// VpnRpc, VpnDriverRpcService and VpnDriverCommunication against the driver stand-in.
 public class VpnDriverTests
 {
     [Fact]
