@@ -222,11 +222,11 @@ public class ConnectOidcLoginHandler(
                 {
                     Log.Warn($"OIDC login failed '{ex.Message}'");
                     action.ErrorMessage = ex.ErrorMessage;
+                    // The handler that failed is freed, so the next input starts a new one.
+                    CleanProviderHandler();
 
                     if (AutoLoginOngoing)
                     {
-                        // The handler that failed is freed, so the next input starts a new one.
-                        CleanProviderHandler();
                         HandleExceptionsThatCanBeRetried(action);
                         throw;
                     }
@@ -234,7 +234,6 @@ public class ConnectOidcLoginHandler(
                     // Outside auto-login the whole attempt is reset.
                     action.LoginInProgress = false;
                     action.Username = null;
-                    CleanProviderHandler();
                 }
                 catch (ErrorMessageException ex)
                 {
