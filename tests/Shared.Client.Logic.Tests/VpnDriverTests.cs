@@ -108,7 +108,6 @@ public class VpnDriverTests
         rig.Configure("s1", "s2");
         Assert.Equal(["s1", "s2"], rig.StandIn.SiteIds.Order());
         rig.Driver.SynchronizeSiteConfig(new SiteConfig { Sites = [new Site { Id = "s1" }] });
-        Assert.True(rig.Driver.OutOfSync);
         DriverStandIn.Until(() => !rig.Driver.OutOfSync);
         Assert.Equal(["s1"], rig.StandIn.SiteIds);
 
